@@ -74,35 +74,13 @@ public partial class ConvertViewModel : LocalizedObservable
         VisibleItems = CollectionViewSource.GetDefaultView(Items);
         // The search box trims its text and ignores case in the current culture; a blank box shows
         // every item.
-        VisibleItems.Filter = o =>
-            o is MediaItemViewModel item &&
-            (string.IsNullOrWhiteSpace(SearchText) || item.FileName.Contains(SearchText.Trim(), StringComparison.CurrentCultureIgnoreCase));
-        // These properties are all computed from Items, so every add or remove has to raise them.
-        Items.CollectionChanged += (_, _) =>
-        {
-            OnPropertyChanged(nameof(HasItems));
-            OnPropertyChanged(nameof(ShowConvertEmpty));
-            OnPropertyChanged(nameof(ShowPlayerEmpty));
-            OnPropertyChanged(nameof(ShowSelectHint));
-            OnPropertyChanged(nameof(SidebarHeader));
-        };
+        VisibleItems.Filter = FilterItem;
+        Items.CollectionChanged += OnItemsChanged;
 
         Queue = new ConvertQueue(RunJobAsync);
-        Queue.PropertyChanged += (_, _) => RefreshQueueBindings();
-        Queue.Jobs.CollectionChanged += (_, _) => RefreshQueueBindings();
-        // Finishing jobs are marked viewed only while the panel is open; a closed panel leaves
-        // them unseen, so the badge count shows them.
-        Queue.JobFinished += _ =>
-        {
-            // A panel somebody has actually read carries its Done up to Seen; a closed or showing-nothing window
-            // shows the count and nothing else.
-            if (IsQueuePanelOpen)
-            {
-                Queue.MarkViewed();
-            }
-
-            RefreshQueueBindings();
-        };
+        Queue.PropertyChanged += OnQueuePropertyChanged;
+        Queue.Jobs.CollectionChanged += OnQueueCollectionChanged;
+        Queue.JobFinished += OnQueueJobCompleted;
         Queue.RunCompleted += OnRunCompleted;
         QueueShutdown.Attach(Queue);
 

@@ -24,7 +24,7 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private ConvertPhase phase = ConvertPhase.NoCommandLine;
+    private ConvertPhase phase = ConvertPhase.NoFile;
 
     partial void OnPhaseChanged(ConvertPhase value) => RefreshCommands();
 
@@ -87,12 +87,12 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private string blockedText = "";
+    private string? blockedText;
 
-    partial void OnBlockedTextChanged(string value) => RefreshCommands();
+    partial void OnBlockedTextChanged(string? value) => RefreshCommands();
 
     [ObservableProperty]
-    private VideoCodec videoCodec = VideoCodec.X265;
+    private VideoCodec videoCodec = VideoCodec.Hevc;
 
     partial void OnVideoCodecChanged(VideoCodec value)
     {
@@ -176,9 +176,6 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private string trimStatus = "";
-
-    [ObservableProperty]
     private TrimStatusKind trimStatusKind;
 
     partial void OnTrimStatusKindChanged(TrimStatusKind value)
@@ -244,7 +241,7 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private CompletionAction completionAction = CompletionAction.DoNothing;
+    private CompletionAction completionAction = CompletionAction.None;
 
     /// <summary>
     /// The completion action is written straight to the store on every change.

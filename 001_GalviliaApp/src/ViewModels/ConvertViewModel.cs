@@ -29,10 +29,7 @@ public partial class ConvertViewModel : LocalizedObservable
     [ObservableProperty] string? searchText;
     [ObservableProperty] bool includeSubfolders;
     [ObservableProperty] bool isScanning;
-    [ObservableProperty] bool isPlayerMode;
-    [ObservableProperty] ConvertPhase phase;
     [ObservableProperty] string encoderStatus;
-    [ObservableProperty] bool encodersReady;
 
     Galvilia.Core.Ffmpeg.FfmpegPaths? paths;
     EncoderProbeResult? encoders;
@@ -93,25 +90,14 @@ public partial class ConvertViewModel : LocalizedObservable
 
     CancellationTokenSource? scanCts;
 
-    [ObservableProperty] MediaInfo? source;
     [ObservableProperty] string? sourceSummary;
     [ObservableProperty] string? sourceFileName;
     [ObservableProperty] string? sourceDetail;
-    [ObservableProperty] ConvertMode selectedMode;
-    [ObservableProperty] string remuxContainer;
-    [ObservableProperty] RemuxAudioPolicy remuxAudioPolicy;
     [ObservableProperty] RemuxPlan? remuxPlan;
-    [ObservableProperty] string? blockedText;
     [ObservableProperty] string? estimateText;
     [ObservableProperty] string? riskText;
     [ObservableProperty] string? outputDirectory;
 
-    [ObservableProperty] VideoCodec videoCodec;
-    [ObservableProperty] int targetHeightChoice;
-    [ObservableProperty] ReencodeTargetMode targetMode;
-    [ObservableProperty] int ratioPercent;
-    [ObservableProperty] string capMBText;
-    [ObservableProperty] string manualKbpsText;
     /// <summary>
     /// Last valid parsed values of the size-cap and manual bitrate text boxes.
     /// </summary>
@@ -122,25 +108,14 @@ public partial class ConvertViewModel : LocalizedObservable
     [ObservableProperty] string? reencodeNotes;
     [ObservableProperty] bool hevcAvailable;
 
-    [ObservableProperty] AudioPick audioPick;
-    [ObservableProperty] int audioOrdinal;
-    [ObservableProperty] int explicitAudioIndex;
-    [ObservableProperty] AudioExportFormat audioFormat;
-
-    [ObservableProperty] bool fastStartEnabled;
-    [ObservableProperty] CompletionAction completionAction;
-
     [ObservableProperty] string? infoSimpleText;
     [ObservableProperty] IReadOnlyList<InfoRow>? infoRows;
-    [ObservableProperty] bool infoDetailed;
 
     [ObservableProperty] string? enqueuedMessage;
     LocText? enqueuedText;
 
     LocText? encoderStatusText;
-    [ObservableProperty] string? resultTitle;
     [ObservableProperty] string? resultMessage;
-    [ObservableProperty] string? resultDetail;
     [ObservableProperty] string? outputPath;
     [ObservableProperty] string? logPath;
     (LocText Title, LocText Message, LocText Detail)? resultTexts;
@@ -164,8 +139,6 @@ public partial class ConvertViewModel : LocalizedObservable
     /// from user edits.
     /// </summary>
     bool applyingSettings;
-
-    [ObservableProperty] bool isQueuePanelOpen;
 
     public bool IsQueueRunning => Queue.IsActive;
     public bool HasQueueJobs => Queue.Jobs.Count > 0;
@@ -283,14 +256,8 @@ public partial class ConvertViewModel : LocalizedObservable
     bool TrimReady => !IsTrimActive
         || EffectiveTrim() != null;
 
-    [ObservableProperty] bool trimEnabled;
-
-    [ObservableProperty] string? trimStartText;
-    [ObservableProperty] string? trimEndText;
-
     [ObservableProperty] string? trimStatusText;
     [ObservableProperty] string? trimHintText;
-    [ObservableProperty] TrimStatusKind trimStatusKind;
 
     [ObservableProperty] string? statusLineText;
     [ObservableProperty] StatusTone statusTone;
@@ -306,8 +273,6 @@ public partial class ConvertViewModel : LocalizedObservable
     public Brush TrimStatusBackground => TrimStatusKind == TrimStatusKind.Danger
         ? ThemeService.Brush("DangerBg")
         : Brushes.Transparent;
-
-    [ObservableProperty] bool canUsePlayhead;
 
     bool lastQueueRunning;
 

@@ -196,14 +196,14 @@ public partial class SubtitleViewModel : LocalizedObservable
     {
         doc = new SubtitleDocument();
         uiStore = new SubtitleUiStore(AppPaths.SubtitleUiFile);
-        Filters = new(CueFilters.All.Select(f => new Choice<CueFilter>(f, () => CueFilters.DisplayName(f))));
+        Filters = [.. CueFilters.All.Select(f => new Choice<CueFilter>(f, () => CueFilters.DisplayName(f)))];
         Columns = new ColumnLayout();
         // The inspector is empty until a row is selected.
         editStart = editEnd = editText = editTranslated = "";
         isOverlayVisible = true;
         previewSpeed = 1;
-        DisplayModes = new(SubtitleExportModes.All.Select(m => new Choice<Galvilia.Core.Subtitles.SubtitleExportMode>(m, () => SubtitleExportModes.DisplayName(m))));
-        EmphasisChoices = new(SubtitleEmphasisStyles.All.Select(s => new Choice<SubtitleEmphasisStyle>(s, () => SubtitleEmphasisStyles.DisplayName(s))));
+        DisplayModes = [.. SubtitleExportModes.All.Select(m => new Choice<Galvilia.Core.Subtitles.SubtitleExportMode>(m, () => SubtitleExportModes.DisplayName(m)))];
+        EmphasisChoices = [.. SubtitleEmphasisStyles.All.Select(s => new Choice<SubtitleEmphasisStyle>(s, () => SubtitleEmphasisStyles.DisplayName(s)))];
         displayMode = Galvilia.Core.Subtitles.SubtitleExportMode.Both;
         fontSize = 28;
         verticalPosition = 0.04;
@@ -213,11 +213,11 @@ public partial class SubtitleViewModel : LocalizedObservable
         thresholdText = 90.ToString();
 
         credentialStore = new DpapiCredentialStore(AppPaths.TranslationKeysFile);
-        ProviderChoices = new(TranslationProviders.All.Select(p => new Choice<TranslationProviderId>(p, () => TranslationProviders.DisplayName(p))));
-        ScriptModeChoices = new(new[]
+        ProviderChoices = [.. TranslationProviders.All.Select(p => new Choice<TranslationProviderId>(p, () => TranslationProviders.DisplayName(p)))];
+        ScriptModeChoices = [.. new[]
         {
             ChineseScriptConversion.Mode.None, ChineseScriptConversion.Mode.SimplifiedToTraditional,
-        }.Select(m => new Choice<ChineseScriptConversion.Mode>(m, () => ChineseScriptConversion.Title(m))));
+        }.Select(m => new Choice<ChineseScriptConversion.Mode>(m, () => ChineseScriptConversion.Title(m)))];
         languageOptions = Array.Empty<LanguageOption>();
         selectedLanguageValue = TranslationLanguageCatalog.Default.DisplayName;
         customLanguage = "";

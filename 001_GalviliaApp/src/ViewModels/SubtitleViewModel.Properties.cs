@@ -7,55 +7,6 @@ using Galvilia.Core.Translation;
 
 public partial class SubtitleViewModel
 {
-    [ObservableProperty]
-    private SubtitleEmphasisStyle emphasis = SubtitleEmphasisStyle.None;
-
-    [ObservableProperty]
-    private bool showOpenQueue;
-
-    /// <summary>
-    /// Starts from the document default, truncated to whole seconds by the int cast.
-    /// </summary>
-    [ObservableProperty]
-    private string thresholdText = ((int)SubtitleDocument.DefaultDisplayThresholdSeconds).ToString();
-
-    [ObservableProperty]
-    private string lastExportedPath = string.Empty;
-
-    [ObservableProperty]
-    private Galvilia.Core.Translation.TranslationProviderId translationProvider = Galvilia.Core.Translation.TranslationProviderId.DeepL;
-
-    [ObservableProperty]
-    private IReadOnlyList<LanguageOption> languageOptions;
-
-    [ObservableProperty]
-    private string selectedLanguageValue = Galvilia.Core.Translation.TranslationLanguageCatalog.Default.DisplayName;
-
-    [ObservableProperty]
-    private string customLanguage;
-
-    [ObservableProperty]
-    private Galvilia.Core.Translation.ChineseScriptConversion.Mode scriptMode =
-        Galvilia.Core.Translation.ChineseScriptConversion.Mode.Traditional;
-
-    [ObservableProperty]
-    private bool isTranslating;
-
-    [ObservableProperty]
-    private bool progressIndeterminate;
-
-    [ObservableProperty]
-    private double progressValue;
-
-    [ObservableProperty]
-    private string progressText;
-
-    [ObservableProperty]
-    private string credentialSummary = "자격 증명 없음";
-
-    [ObservableProperty]
-    private bool hasCredentials;
-
     /// <summary>
     /// VideoShortLine and VideoDetailLine are read from several fields, so each of their inputs
     /// raises their change notifications by hand.

@@ -25,7 +25,7 @@ public partial class SubtitleViewModel : LocalizedObservable
     private readonly SubtitleDocument doc;
     private readonly SubtitleUiStore uiStore;
     private FfmpegPaths? paths;
-    private readonly Dictionary<Guid, CueRowViewModel> rowIndex = new();
+    private Dictionary<Guid, CueRowViewModel> rowIndex = new();
     /// <summary>
     /// Starting width used before the real list width is known.
     /// </summary>
@@ -156,7 +156,7 @@ public partial class SubtitleViewModel : LocalizedObservable
 
     /// <summary>容差输入框里的文字。</summary>
     [ObservableProperty]
-    private string thresholdText = Services.AppSettings.DefaultCharsPerSuperFrame;
+    private string thresholdText;
 
     /// <summary>最近一次导出的文件。</summary>
     [ObservableProperty]
@@ -283,14 +283,7 @@ public partial class SubtitleViewModel : LocalizedObservable
         }
     }
 
-    public IReadOnlyList<Choice<CueFilter>> Filters { get; } = new[]
-    {
-        new Choice<CueFilter>(CueFilter.None, "全部"),
-        new Choice<CueFilter>(CueFilter.OverThreshold, "超过阈值"),
-        new Choice<CueFilter>(CueFilter.OverMaximumDuration, "超过最大时間"),
-        new Choice<CueFilter>(CueFilter.TooShort, "宽松/过短"),
-        new Choice<CueFilter>(CueFilter.OverlapsNext, "叠加"),
-    };
+    public IReadOnlyList<Choice<CueFilter>> Filters { get; }
 
     public string TimeHeader => "起止时间".L() + Indicator(CueSortColumn.Time);
     public string CharsHeader => "字符数".L() + Indicator(CueSortColumn.Chars);
@@ -335,23 +328,9 @@ public partial class SubtitleViewModel : LocalizedObservable
     /// <summary>
     /// Values match the allowed preview rotations 0, 90, 180 and 270 degrees.
     /// </summary>
-    public IReadOnlyList<PreviewChoice> RotationChoices { get; } = new[]
-    {
-        new PreviewChoice(0, "原始方向"),
-        new PreviewChoice(90, "顺时针 90°"),
-        new PreviewChoice(180, "转 180°"),
-        new PreviewChoice(270, "逆时针 90°"),
-    };
+    public IReadOnlyList<PreviewChoice> RotationChoices { get; }
 
-    public IReadOnlyList<PreviewChoice> SpeedChoices { get; } = new[]
-    {
-        new PreviewChoice(0.5, "0.5×"),
-        new PreviewChoice(0.75, "0.75×"),
-        new PreviewChoice(1, "正常"),
-        new PreviewChoice(1.25, "1.25×"),
-        new PreviewChoice(1.5, "1.5×"),
-        new PreviewChoice(2, "2×"),
-    };
+    public IReadOnlyList<PreviewChoice> SpeedChoices { get; }
 
     public string UndoToolTip => "Ctrl+Z";
     public string RedoToolTip => "Ctrl+Y / Ctrl+Shift+Z";
@@ -368,14 +347,8 @@ public partial class SubtitleViewModel : LocalizedObservable
     public string? TimelineTabToolTip => IsTimelineTabOpen ? "再点一下收起".L() : null;
     public string? StyleTabToolTip => IsStyleTabOpen ? "再点一下收起".L() : null;
 
-    public IReadOnlyList<Choice<SubtitleExportMode>> DisplayModes { get; } = new[]
-    {
-        new Choice<SubtitleExportMode>(SubtitleExportMode.Both, SubtitleExportModes.DisplayName(SubtitleExportMode.Both)),
-        new Choice<SubtitleExportMode>(SubtitleExportMode.OriginalOnly, SubtitleExportModes.DisplayName(SubtitleExportMode.OriginalOnly)),
-        new Choice<SubtitleExportMode>(SubtitleExportMode.TranslatedOnly, SubtitleExportModes.DisplayName(SubtitleExportMode.TranslatedOnly)),
-    };
-    public IReadOnlyList<Choice<SubtitleEmphasisStyle>> EmphasisChoices { get; } =
-        SubtitleEmphasisStyles.All.Select(s => new Choice<SubtitleEmphasisStyle>(s, SubtitleEmphasisStyles.DisplayName(s))).ToArray();
+    public IReadOnlyList<Choice<SubtitleExportMode>> DisplayModes { get; }
+    public IReadOnlyList<Choice<SubtitleEmphasisStyle>> EmphasisChoices { get; }
 
     /// <summary>内置字体永远在列表里，没有内置字体说明安装包坏了。</summary>
     public IReadOnlyList<SubtitleFontOption> FontOptions { get; }
