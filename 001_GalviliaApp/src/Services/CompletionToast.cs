@@ -126,3 +126,6 @@ public static class CompletionToast
     /// </summary>
     private static string Escape(string s) => SecurityElement.Escape(s) ?? "";
 }
+
+/// <summary>Whether Windows lets Galvilia show its completion toast.</summary>
+public enum ToastPermission { Unavailable, NotYetRegistered, Allowed, Denied }
