@@ -235,6 +235,57 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         get;
     }
 
+    public BatchSubtitleViewModel(BatchSubtitleManager manager, ITranslationCredentialStore credentials)
+    {
+        Manager = manager;
+        this.credentials = credentials;
+        sessionStore = new BatchSessionStore(AppPaths.BatchSessionFile);
+        dispatcher = Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher;
+        // Each timer stops itself on its tick, so a restart (Stop then Start) is a debounce.
+        refreshTimer = Debounce(TimeSpan.FromMilliseconds(100), Refresh);
+        saveTimer = Debounce(TimeSpan.FromSeconds(1), SaveSession);
+        estimateTimer = Debounce(TimeSpan.FromMilliseconds(400), () => _ = RecomputeEstimateAsync());
+        previewTimer = Debounce(TimeSpan.FromMilliseconds(300), () => _ = RenderPreviewAsync());
+
+        filter = "all";
+        searchText = visibleText = livePreviewCaption = "";
+        fontKey = SubtitleFontCatalog.BundledKey;
+        languageOptions = [];
+        FilterChoices =
+        [
+            new("all", () => Loc.L("全部")),
+            new("unfinished", () => Loc.L("没处理完")),
+            new("nosub", () => Loc.L("无字幕")),
+            new("ready", () => Loc.L("已有字幕")),
+            new("prepared", () => Loc.L("待压制")),
+            new("done", () => Loc.L("已完成")),
+            new("failed", () => Loc.L("失败")),
+            new("landscape", () => BatchChoices.DisplayName(VideoOrientation.Landscape)),
+            new("portrait", () => BatchChoices.DisplayName(VideoOrientation.Portrait)),
+        ];
+        ModeChoices = [.. SubtitleExportModes.All.Select(m => new Choice<SubtitleExportMode>(m, () => BatchChoices.ModeName(m)))];
+        ProviderChoices = [.. TranslationProviders.All.Select(p => new Choice<TranslationProviderId>(p, () => TranslationProviders.DisplayName(p)))];
+        ScriptModeChoices = [.. Enum.GetValues<ChineseScriptConversion.Mode>().Select(m => new Choice<ChineseScriptConversion.Mode>(m, () => ChineseScriptConversion.Title(m)))];
+        ContainerChoices = [.. Enum.GetValues<BatchOutputContainer>().Select(c => new Choice<BatchOutputContainer>(c, () => BatchChoices.DisplayName(c)))];
+        NamingChoices = [.. Enum.GetValues<BatchNamingStyle>().Select(n => new Choice<BatchNamingStyle>(n, () => BatchChoices.DisplayName(n)))];
+        LocationChoices = [.. Enum.GetValues<BatchOutputLocation>().Select(l => new Choice<BatchOutputLocation>(l, () => BatchChoices.DisplayName(l)))];
+        FontChoices = [.. SubtitleFontCatalog.Discover(AppPaths.FontsDir).Select(f => new Choice<string>(f.Key, () => f.DisplayName))];
+        EmphasisChoices = [.. SubtitleEmphasisStyles.All.Select(e => new Choice<SubtitleEmphasisStyle>(e, () => SubtitleEmphasisStyles.DisplayName(e)))];
+        SourcePreferenceChoices = [.. Enum.GetValues<BatchSourcePreference>().Select(p => new Choice<BatchSourcePreference>(p, () => BatchChoices.DisplayName(p)))];
+        ProcessingOrderChoices = [.. Enum.GetValues<BatchProcessingOrder>().Select(o => new Choice<BatchProcessingOrder>(o, () => BatchChoices.DisplayName(o)))];
+
+        isStepLayout = (ThemeService.Settings ?? ThemeService.LoadSettings()).BatchPanelLayout == BatchPanelLayout.Step;
+        // The manager reports from any thread; Observe only queues a refresh on the UI thread.
+        Manager.Changed += Observe;
+    }
+
+    DispatcherTimer Debounce(TimeSpan interval, Action action)
+    {
+        var timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = interval };
+        timer.Tick += (_, _) => { timer.Stop(); action(); };
+        return timer;
+    }
+
     /// <summary>主窗口句柄，弹对话框当父窗。</summary>
     public Func<Window?>? OwnerWindow { get; set; }
 
@@ -1938,7 +1989,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             {
                 return;
             }
-            BatchPanelLayout layout = value ? BatchPanelLayout.Steps : BatchPanelLayout.Classic;
+            BatchPanelLayout layout = value ? BatchPanelLayout.Step : BatchPanelLayout.Classic;
             ThemeService.Settings?.SetBatchPanelLayout(layout);
             AppLog.Write("batch", "panel layout -> " + BatchPanelLayouts.Key(layout));
             OnPropertyChanged(nameof(ShowStepLayout));

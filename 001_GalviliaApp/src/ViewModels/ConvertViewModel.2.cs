@@ -67,6 +67,16 @@ public partial class ConvertViewModel : LocalizedObservable
 
         store = new ConvertSettingsStore(AppPaths.ConvertSettingsFile);
 
+        selected = [];
+        AudioTracks = [];
+        ExplicitAudioChoices = [];
+        // A few ffprobe runs and thumbnails at a time, so a large drop doesn't start them all at once.
+        probeGate = new ConcurrencyGate(4);
+        thumbGate = new ConcurrencyGate(2);
+        encoderStatus = "";
+        AppVersion = ReadVersion();
+        includeSubfolders = ImportSettings.LoadIncludeSubfolders();
+
         PresetChips = new ObservableCollection<NamedPanelPreset>();
 
         Items = new ObservableCollection<MediaItemViewModel>();

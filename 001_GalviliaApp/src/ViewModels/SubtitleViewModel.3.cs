@@ -240,6 +240,22 @@ namespace Galvilia.App.ViewModels
             }
         }
 
+        /// <summary>
+        /// Replaces the transcript with recognized cues (not undoable, see
+        /// <see cref="SubtitleDocument.ImportRecognized"/>), named after the video, and shows the
+        /// recognizer's summary.
+        /// </summary>
+        private Task ApplyGeneratedAsync(IReadOnlyList<SrtCue> cues, LocText summary)
+        {
+            if (VideoPath is not { } video) return Task.CompletedTask;
+            doc.ImportRecognized(cues, Path.GetFileNameWithoutExtension(video) + ".srt");
+            // The new transcript is checked in full, so a filter left over from before is cleared.
+            Filter = CueFilter.All;
+            AppLog.Write("subtitles", $"recognized {video}: {cues.Count} cues, segmentation {RecognitionSegmentations.Key(RecognitionSegmentations.Current)}");
+            SetNotice(NoticeKind.Info, LocText.L("字幕已生成 · ") + summary, null);
+            return Task.CompletedTask;
+        }
+
         [RelayCommand(CanExecute = nameof(HasCues))]
         private void ClearSubtitles()
         {
