@@ -445,7 +445,7 @@ public sealed class ElevenLabsTranscriber
             return trimmed;
         // Any ZhVariant other than "zh-TW" means Simplified.
         var direction = ZhVariant == "zh-TW"
-            ? ChineseScriptConversion.Direction.SimplifiedToTraditionalTaiwan
+            ? ChineseScriptConversion.Direction.SimplifiedToTraditional
             : ChineseScriptConversion.Direction.TraditionalToSimplified;
         return ChineseScriptConversion.Convert(trimmed, direction) ?? trimmed;   // 转换失败时保留原文
     }

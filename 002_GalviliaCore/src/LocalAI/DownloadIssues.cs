@@ -6,6 +6,12 @@ namespace Galvilia.Core.LocalAI
     /// <summary>HTTP 非 200/206 的最终状态。保留状态码而不立即丢弃，供归因使用。</summary>
     public sealed class HttpStatusException : Exception
     {
+        public HttpStatusException(int status, TimeSpan? retryAfter) : base($"HTTP {status}")
+        {
+            Status = status;
+            RetryAfter = retryAfter;
+        }
+
         /// <summary>响应状态码（整数，避免所有调用点都需要 <c>using System.Net;</c>）。</summary>
         public int Status { get; }
 

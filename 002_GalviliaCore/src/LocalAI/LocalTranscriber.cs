@@ -58,7 +58,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
             return new TranscribeOutcome.Failed(
                 Loc.Lf("「{0}」还没下载", LocalModels.DisplayName(model)));
         if (WorkerStartInfo is null)
-            return new TranscribeOutcome.Failed(Loc.L("生成失败"), Internal: "worker not configured");
+            return new TranscribeOutcome.Failed(Loc.L("生成失败"), Detail: "worker not configured");
 
         // A second task queues on the gate; say so, or its bar sits at 0% looking like a hang.
         if (IsBusy)
@@ -120,7 +120,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
                     return new TranscribeOutcome.Cancelled();
                 case WorkerRun.Crashed c:
                     return new TranscribeOutcome.Failed(
-                        Loc.L("识别没能完成，请再试一次；一直不行可以换一个模型。"), Internal: c.Detail);
+                        Loc.L("识别没能完成，请再试一次；一直不行可以换一个模型。"), Detail: c.Detail);
             }
 
             // This cast is safe because the switch above has already returned for Cancelled and
@@ -369,7 +369,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
 
         return new TranscribeOutcome.Failed(
             Loc.L("音频抽取失败，识别没有开始。"),
-            Internal: string.Join("\n", result.StdErrLines.TakeLast(8)));
+            Detail: string.Join("\n", result.StdErrLines.TakeLast(8)));
     }
 
     private static void Cleanup(string dir)

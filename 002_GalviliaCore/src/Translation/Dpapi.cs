@@ -96,3 +96,6 @@ public static class Dpapi
     [DllImport("kernel32.dll")]
     private static extern nint LocalFree(nint handle);
 }
+
+/// <summary>DPAPI 用不了（不是 Windows，或系统调用失败）。</summary>
+public sealed class CryptographicUnavailableException(string message) : Exception(message);

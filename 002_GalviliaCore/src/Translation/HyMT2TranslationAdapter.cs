@@ -75,7 +75,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
                 // succeed later.
                 throw TranslationException.Offline(
                     Loc.L("连不上 BreezeWhisper，这一批没有翻译。请确认它的窗口开着，然后重试。"),
-                    ex.Message, cacheable: true);
+                    ex.Message, retryable: true);
             }
             catch (TimeoutException ex)
             {
@@ -83,7 +83,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
                 // the connection-refused case above.
                 throw TranslationException.Offline(
                     Loc.L("BreezeWhisper 长时间没有返回译文，这一批已放弃。"),
-                    ex.Message, cacheable: true);
+                    ex.Message, retryable: true);
             }
 
             // No parseable body. A 404 means the installed version is too old.
@@ -93,7 +93,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
                 // reported as an outdated install rather than a bad response.
                 if (status == 404)
                 {
-                    throw TranslationException.Offline(OutdatedMessage(null), "", cacheable: false);
+                    throw TranslationException.Offline(OutdatedMessage(null), "", retryable: false);
                 }
                 // Caps the raw body at 500 characters plus an ellipsis, so a large or binary reply
                 // stays readable in the detail.
@@ -123,7 +123,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
             if (nullCount > 0)
             {
                 throw TranslationException.Offline(
-                    Loc.Lf("Hy-MT2 有 {0} 条没能翻译", nullCount), "", cacheable: true);
+                    Loc.Lf("Hy-MT2 有 {0} 条没能翻译", nullCount), "", retryable: true);
             }
             return [.. translations];
         }
@@ -170,15 +170,15 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
             case BreezeWhisper.CapabilityOutcome.NotInstalled:
                 throw TranslationException.Offline(
                     Loc.L("没有检测到 BreezeWhisper。Hy-MT2 离线翻译要在本机装好 BreezeWhisper 才能用；也可以换一个翻译服务。"),
-                    "", cacheable: false);
+                    "", retryable: false);
             case BreezeWhisper.CapabilityOutcome.Outdated:
                 throw TranslationException.Offline(
                     OutdatedMessage(probe.Install?.Version),
-                    "", cacheable: false);
+                    "", retryable: false);
             case BreezeWhisper.CapabilityOutcome.Unreachable:
                 throw TranslationException.Offline(
                     probe.Detail ?? Loc.L("连不上 BreezeWhisper。"),
-                    probe.Detail ?? "", cacheable: false);
+                    probe.Detail ?? "", retryable: false);
         }
         // The switch has thrown for every outcome that lacks a capability, so the rest of the
         // method relies on it being present.
@@ -188,14 +188,14 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
         {
             throw TranslationException.Offline(
                 OutdatedMessage(probe.Install?.Version),
-                "", cacheable: false);
+                "", retryable: false);
         }
         // The capability reports whether the Hy-MT2 model files are in place.
         if (cap.Hymt2Ready == false)
         {
             throw TranslationException.Offline(
                 Loc.L("BreezeWhisper 安装不完整，缺少 Hy-MT2 模型文件，请重新安装后再试。"),
-                "", cacheable: false);
+                "", retryable: false);
         }
         // An absent or empty language list means the tool did not say, and every code is allowed.
         if (code is not null && cap.Hymt2Languages is { Count: > 0 } langs
@@ -222,24 +222,24 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
         return r.ErrorCode switch
         {
             "proRequired" => TranslationException.Offline(
-                OutdatedMessage(null), raw, cacheable: false),
+                OutdatedMessage(null), raw, retryable: false),
             // busy is retryable, so it is reported as rate limiting.
             "busy" => TranslationException.RateLimited(
                 Loc.L("BreezeWhisper 正忙（在运行实时字幕 / 会议录音），这一批没有翻译。等它停下后再试。"),
                 raw, status),
             "modelUnavailable" => TranslationException.Offline(
                 Loc.L("BreezeWhisper 安装不完整，缺少 Hy-MT2 模型文件，请重新安装后再试。"),
-                raw, cacheable: false),
+                raw, retryable: false),
             "unsupportedContractVersion" => TranslationException.Offline(
-                Loc.L("BreezeWhisper 版本与本 App 不兼容"), raw, cacheable: false),
+                Loc.L("BreezeWhisper 版本与本 App 不兼容"), raw, retryable: false),
             "badRequest" => TranslationException.Offline(
-                Loc.Lf("BreezeWhisper 拒绝了翻译请求：{0}", raw), raw, cacheable: false),
+                Loc.Lf("BreezeWhisper 拒绝了翻译请求：{0}", raw), raw, retryable: false),
             // A runner fault: retrying the very same text is worthwhile.
             "engineFailed" => TranslationException.Offline(
-                Loc.L("Hy-MT2 离线翻译出错了，请再试一次。"), raw, cacheable: true),
+                Loc.L("Hy-MT2 离线翻译出错了，请再试一次。"), raw, retryable: true),
             _ => TranslationException.Offline(
                 Loc.L("Hy-MT2 翻译失败"),
-                raw.Length > 0 ? raw : $"HTTP {status}", cacheable: status >= 500),
+                raw.Length > 0 ? raw : $"HTTP {status}", retryable: status >= 500),
         };
     }
 }

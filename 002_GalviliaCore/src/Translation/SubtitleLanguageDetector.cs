@@ -99,8 +99,8 @@ public static class SubtitleLanguageDetector
 	/// conversion changes still writes the other variant somewhere. Non-Chinese targets pass.</summary>
 	public static bool ChineseScriptAgrees(string text, TranslationLanguage target) => target.Id switch
 	{
-		"zh-Hans" => ChineseScriptConversion.Convert(text, ChineseScriptConversion.Direction.ToSimplified) is { } s && s == text,
-		"zh-Hant" => ChineseScriptConversion.Convert(text, ChineseScriptConversion.Direction.ToTraditional) is { } t && t == text,
+		"zh-Hans" => ChineseScriptConversion.Convert(text, ChineseScriptConversion.Direction.TraditionalToSimplified) is { } s && s == text,
+		"zh-Hant" => ChineseScriptConversion.Convert(text, ChineseScriptConversion.Direction.SimplifiedToTraditional) is { } t && t == text,
 		_ => true
 	};
 

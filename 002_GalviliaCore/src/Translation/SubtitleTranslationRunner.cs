@@ -20,7 +20,7 @@ public sealed class SubtitleTranslationRunner
         _documentTranslator = documentTranslator;
     }
 
-    public Action<string>? Log { get; init; }
+    public Action<string>? Log { get; set; }
 
     public async Task<TranslationRunResult> RunAsync(
         IReadOnlyList<SubtitleCue> cues,
@@ -55,7 +55,7 @@ public sealed class SubtitleTranslationRunner
 
         var byId = cues.ToDictionary(c => c.Id);
 
-        if (request.Provider == TranslationProviderId.DeepLFree)
+        if (request.Provider == TranslationProviderId.DeepL)
         {
             var doc = await _documentTranslator.TranslateAsync(cues, request.TargetLanguageName, request.Credentials, progress, ct, null)
                 .ConfigureAwait(false);
@@ -143,7 +143,7 @@ public sealed class SubtitleTranslationRunner
 
         var byId = cues.ToDictionary(c => c.Id);
 
-        if (request.Provider == TranslationProviderId.DeepLFree)
+        if (request.Provider == TranslationProviderId.DeepL)
         {
             // Cached answers are taken first; consecutive misses form runs for the document route.
             var misses = new List<SubtitleCue>();
@@ -284,4 +284,8 @@ public sealed class SubtitleTranslationRunner
     }
 }
 
-public readonly record struct TranslationProgress(int? Done, int Total, string Phase);
+public readonly record struct TranslationProgress(int? Done, int Total, string Phase)
+{
+    /// <summary>Done / Total for a progress bar; 0 while the work is not sized.</summary>
+    public double Fraction => Done is { } done && Total > 0 ? (double)done / Total : 0;
+}
