@@ -240,7 +240,7 @@ public sealed class LicenseManager : IDisposable
             // The redeem result carries no day count. The follow-up refresh below fills it in when
             // the server answers.
             ApplyStatus(isPro, result.StatusText, null);
-            SetPhase(new ActivationPhase(ActivationPhaseKind.Success, successText));
+            SetPhase(new ActivationPhase(ActivationPhaseKind.Succeeded, successText));
             ClearSuccessAfterDelay();
 
             // Network failures in this refresh are swallowed inside it, so a successful redeem
@@ -312,7 +312,7 @@ public sealed class LicenseManager : IDisposable
                 ? LocText.L("欢迎使用 Galvilia Pro，您的离线授权已永久激活。")
                 : LocText.L("Galvilia Pro 离线授权已确认，欢迎回来。");
             ApplyStatus(true, "Offline " + license.LicenseType, null);
-            SetPhase(new ActivationPhase(ActivationPhaseKind.Success, success));
+            SetPhase(new ActivationPhase(ActivationPhaseKind.Succeeded, success));
             ClearSuccessAfterDelay();
         }
         catch (OfflineLicenseException ex)
@@ -336,7 +336,7 @@ public sealed class LicenseManager : IDisposable
             {
                 // The clear also skips the reset if the phase has already moved on, such as to
                 // Failed or Validating.
-                if (token != successToken || phase.Kind != ActivationPhaseKind.Success) return;
+                if (token != successToken || phase.Kind != ActivationPhaseKind.Succeeded) return;
                 phase = ActivationPhase.Idle;
             }
             RaiseChanged();

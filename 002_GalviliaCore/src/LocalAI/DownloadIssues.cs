@@ -11,6 +11,13 @@ namespace Galvilia.Core.LocalAI
 
         /// <summary>429 服务器建议的等待时长；其余归因路径不使用。</summary>
         public TimeSpan? RetryAfter { get; }
+
+        public HttpStatusException(int status, TimeSpan? retryAfter)
+            : base($"HTTP {status}")
+        {
+            Status = status;
+            RetryAfter = retryAfter;
+        }
     }
 
     /// <summary>
@@ -25,6 +32,14 @@ namespace Galvilia.Core.LocalAI
         /// conclusion.
         /// </summary>
         public IReadOnlyList<LocalSourceFailure> SourceFailures { get; }
+
+        public LocalModelDownloadException(
+            LocalDownloadIssue issue, Exception? inner = null, IReadOnlyList<LocalSourceFailure>? sourceFailures = null)
+            : base(issue.Message, inner)
+        {
+            Issue = issue;
+            SourceFailures = sourceFailures ?? [];
+        }
     }
 
     /// <summary>一个下载源没能把文件交出来，以及它是怎么坏的。</summary>
@@ -178,6 +193,9 @@ namespace Galvilia.Core.LocalAI
 
     public enum LocalDownloadIssueKind
     {
+        /// <summary>没有问题；<c>Primary</c> 挑结论时跳过它。</summary>
+        None,
+
         /// <summary>网络不通（DNS、连接重置、超时）。</summary>
         Network,
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Galvilia.Core.Localization;
-using Galvilia.Core;
 
 namespace Galvilia.Core.LocalAI;
 

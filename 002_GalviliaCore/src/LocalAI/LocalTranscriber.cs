@@ -58,7 +58,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
             return new TranscribeOutcome.Failed(
                 Loc.Lf("「{0}」还没下载", LocalModels.DisplayName(model)));
         if (WorkerStartInfo is null)
-            return new TranscribeOutcome.Failed(Loc.L("生成失败"), Internal: "worker not configured");
+            return new TranscribeOutcome.Failed(Loc.L("生成失败"), Detail: "worker not configured");
 
         // A second task queues on the gate; say so, or its bar sits at 0% looking like a hang.
         if (IsBusy)
@@ -120,7 +120,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
                     return new TranscribeOutcome.Cancelled();
                 case WorkerRun.Crashed c:
                     return new TranscribeOutcome.Failed(
-                        Loc.L("识别没能完成，请再试一次；一直不行可以换一个模型。"), Internal: c.Detail);
+                        Loc.L("识别没能完成，请再试一次；一直不行可以换一个模型。"), Detail: c.Detail);
             }
 
             // This cast is safe because the switch above has already returned for Cancelled and
@@ -349,7 +349,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
         ];
         // ffmpeg is assigned to the same job as the worker, so it doesn't outlive a crashed host
         // either.
-        var result = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, ct: ct, processStarted: p => ChildProcessJob.TryAssign(p))
+        var result = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, cancellationToken: ct, onStarted: p => ChildProcessJob.TryAssign(p))
             .ConfigureAwait(false);
 
         if (result.WasCancelled)
@@ -369,7 +369,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
 
         return new TranscribeOutcome.Failed(
             Loc.L("音频抽取失败，识别没有开始。"),
-            Internal: string.Join("\n", result.StdErrLines.TakeLast(8)));
+            Detail: string.Join("\n", result.StdErrLines.TakeLast(8)));
     }
 
     private static void Cleanup(string dir)

@@ -170,7 +170,7 @@ static class WhisperNetEngine
                 });
             });
         // Beam search with width 5 unless the job asks for greedy decoding.
-        if (!job.Greedy) ((BeamSearchSamplingStrategyBuilder)builder.WithBeamSearchSamplingStrategy()).WithBeamSize(5);
+        if (!job.Greedy) builder.WithBeamSearchSamplingStrategy(beam => beam.WithBeamSize(5));
         using var processor = builder.Build();
         processor.Process(samples);
         diag.WriteLine($"whisper: {count} segments in {stopwatch.Elapsed.TotalSeconds:0.0}s");
