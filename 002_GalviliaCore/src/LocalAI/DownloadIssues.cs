@@ -17,13 +17,6 @@ namespace Galvilia.Core.LocalAI
 
         /// <summary>429 服务器建议的等待时长；其余归因路径不使用。</summary>
         public TimeSpan? RetryAfter { get; }
-
-        public HttpStatusException(int status, TimeSpan? retryAfter)
-            : base($"HTTP {status}")
-        {
-            Status = status;
-            RetryAfter = retryAfter;
-        }
     }
 
     /// <summary>
