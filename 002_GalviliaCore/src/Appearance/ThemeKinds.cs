@@ -48,3 +48,11 @@ public static class ThemeKinds
         _ => kind.ToString(),
     };
 }
+
+/// <summary>The app's colour themes; persisted through <see cref="ThemeKinds.Key"/>.</summary>
+public enum ThemeKind
+{
+    Light,
+    Dark,
+    SoftGray,
+}

@@ -89,7 +89,7 @@ public static class CompressionEstimator
             var targetBytes = p.TargetMode switch
             {
                 // 目标体积占原始体积的百分比，先乘再除。
-                ReencodeTargetMode.RatioPercent => (long)(originalBytes * p.RatioPercent / 100.0),
+                ReencodeTargetMode.Ratio => (long)(originalBytes * p.RatioPercent / 100.0),
                 _ => Math.Min(originalBytes, capBytes),
             };
             // bytes×8/seconds/1000 gives kbps. For example, 10,000,000 bytes over 100 s is 800

@@ -44,7 +44,7 @@ public sealed record ConvertPreset
     // 多音轨选择。
     public AudioPick AudioPick { get; init; }
 
-    // 从 1 起的音轨序号（AudioPick.ByOrdinal）。
+    // 从 1 起的音轨序号（AudioPick.Ordinal）。
     public int AudioOrdinal { get; init; } = 1;
 
     // 绝对流索引。

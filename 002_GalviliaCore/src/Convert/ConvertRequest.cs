@@ -21,8 +21,8 @@ public sealed record ConvertRequest(
     public SubtitleMuxJob? SubtitleMux { get; init; }
 
     /// <summary>Optional output file name without extension.</summary>
-    public string? OutputBaseName { get; init; }
+    public string? OutputBaseName { get; set; }
 
     /// <summary>Optional output file extension.</summary>
-    public string? OutputExtension { get; init; }
+    public string? OutputExtension { get; set; }
 }

@@ -52,7 +52,7 @@ public sealed class Converter
         if (req.Preset.Mode == ConvertMode.AudioOnly &&
             AudioExtract.Plan(req.Source, req.Preset).BlockedReason is not null)
             return Fail(ConvertErrorKind.InvalidRequest, message: LocText.Of(() => Loc.Lf("{0}。", AudioExtract.Plan(req.Source, req.Preset).BlockedReason)));
-        if (req.Preset.Mode == ConvertMode.Video && !req.Source.HasVideo)
+        if (req.Preset.Mode == ConvertMode.Reencode && !req.Source.HasVideo)
             return Fail(ConvertErrorKind.NoStreams, message: LocText.Of(() => Loc.L("这个文件没有视频画面，无法按视频预设转换。请改用「只要音频」。")));
         if (req.Trim is not null && req.Preset.Mode != ConvertMode.Remux)
             return Fail(ConvertErrorKind.InvalidRequest, message: LocText.Of(() => Loc.L("只导出一段只能在「无损直通」下使用。")));
@@ -142,7 +142,7 @@ public sealed class Converter
 
         // Plain video presets replace the placeholder chain with every usable encoder for the
         // preset codec, in the probe's order, which becomes the fallback order.
-        if (req.Preset.Mode == ConvertMode.Video && burnPlan is null)
+        if (req.Preset.Mode == ConvertMode.Reencode && burnPlan is null)
         {
             var estimate = CompressionEstimator.ForPreset(req.Preset, req.Source.FileSize, req.Source.DurationSeconds, req.Source.Height);
             if (estimate.BlockedReason is not null)
@@ -294,7 +294,7 @@ public sealed class Converter
                         progress?.Report(last);
                     }, ct, onStarted: onProcessStarted,
                         // faststart 的第二遍重排期间没有常规进度输出——用 stderr 标记切换到收尾状态
-                        onErrorLine: line =>
+                        onStdErrLine: line =>
                         {
                             if (!FastStart.IsSecondPassLine(line)) return;
                             // Set from the stderr callback and read in the progress callback, so
@@ -429,7 +429,7 @@ public sealed class Converter
         }
         else
         {
-            if (req.Preset.Mode == ConvertMode.Video)
+            if (req.Preset.Mode == ConvertMode.Reencode)
             {
                 if (!outInfo.HasVideo) return Loc.L("输出里没有视频流");
                 if (req.Preset.TargetHeight is { } targetHeight && outInfo.Height != targetHeight)
@@ -498,7 +498,7 @@ public sealed class Converter
     // 超目标体积的产物只报一句提示（不阻断）
     public static string? CapOvershootNote(ConvertPreset preset, long outputBytes, EncoderCandidate? encoder, long estimatedBytes = 0)
     {
-        if (preset.Mode != ConvertMode.Video || outputBytes <= 0) return null;
+        if (preset.Mode != ConvertMode.Reencode || outputBytes <= 0) return null;
         if (preset.TargetMode == ReencodeTargetMode.CapMB)
         {
             // CapMB is in MiB. For example, 8 gives 8 × 1048576 = 8388608 bytes.

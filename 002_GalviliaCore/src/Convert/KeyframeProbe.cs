@@ -72,7 +72,7 @@ public static class KeyframeProbe
                         file
                     ],
                     timeout: TimeSpan.FromSeconds(60),
-                    ct: ct);
+                    cancellationToken: ct);
             }
             catch (Exception) when (!ct.IsCancellationRequested)
             {

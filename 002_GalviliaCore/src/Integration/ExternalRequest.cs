@@ -91,3 +91,11 @@ public sealed record ExternalRequest(
         return merged;
     }
 }
+
+/// <summary>What an external launch asks for. Serialized as the lower-cased name.</summary>
+public enum ExternalIntent
+{
+    Open,
+    Compress,
+    Remux,
+}

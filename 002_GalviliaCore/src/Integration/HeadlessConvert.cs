@@ -83,7 +83,7 @@ public static class HeadlessConvert
 
         // Intake runs first so that unreadable or unsupported input gets exit code 4 before
         // licence or install checks.
-        var intake = ExternalFileIntake.Classify(new[] { cmd.File }, Import.MediaFolderScanner.ReadableExtensions, isFolder: false);
+        var intake = ExternalFileIntake.Classify(new[] { cmd.File }, Import.MediaFolderScanner.ReadableExtensions, allowDirectories: false);
         if (intake.Files.Count == 0)
             return Done(new HeadlessResult(4, null, ExternalFileIntake.RejectionMessage(intake) ?? Loc.L("文件无法处理")));
         // The licence check comes after intake but before any ffmpeg work. A bad file reports 4

@@ -221,3 +221,10 @@ public abstract record LaunchCommand
                         下一行再读 %ERRORLEVEL%
         """);
 }
+
+/// <summary>What a <see cref="LaunchCommand.Headless"/> run does: re-encode smaller, or only change the container.</summary>
+public enum HeadlessAction
+{
+    Compress,
+    Remux,
+}

@@ -40,7 +40,7 @@ public static class DeviceFingerprint
 
     /// <summary>hwid = SHA-256(指纹) 的小写十六进制前 32 位。</summary>
     public static string Hwid(string fingerprint)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint)))
+        => System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fingerprint)))
             .ToLowerInvariant()[..32];
 
     /// <summary>Node.js os.arch() 风格的架构名。</summary>

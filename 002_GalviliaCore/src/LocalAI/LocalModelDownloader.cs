@@ -409,7 +409,7 @@ public sealed class LocalModelDownloader {
 			throw new LocalModelDownloadException(LocalDownloadIssue.SizeMismatch);
 		if (file.Sha256.Length > 0) {
 			await using var stream = new FileStream(partial, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
-			var hash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
+			var hash = System.Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
 			if (!hash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
 				throw new LocalModelDownloadException(LocalDownloadIssue.HashMismatch);
 		}

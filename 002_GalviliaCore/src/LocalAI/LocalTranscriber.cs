@@ -349,7 +349,7 @@ public sealed class LocalTranscriber(FfmpegPaths ffmpeg)
         ];
         // ffmpeg is assigned to the same job as the worker, so it doesn't outlive a crashed host
         // either.
-        var result = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, ct: ct, processStarted: p => ChildProcessJob.TryAssign(p))
+        var result = await ProcessRunner.RunAsync(ffmpeg.FfmpegExe, args, cancellationToken: ct, onStarted: p => ChildProcessJob.TryAssign(p))
             .ConfigureAwait(false);
 
         if (result.WasCancelled)

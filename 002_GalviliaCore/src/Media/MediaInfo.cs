@@ -1,25 +1,5 @@
 namespace Galvilia.Core.Media;
 
-/// What one stream in a media file carries. The codec names are lowercase.
-public sealed record StreamInfo(
-    int Index,
-    string CodecType,
-    string CodecName,
-    int Width,
-    int Height,
-    int Channels,
-    string? Language,
-    bool IsDefault,
-    bool IsAttachedPic,
-    string CodecTag,
-    double FrameRate,
-    long BitRate,
-    int SampleRate)
-{
-    /// Subtitles carried in the stream rather than drawn into the picture.
-    public bool IsForced { get; init; }
-}
-
 /// Everything Galvilia needs to know about an input before doing anything with it.
 public sealed record MediaInfo(
     string Path,

@@ -10,6 +10,12 @@ public sealed class MediaProbeException : Exception
 {
     public LocText Reason { get; }
     public string? Detail { get; }
+
+    public MediaProbeException(Func<string> reason, string? detail) : base(reason())
+    {
+        Reason = LocText.Of(reason);
+        Detail = detail;
+    }
 }
 
 /// Reads what a file actually contains, via ffprobe. This is the only place that knows its JSON shape.

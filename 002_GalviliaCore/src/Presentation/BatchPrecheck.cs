@@ -20,7 +20,7 @@ public static class BatchPrecheck
 
     // ----- per-row verdicts ---------------------------------------------------------------
 
-    static RowCheck Pending(string help) => new(false, new RowBadge[] { new(Loc.L("读取中"), BadgeTint.Neutral, help) });
+    static RowCheck Pending(string help) => new(false, new RowBadge[] { new(Loc.L("读取中"), BadgeTint.Muted, help) });
     static RowCheck Unreadable(string error, string suffix) =>
         new(false, new RowBadge[] { new(Loc.L("读不出"), BadgeTint.Warning, error + suffix) });
 
@@ -85,7 +85,7 @@ public static class BatchPrecheck
 
         var badges = new List<RowBadge>
         {
-            new("→ " + Format.FileSize(est.EstimatedBytes), BadgeTint.Neutral, detail),
+            new("→ " + Format.FileSize(est.EstimatedBytes), BadgeTint.Muted, detail),
         };
 
         // A risky estimate stays a normal queued job with the flag carried on it.
@@ -115,12 +115,12 @@ public static class BatchPrecheck
         // «原样提取» when the input track is copied as is.
         var outFmt = preset.AudioFormat == AudioExportFormat.Passthrough
             ? Loc.Lf("原样提取 {0}，不重新编码", RemuxCompatibility.CodecDisplay(plan.Track!.CodecName))
-            : preset.AudioFormat is AudioExportFormat.Mp3 or AudioExportFormat.M4a
+            : preset.AudioFormat is AudioExportFormat.Mp3 or AudioExportFormat.Aac
                 ? $"{AudioExtract.DisplayName(preset.AudioFormat)} · {preset.AudioBitrateKbps} kbps"
                 : AudioExtract.DisplayName(preset.AudioFormat);
         var badges = new List<RowBadge>
         {
-            new("→ ." + ext, BadgeTint.Neutral, Loc.Lf("输出 .{0} · {1}", ext, outFmt)),
+            new("→ ." + ext, BadgeTint.Muted, Loc.Lf("输出 .{0} · {1}", ext, outFmt)),
         };
         return new RowCheck(true, badges) { Extension = ext };
     }

@@ -46,3 +46,25 @@ public static class ConvertStatusLine
         // Converting phase only: ffmpeg finished and is finalizing the output.
         bool Finalizing = false);
 }
+
+/// <summary>The colour meaning of the status line.</summary>
+public enum StatusTone
+{
+    Muted,
+    Busy,
+    Success,
+    Warning,
+    Danger,
+}
+
+/// <summary>Where the convert page is; <see cref="Ready"/> is the idle stage with a file loaded.</summary>
+public enum StatusStage
+{
+    NoFile,
+    Probing,
+    Ready,
+    Converting,
+    Succeeded,
+    Failed,
+    Cancelled,
+}

@@ -1,6 +1,4 @@
-using Galvilia.Core.Conversion;
 using Galvilia.Core.Media;
-using Galvilia.Core.Pipeline;
 
 namespace Galvilia.Core.Presentation;
 

@@ -84,7 +84,7 @@ public static class QueueText
             }),
         "watch.ratio" or "watch.cap" => new WatchAction
         {
-            Kind = p.Id == "watch.ratio" ? WatchActionKind.Ratio : WatchActionKind.Cap,
+            Kind = p.Id == "watch.ratio" ? WatchActionKind.CompressRatio : WatchActionKind.Cap,
             Percent = p.RatioPercent,
             LimitMB = p.CapMB,
             Container = p.ReencodeContainer,

@@ -198,3 +198,14 @@ public sealed class QueueJob : INotifyPropertyChanged
 
     public override string ToString() => SourceName;
 }
+
+/// <summary>Where a <see cref="QueueJob"/> is in its life.</summary>
+public enum QueueJobState
+{
+    Queued,
+    Running,
+    Paused,
+    Succeeded,
+    Failed,
+    Cancelled,
+}

@@ -1,5 +1,3 @@
-using Galvilia.Core.Conversion;
-
 namespace Galvilia.Core.Queue;
 
 /// <summary>
@@ -34,9 +32,8 @@ public sealed record QueueRunProgress(
             var j = jobs[i];
             switch (j.State)
             {
-                case QueueJobState.Pending:
+                case QueueJobState.Queued:
                     break;
-                case QueueJobState.Converting:
                 case QueueJobState.Running:
                     // Progress is clamped to 0..1 so a bad live ratio cannot push the overall
                     // fraction past 100%.
@@ -46,7 +43,7 @@ public sealed record QueueRunProgress(
                     // 1-based, e.g. i = 2 shows as item 3.
                     if (currentIndex is null) { currentIndex = i + 1; currentName = j.Name; currentFraction = f; }
                     break;
-                // Any state other than Pending or running counts as finished and contributes a
+                // Any state other than Queued or running counts as finished and contributes a
                 // full 1 to the sum.
                 default: // Done / Failed / Canceled 皆已結束
                     sum += 1;
