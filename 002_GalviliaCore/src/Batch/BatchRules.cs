@@ -65,7 +65,7 @@ public static class BatchRules
             {
                 // Probe job with empty paths, used only to read the plan's suggested video bitrate
                 // for this media.
-                SubtitleBurnJob probe = new("", "", "mp4", null);
+                SubtitleBurnJob probe = new("", "", "mp4", null, BitrateMode.Auto, 0, BitrateMode.Auto, 0, false, 0, "");
                 int suggested = SubtitleBurnPlan.Create(media, probe).VideoKbps;
                 // E.g. a 720p source with a suggested 3000 kbps gets min(1200, 3000) = 1200 kbps.
                 return (BitrateMode.Custom, Math.Min(SmallVideoKbps(media.Height), suggested), BitrateMode.Custom, SmallAudioKbps);
@@ -79,10 +79,9 @@ public static class BatchRules
     public static SubtitleBurnPlan PlanFor(BatchVideoQuality quality, MediaInfo media)
     {
         (BitrateMode v, int vk, BitrateMode a, int ak) = BitrateFor(quality, media);
-        // Subtitles are burned in, not embedded, and a RenderScale of 0 and an empty hardware
-        // preset are passed as given.
+        // Only the bitrates matter to the plan; fast start, cue count and summary are left empty.
         return SubtitleBurnPlan.Create(media, new SubtitleBurnJob(
             "", "", "mp4", null,
-            v, vk, a, ak, EmbedSubtitle: false, RenderScale: 0, HardwarePreset: ""));
+            v, vk, a, ak, false, 0, ""));
     }
 }

@@ -36,11 +36,11 @@ public sealed record BatchRunProgress(IReadOnlyList<BatchRunProgress.Row> Rows, 
     public int TotalSteps => Rows.Sum(r => r.Total);
 
     /// <summary>
-    /// Translate titles the first row as creating subtitle files when no translation is used; every
+    /// Prepare titles the first row as creating subtitle files when no translation is used; every
     /// other phase is the video-encoding row.
     /// </summary>
     public string Title(BatchRunPhase phase)
-        => phase == BatchRunPhase.Translate
+        => phase == BatchRunPhase.Prepare
             ? (Translates ? Loc.L("翻译字幕") : Loc.L("生成字幕文件"))
             : Loc.L("压制视频");
 }

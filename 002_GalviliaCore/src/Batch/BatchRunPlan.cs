@@ -34,7 +34,7 @@ public sealed class BatchRunPlan
     /// subtitle phase, SubtitleReady and Prepared files for the others.
     public static bool IncludesAtStart(BatchRunPhase phase, BatchStage stage)
     {
-        if (phase == BatchRunPhase.SubtitleReady)
+        if (phase == BatchRunPhase.Prepare)
         {
             return stage == BatchStage.SubtitleReady;
         }
@@ -50,7 +50,7 @@ public sealed class BatchRunPlan
         // A missing or Failed stage counts as done, so a file that drops out mid-run still lets
         // its phase's count reach its total.
         return (stage is null or BatchStage.Failed)
-            || (phase == BatchRunPhase.SubtitleReady
+            || (phase == BatchRunPhase.Prepare
                 ? stage is BatchStage.Prepared or BatchStage.Burning or BatchStage.Done
                 : stage == BatchStage.Done);
     }

@@ -26,7 +26,7 @@ public sealed class BatchServices
     /// Returns null when free space cannot be determined; callers must handle that.
     /// </summary>
     public Func<string, long?> FreeSpace { get; init; } = BatchSubtitleManager.AvailableFreeSpace;
-    public IBatchRecognizer? Recognizer { get; init; }
+    public IBatchRecognizer? Recognizer { get; set; }
     public ILanguageIdentifier Language { get; init; } = LinguaLanguageIdentifier.Shared;
     /// <summary>
     /// These checks are called when needed, not captured once, so each call reads the current

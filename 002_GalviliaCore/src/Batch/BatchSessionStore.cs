@@ -87,7 +87,7 @@ public sealed class BatchSessionStore
                 files, selected, output is { Length: > 0 } ? output : null,
                 style, (bool?)root["includeBurn"] ?? true);
             // Windows 设置页默认勾上，旧记录若没有字段不发明从未存在过的关闭状态。
-            session.IncludeSubfolders = (bool?)root["includeSubfolders"] ?? true;
+            session = session with { IncludeSubfolders = (bool?)root["includeSubfolders"] ?? true };
             return session;
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException

@@ -115,7 +115,7 @@ public sealed record BatchStyle
         {
             // Reads EffectiveMode, so a downgraded two-line recipe still translates through its
             // TranslatedOnly fallback.
-            return EffectiveMode != Subtitles.SubtitleExportMode.None;
+            return EffectiveMode != Subtitles.SubtitleExportMode.OriginalOnly;
         }
     }
 
@@ -132,7 +132,7 @@ public sealed record BatchStyle
     {
         get
         {
-            if (SplitTiming != BatchSplitTiming.BeforeTranslation || EffectiveMode == Subtitles.SubtitleExportMode.None)
+            if (SplitTiming != BatchSplitTiming.BeforeTranslation || EffectiveMode == Subtitles.SubtitleExportMode.OriginalOnly)
             {
                 // A fresh empty set each time, so callers never share or mutate the recipe's own
                 // AdditionalSrtModes.
@@ -150,6 +150,6 @@ public sealed record BatchStyle
     {
         // Uses the same three conditions as EffectiveAdditionalSrtModes, so a mode offered here is
         // one that set would keep.
-        return SplitTiming == BatchSplitTiming.BeforeTranslation && m != EffectiveMode && EffectiveMode != Subtitles.SubtitleExportMode.None;
+        return SplitTiming == BatchSplitTiming.BeforeTranslation && m != EffectiveMode && EffectiveMode != Subtitles.SubtitleExportMode.OriginalOnly;
     }
 }

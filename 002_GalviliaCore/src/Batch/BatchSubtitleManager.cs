@@ -1279,9 +1279,8 @@ public sealed partial class BatchSubtitleManager
                 Name = Loc.L("批量字幕烧录"),
                 Mode = ConvertMode.Reencode,
                 FastStart = burnJob.FastStart,
-            }, outputDirectory) { SubtitleBurn = burnJob };
-            burn.OutputBaseName = Path.GetFileNameWithoutExtension(burned);
-            burn.OutputExtension = containerExtension;
+            }, outputDirectory) { SubtitleBurn = burnJob, OutputBaseName = Path.GetFileNameWithoutExtension(burned),
+                OutputExtension = containerExtension };
 
             var progress = new InlineProgress<ConvertProgress>(p =>
                 SetActive(BatchRunPhase.Burn, new BatchActiveProgress(item.Key, BatchRunPhase.Burn, LocText.L("压制中"), Math.Clamp(p.Fraction, 0, 1))));

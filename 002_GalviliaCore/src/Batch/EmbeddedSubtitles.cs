@@ -104,7 +104,7 @@ public static class EmbeddedSubtitles
 			"-c:s", "subrip",
 			"-f", "srt",
 			destination
-		], cancellationToken: ct, initialTimeout: TimeSpan.FromMinutes(5)).ConfigureAwait(false);
+		], cancellationToken: ct, timeout: TimeSpan.FromMinutes(5)).ConfigureAwait(false);
 		// Cancellation is checked before the exit code, so a cancelled run surfaces as
 		// cancellation rather than as an extraction failure.
 		if (result.WasCancelled)
@@ -146,13 +146,13 @@ public static class EmbeddedSubtitles
 	/// Mirrors SubtitleRasterizer.RenderException: the outer text never names ffmpeg or a decoder;
 	/// whoever wants the raw cause reads <see cref="Detail"/>.</summary>
 	public sealed class ExtractException(Func<string> reason, string detail)
-		: Exception(OutOfRangeTaskCoordinator.RunFailureSummary(new InvalidOperationException(reason())))
+		: Exception(reason())
 	{
 		/// <summary>
 		/// The reason stays as a delegate, so the text is resolved in the current UI language
 		/// whenever it is read.
 		/// </summary>
-		public LocText Reason { get; } = new(reason);
+		public LocText Reason { get; } = LocText.Of(reason);
 		public string Detail { get; } = detail;
 	}
 }

@@ -1,5 +1,3 @@
-using Galvilia.Core.DictationForm.Text;
-
 namespace Galvilia.Core.BreezeWhisper;
 
 /// Result of an adapter operation.

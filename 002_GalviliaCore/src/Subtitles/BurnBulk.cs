@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Galvilia.Core.Localization;
 using Galvilia.Core.Media;
-using Galvilia.Core.PathNaming;
 
 namespace Galvilia.Core.Subtitles;
 

@@ -28,7 +28,7 @@ public sealed class BurnSettingsStore
                 // A hand-edited or stale file must not poison a control with values it can't show.
                 Crf = Math.Clamp(d.Crf, 0, 51),
                 Preset = BurnEncoding.Presets.Contains(d.Preset) ? d.Preset : "medium",
-                RateControl = BurnEncoders.RateControls(d.Kind).Contains(d.RateControl) ? d.RateControl : BurnRateControl.ConstantQuality,
+                RateControl = BurnEncoders.RateControls(d.Kind).Contains(d.RateControl) ? d.RateControl : BurnRateControl.Quality,
                 WatermarkSize = Math.Clamp(d.WatermarkSize, 1, 50),
                 WatermarkOpacity = Math.Clamp(d.WatermarkOpacity, 0, 100)
             };

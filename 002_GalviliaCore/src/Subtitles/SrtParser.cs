@@ -12,7 +12,7 @@ public readonly record struct SrtCue(double Start, double End, string Text);
 /// (e.g. the sample of unparseable blocks).</summary>
 public sealed class SrtParseException(Func<string> reason, string? detail = null) : Exception(reason())
 {
-    public Localization.LocText Reason { get; } = reason;
+    public Localization.LocText Reason { get; } = Localization.LocText.Of(reason);
     public string? Detail { get; } = detail;
 }
 

@@ -182,7 +182,7 @@ public sealed record SubtitleBurnPlan(int OutputHeight, bool Scales, int VideoKb
 
     List<string> RateArguments(string encoder, BurnEncoding e)
     {
-        if (e.RateControl == BurnRateControl.Crf)
+        if (e.RateControl == BurnRateControl.Quality)
             return [.. BurnEncoders.QualityArguments(encoder, e.Crf, e.Preset)];
         // Maxrate is 1.5x and bufsize 2x the target, e.g. 2000k gives 3000k and 4000k.
         return ["-b:v", $"{VideoKbps}k", "-maxrate", $"{VideoKbps * 3 / 2}k", "-bufsize", $"{VideoKbps * 2}k",

@@ -73,7 +73,7 @@ public sealed record WatchAction
             Id = d.Kind == WatchActionKind.CompressRatio ? "watch.ratio" : "watch.cap",
             Name = d.Summary, Mode = ConvertMode.Reencode,
             VideoCodec = Encoders.VideoCodec.H264, TargetHeight = d.TargetHeight,
-            TargetMode = d.Kind == WatchActionKind.CompressRatio ? ReencodeTargetMode.Ratio : ReencodeTargetMode.MaxSizeMB,
+            TargetMode = d.Kind == WatchActionKind.CompressRatio ? ReencodeTargetMode.Ratio : ReencodeTargetMode.CapMB,
             RatioPercent = d.Percent, CapMB = d.LimitMB,
             ReencodeContainer = d.Container,
             FastStart = fastStart,

@@ -671,7 +671,7 @@ public sealed class WatchFolderManager : IDisposable
     {
         var tracker = new StabilityTracker(
             requiredStableTicks: services.RequiredStableTicks,
-            hardTimeout: services.StabilityTimeout);
+            timeout: services.StabilityTimeout);
 
         var nextSample = DateTime.UtcNow + services.SampleInterval;
         var nextSafety = DateTime.UtcNow + services.SafetyRescanInterval;
