@@ -6,6 +6,12 @@ namespace Galvilia.Core.LocalAI
     /// <summary>HTTP 非 200/206 的最终状态。保留状态码而不立即丢弃，供归因使用。</summary>
     public sealed class HttpStatusException : Exception
     {
+        public HttpStatusException(int status, TimeSpan? retryAfter) : base($"HTTP {status}")
+        {
+            Status = status;
+            RetryAfter = retryAfter;
+        }
+
         /// <summary>响应状态码（整数，避免所有调用点都需要 <c>using System.Net;</c>）。</summary>
         public int Status { get; }
 
@@ -25,6 +31,14 @@ namespace Galvilia.Core.LocalAI
         /// conclusion.
         /// </summary>
         public IReadOnlyList<LocalSourceFailure> SourceFailures { get; }
+
+        public LocalModelDownloadException(
+            LocalDownloadIssue issue, Exception? inner = null, IReadOnlyList<LocalSourceFailure>? sourceFailures = null)
+            : base(issue.Message, inner)
+        {
+            Issue = issue;
+            SourceFailures = sourceFailures ?? [];
+        }
     }
 
     /// <summary>一个下载源没能把文件交出来，以及它是怎么坏的。</summary>
@@ -178,6 +192,9 @@ namespace Galvilia.Core.LocalAI
 
     public enum LocalDownloadIssueKind
     {
+        /// <summary>没有问题；<c>Primary</c> 挑结论时跳过它。</summary>
+        None,
+
         /// <summary>网络不通（DNS、连接重置、超时）。</summary>
         Network,
 
