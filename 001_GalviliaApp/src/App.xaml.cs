@@ -222,7 +222,7 @@ public sealed class StatusToneToBrushConverter : IValueConverter
         ThemeService.Brush(value is Core.Presentation.StatusTone tone
             ? tone switch
             {
-                Core.Presentation.StatusTone.Link => "AccentText",
+                Core.Presentation.StatusTone.Busy => "AccentText",
                 Core.Presentation.StatusTone.Success => "Success",
                 Core.Presentation.StatusTone.Warning => "Warning",
                 Core.Presentation.StatusTone.Danger => "Danger",
@@ -258,7 +258,7 @@ public sealed class JobStateToBrushConverter : IValueConverter
             {
                 QueueJobState.Running => "AccentText",
                 QueueJobState.Paused => "Warning",
-                QueueJobState.Completed => "Success",
+                QueueJobState.Succeeded => "Success",
                 QueueJobState.Failed => "Danger",
                 _ => "TextTertiary",
             }
@@ -310,8 +310,8 @@ public sealed class WatchStateToBrushConverter : IValueConverter
         ThemeService.Brush(value is WatchState s
             ? s switch
             {
-                WatchState.Watching => "Success",
-                WatchState.Stopped => "Warning",
+                WatchState.Active => "Success",
+                WatchState.Blocked => "Warning",
                 _ => "TextQuaternary",
             }
             : "TextQuaternary");

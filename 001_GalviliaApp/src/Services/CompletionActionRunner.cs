@@ -19,7 +19,7 @@ public static class CompletionActionRunner
         {
             switch (action)
             {
-                case CompletionAction.RevealInFolder:
+                case CompletionAction.RevealInExplorer:
                     // Targets are grouped by folder, with a limit of 3 passed in; if selection
                     // fails, only the first file of the group is selected with explorer /select.
                     foreach (var (folder, files) in CompletionActions.RevealGroups(targets, 3))
@@ -27,7 +27,7 @@ public static class CompletionActionRunner
                         if (!SelectInExplorer(folder, files)) Process.Start("explorer.exe", "/select,\"" + files[0] + "\"");
                     }
                     break;
-                case CompletionAction.OpenFolder:
+                case CompletionAction.PlayFirst:
                     // Shell-execute the first target; a folder opens in an Explorer window.
                     Process.Start(new ProcessStartInfo(targets[0]) { UseShellExecute = true });
                     break;

@@ -341,7 +341,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
 
         // Ready and Prepared are the stages that a new Start can still advance, so they count as
         // unfinished. The same set is used by the "unfinished" filter.
-        int unfinished = Manager.SelectedItems.Count(i => i.Stage is BatchStage.Ready or BatchStage.Prepared);
+        int unfinished = Manager.SelectedItems.Count(i => i.Stage is BatchStage.SubtitleReady or BatchStage.Prepared);
         restoreNoteText = unfinished > 0
             ? LocText.Lf("已恢复上次的列表和设置。还有 {0} 个视频没处理完，点「开始处理」继续。", unfinished)
             : LocText.L("已恢复上次的列表和设置。");
@@ -627,7 +627,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         {
             badges.Add(new BatchBadge(Loc.L("同名字幕读不到"), Loc.L("视频旁边的同名 .srt 打不开。关掉占用它的程序或检查文件权限后，点「重新扫描」。"), "warning"));
         }
-        if (item.Stage == BatchStage.Ready && item.EmbeddedTrack is StreamInfo track)
+        if (item.Stage == BatchStage.SubtitleReady && item.EmbeddedTrack is StreamInfo track)
         {
             badges.Add(new BatchBadge(
                 Loc.L("内嵌字幕"),
@@ -646,14 +646,14 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
     {
         // With "original only" there is no translation, so the labels say "processing" or "ready"
         // instead of "translating" or "translated".
-        bool originalOnly = Manager.Style.EffectiveMode == SubtitleExportMode.Original;
+        bool originalOnly = Manager.Style.EffectiveMode == SubtitleExportMode.OriginalOnly;
         switch (item.Stage)
         {
             case BatchStage.NoSubtitle:
                 return (Loc.L("无字幕 · 待识别"), "warning", BatchSubtitleManager.NoSubtitleReason);
-            case BatchStage.Ready:
+            case BatchStage.SubtitleReady:
                 return (item.EmbeddedTrack != null ? Loc.L("已有字幕（内嵌）") : Loc.L("已有字幕"), "neutral", item.SiblingSrt ?? Loc.L("视频内嵌的字幕轨"));
-            case BatchStage.Translating:
+            case BatchStage.Preparing:
                 return (!item.HasSubtitleSource ? Loc.L("识别中…") : originalOnly ? Loc.L("处理中…") : Loc.L("翻译中…"), "accent", "");
             case BatchStage.Prepared:
                 // A row skipped by language, or an original-only run, has its subtitles ready
@@ -685,13 +685,13 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         return kind switch
         {
             "nosub" => i.Stage == BatchStage.NoSubtitle,
-            "ready" => i.Stage == BatchStage.Ready,
+            "ready" => i.Stage == BatchStage.SubtitleReady,
             "prepared" => i.Stage == BatchStage.Prepared,
             "done" => i.Stage == BatchStage.Done,
             "failed" => i.Stage == BatchStage.Failed,
             "landscape" => i.Orientation == VideoOrientation.Landscape,
             "portrait" => i.Orientation.GetValueOrDefault() == VideoOrientation.Portrait,
-            "unfinished" => i.Stage is BatchStage.Ready or BatchStage.Prepared,
+            "unfinished" => i.Stage is BatchStage.SubtitleReady or BatchStage.Prepared,
             _ => true,
         };
     }
@@ -728,7 +728,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
     /// nothing behind counts as the empty start screen again.
     /// </summary>
     public bool IsIdle => Manager.ScanState == BatchScanState.Idle
-        || Manager.ScanState == BatchScanState.Done && Manager.Items.Count == 0 && Manager.Folder == null;
+        || Manager.ScanState == BatchScanState.Ready && Manager.Items.Count == 0 && Manager.Folder == null;
 
     public bool IsScanning => Manager.ScanState == BatchScanState.Scanning;
 
@@ -1122,8 +1122,8 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
 
     private string ContentDescription => Manager.Style.EffectiveMode switch
     {
-        SubtitleExportMode.Original => Loc.L("原文"),
-        SubtitleExportMode.Translated => Loc.Lf("{0} 译文", Manager.Style.TargetLanguageName),
+        SubtitleExportMode.OriginalOnly => Loc.L("原文"),
+        SubtitleExportMode.TranslatedOnly => Loc.Lf("{0} 译文", Manager.Style.TargetLanguageName),
         _ => Loc.Lf("原文 + {0} 双语", Manager.Style.TargetLanguageName),
     };
 
@@ -1167,7 +1167,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         // The session is saved before the run, so a crash mid-run still restores the same list and
         // settings.
         SaveSession();
-        List<BatchItem> pending = Manager.SelectedItems.Where(i => i.Stage is BatchStage.Ready or BatchStage.Prepared).ToList();
+        List<BatchItem> pending = Manager.SelectedItems.Where(i => i.Stage is BatchStage.SubtitleReady or BatchStage.Prepared).ToList();
         // When burning pending items, the style-check dialog runs its own estimate, so the
         // estimate is taken here only on the other path. A block reason stops the start with a
         // warning.
@@ -1238,8 +1238,8 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             BatchStyle style = Manager.Style;
             string content = style.EffectiveMode switch
             {
-                SubtitleExportMode.Original => Loc.L("原文字幕（不翻译）"),
-                SubtitleExportMode.Translated => Loc.Lf("{0} 译文", style.TargetLanguageName),
+                SubtitleExportMode.OriginalOnly => Loc.L("原文字幕（不翻译）"),
+                SubtitleExportMode.TranslatedOnly => Loc.Lf("{0} 译文", style.TargetLanguageName),
                 SubtitleExportMode.Bilingual => Loc.Lf("双语：原文在上、{0} 译文在下", style.TargetLanguageName),
                 _ => Loc.Lf("双语：{0} 译文在上、原文在下", style.TargetLanguageName),
             };
@@ -1349,9 +1349,9 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         {
             needed.Add(LocalModels.InitialTranscriptionModel(BreezeWhisperService.RememberedChoice()?.Model));
         }
-        if (Manager.Style.Translates && Manager.Style.Provider == TranslationProviderId.Local && !LocalAIBackend.UsesBreezeWhisper)
+        if (Manager.Style.Translates && Manager.Style.Provider == TranslationProviderId.HyMT2 && !LocalAIBackend.UsesBreezeWhisper)
         {
-            needed.Add(LocalModelId.Translation);
+            needed.Add(LocalModelId.HyMT2);
         }
         if (needed.Count == 0)
         {
@@ -1360,7 +1360,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         bool ready = LocalModelDownloadWindow.EnsureReady(
             OwnerWindow?.Invoke(),
             needed,
-            () => needed.Contains(LocalModelId.Translation) && needed.Count == 1
+            () => needed.Contains(LocalModelId.HyMT2) && needed.Count == 1
                 ? Loc.L("批量字幕用 Hy-MT2 离线翻译，要先下载翻译模型，下完自动开始处理。")
                 : Loc.L("批量字幕要先下载下面的模型（给没有字幕的视频识别语音 / 离线翻译），下完自动开始处理。"),
             null);
@@ -1460,8 +1460,8 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             Container = s.Container;
             Naming = s.Naming;
             Location = s.Location;
-            ExportOriginal = s.AdditionalSrtModes.Contains(SubtitleExportMode.Original);
-            ExportTranslated = s.AdditionalSrtModes.Contains(SubtitleExportMode.Translated);
+            ExportOriginal = s.AdditionalSrtModes.Contains(SubtitleExportMode.OriginalOnly);
+            ExportTranslated = s.AdditionalSrtModes.Contains(SubtitleExportMode.TranslatedOnly);
             ExportBilingual = s.AdditionalSrtModes.Contains(SubtitleExportMode.Bilingual);
             ExportBilingualTranslatedFirst = s.AdditionalSrtModes.Contains(SubtitleExportMode.BilingualTranslatedFirst);
             // A font key missing from the choices falls back to the bundled font.
@@ -1511,11 +1511,11 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         HashSet<SubtitleExportMode> additional = [];
         if (ExportOriginal)
         {
-            additional.Add(SubtitleExportMode.Original);
+            additional.Add(SubtitleExportMode.OriginalOnly);
         }
         if (ExportTranslated)
         {
-            additional.Add(SubtitleExportMode.Translated);
+            additional.Add(SubtitleExportMode.TranslatedOnly);
         }
         if (ExportBilingual)
         {
@@ -1720,9 +1720,9 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
                 {
                     return Loc.L("本机离线 · 不要 Key · 需要 BreezeWhisper");
                 }
-                if (!LocalModels.IsDownloaded(LocalModelId.Translation))
+                if (!LocalModels.IsDownloaded(LocalModelId.HyMT2))
                 {
-                    return Loc.Lf("本机离线 · 不要 Key · 首次使用需下载模型（{0}）", LocalModels.FormatBytes(LocalModels.TotalBytes(LocalModelId.Translation)));
+                    return Loc.Lf("本机离线 · 不要 Key · 首次使用需下载模型（{0}）", LocalModels.FormatBytes(LocalModels.TotalBytes(LocalModelId.HyMT2)));
                 }
                 return Loc.L("本机离线 · 不要 Key · 模型已下载");
             }
@@ -1739,7 +1739,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
     {
         get
         {
-            if (Provider == TranslationProviderId.Local)
+            if (Provider == TranslationProviderId.HyMT2)
             {
                 return LocalAIBackend.UsesBreezeWhisper ? Loc.L("检测可用性…") : Loc.L("离线模型…");
             }
@@ -1753,9 +1753,9 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
 
     public string SplitTimingHint => BatchChoices.Summary(Manager.Style.SplitTiming);
 
-    public bool CanExportOriginal => Manager.Style.CanExportAdditional(SubtitleExportMode.Original);
+    public bool CanExportOriginal => Manager.Style.CanExportAdditional(SubtitleExportMode.OriginalOnly);
 
-    public bool CanExportTranslated => Manager.Style.CanExportAdditional(SubtitleExportMode.Translated);
+    public bool CanExportTranslated => Manager.Style.CanExportAdditional(SubtitleExportMode.TranslatedOnly);
 
     public bool CanExportBilingual => Manager.Style.CanExportAdditional(SubtitleExportMode.Bilingual);
 
@@ -1925,7 +1925,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             if (summary.SkippedNoSubtitle > 0)
             {
                 CapabilityResult? check = Manager.RecognitionCheck;
-                parts.Add(check is not null && check.Outcome != CapabilityOutcome.Available
+                parts.Add(check is not null && check.Outcome != CapabilityOutcome.Ok
                     ? Loc.Lf("{0} 个没有字幕、已跳过：{1}", summary.SkippedNoSubtitle, BatchSubtitleManager.RecognitionGuidance(check))
                     : Loc.Lf("{0} 个没有字幕、已跳过", summary.SkippedNoSubtitle));
             }

@@ -51,8 +51,8 @@ public partial class ConvertViewModel : LocalizedObservable
         TargetModes =
         [
             new Choice<ReencodeTargetMode>(ReencodeTargetMode.Ratio, () => Loc.L("按比例压缩")),
-            new Choice<ReencodeTargetMode>(ReencodeTargetMode.MaxSize, () => Loc.L("限制体积上限")),
-            new Choice<ReencodeTargetMode>(ReencodeTargetMode.Bitrate, () => Loc.L("手动指定码率"))
+            new Choice<ReencodeTargetMode>(ReencodeTargetMode.CapMB, () => Loc.L("限制体积上限")),
+            new Choice<ReencodeTargetMode>(ReencodeTargetMode.ManualKbps, () => Loc.L("手动指定码率"))
         ];
 
         // Ordinals run from 1 to 16; the first audio track is 1, not 0.
@@ -200,11 +200,11 @@ public partial class ConvertViewModel : LocalizedObservable
         // that matches decides the stage.
         var stage =
             IsQueueRunning ? StatusStage.Running :
-            Phase == ConvertPhase.NoFile ? StatusStage.Empty :
+            Phase == ConvertPhase.NoFile ? StatusStage.NoFile :
             Phase == ConvertPhase.Probing ? StatusStage.Probing :
             Phase == ConvertPhase.Succeeded ? StatusStage.Succeeded :
             Phase == ConvertPhase.Failed ? StatusStage.Failed :
-            Phase == ConvertPhase.Cancelled ? StatusStage.Canceled :
+            Phase == ConvertPhase.Cancelled ? StatusStage.Cancelled :
             StatusStage.Ready;
 
         (StatusLineText, StatusTone) = ConvertStatusLine.Describe(new ConvertStatusLine.Input(
@@ -294,8 +294,8 @@ public partial class ConvertViewModel : LocalizedObservable
         {
             // With several files there is no single file default to follow, so FileDefault turns
             // into KeepAll.
-            RemuxAudioPolicy = IsMulti && s.RemuxAudioPolicy == RemuxAudioPolicy.FileDefault
-                ? RemuxAudioPolicy.KeepAll : s.RemuxAudioPolicy;
+            RemuxAudioPolicy = IsMulti && s.RemuxAudioPolicy == RemuxAudioPolicy.Custom
+                ? RemuxAudioPolicy.All : s.RemuxAudioPolicy;
             RemuxContainer = s.RemuxContainer;
             VideoCodec = s.VideoCodec;
             TargetHeightChoice = s.TargetHeight ?? 0;
@@ -309,7 +309,7 @@ public partial class ConvertViewModel : LocalizedObservable
             ManualKbpsText = s.ManualKbps.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // An explicit track belongs to one file; with several files it falls back to following
             // each file's own choice.
-            AudioPick = IsMulti && s.AudioPick == AudioPick.Explicit ? AudioPick.FollowFile : s.AudioPick;
+            AudioPick = IsMulti && s.AudioPick == AudioPick.Explicit ? AudioPick.Default : s.AudioPick;
             AudioOrdinal = s.AudioOrdinal;
             AudioFormat = s.AudioFormat;
             // The mode is set last, so whatever reacts to it sees the other settings already in
@@ -483,7 +483,7 @@ public partial class ConvertViewModel : LocalizedObservable
         encodersFromCache = fromCache;
         // HEVC availability is worked out even in remux or audio mode, so the codec choice shows
         // correctly when the user switches back.
-        HevcAvailable = EncoderProbe.Usable(VideoCodec.HevcWhenAvailable, encoders).Count > 0;
+        HevcAvailable = EncoderProbe.Usable(VideoCodec.Hevc, encoders).Count > 0;
         // No video is encoded in these modes, so the encoder line just says none is needed.
         if (SelectedMode is ConvertMode.Remux or ConvertMode.AudioOnly)
         {
@@ -491,7 +491,7 @@ public partial class ConvertViewModel : LocalizedObservable
             return;
         }
         var usable = EncoderProbe.Usable(VideoCodec, encoders);
-        var codec = VideoCodec == VideoCodec.HevcWhenAvailable ? "HEVC" : "H.264";
+        var codec = VideoCodec == VideoCodec.Hevc ? "HEVC" : "H.264";
         ShowEncoderStatus(usable.Count == 0
             ? LocText.Of(() => Loc.Lf("这台电脑上没有能用的 {0} 编码器。", codec))
             : LocText.Of(() => Loc.Lf("{0} 编码器：{1}", codec, usable[0].DisplayName)));

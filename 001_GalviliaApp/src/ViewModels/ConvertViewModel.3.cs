@@ -258,12 +258,12 @@ public partial class ConvertViewModel : LocalizedObservable
 
         // Mixed means the same options can't suit every file — the single-file choice
         // drops out (settings are restored per file, so going single gets it back).
-        if (IsMulti && RemuxAudioPolicy == RemuxAudioPolicy.SingleFile)
-            RemuxAudioPolicy = RemuxAudioPolicy.FollowOutputContainer;
+        if (IsMulti && RemuxAudioPolicy == RemuxAudioPolicy.Custom)
+            RemuxAudioPolicy = RemuxAudioPolicy.All;
 
         // "Custom track" lists one file's tracks — a batch has no one list to pick from.
-        if (IsMulti && AudioPick == AudioPick.Index)
-            AudioPick = AudioPick.Primary;
+        if (IsMulti && AudioPick == AudioPick.Explicit)
+            AudioPick = AudioPick.Default;
 
         // Remux's block lists depend on the selection too — when it crosses one
         // boundary both lists change.
@@ -360,7 +360,7 @@ public partial class ConvertViewModel : LocalizedObservable
 
         // Empty selection shows the drop prompt. A focused item still probing shows the probing
         // phase instead of ready.
-        Phase = !HasSelection ? ConvertPhase.Drop
+        Phase = !HasSelection ? ConvertPhase.NoFile
             : Focused?.IsProbing == true
                 ? ConvertPhase.Probing
                 : ConvertPhase.Ready;
@@ -460,7 +460,7 @@ public partial class ConvertViewModel : LocalizedObservable
 
         // Audio extraction: nothing about the picture is decided here, so there is no
         // size/bitrate estimate to show — the plan line says what will happen instead.
-        if (SelectedMode == ConvertMode.Audio)
+        if (SelectedMode == ConvertMode.AudioOnly)
         {
             var result = AudioExtract.Plan(Source, p);
             if (!result.IsEnqueueable)
@@ -473,8 +473,8 @@ public partial class ConvertViewModel : LocalizedObservable
             // The lossless copy names the codec it keeps; the lossy picks name their bitrate.
             EstimateText = AudioFormat switch
             {
-                AudioExportFormat.M4A or AudioExportFormat.MP3 => Loc.Lf("输出 .{0} · {1} · {2} kbps", result.Extension, AudioExtract.DisplayName(AudioFormat), p.AudioBitrateKbps),
-                AudioExportFormat.Custom => Loc.Lf("输出 .{0} · 原样提取 {1}", result.Extension, RemuxCompatibility.CodecDisplay(result.Track!.CodecName)),
+                AudioExportFormat.Aac or AudioExportFormat.Mp3 => Loc.Lf("输出 .{0} · {1} · {2} kbps", result.Extension, AudioExtract.DisplayName(AudioFormat), p.AudioBitrateKbps),
+                AudioExportFormat.Passthrough => Loc.Lf("输出 .{0} · 原样提取 {1}", result.Extension, RemuxCompatibility.CodecDisplay(result.Track!.CodecName)),
                 _ => Loc.Lf("输出 .{0} · {1}", result.Extension, AudioExtract.DisplayName(AudioFormat)),
             };
             return;
@@ -545,9 +545,9 @@ public partial class ConvertViewModel : LocalizedObservable
         // Other modes never read the two text settings, so nothing can be blocked here for them.
         if (SelectedMode != ConvertMode.Reencode) return null;
 
-        if (TargetMode == ReencodeTargetMode.SizeCap && ParsePositive(CapMBText) is null) return Loc.L("体积上限要填一个大于 0 的数字（单位 MB）。");
+        if (TargetMode == ReencodeTargetMode.CapMB && ParsePositive(CapMBText) is null) return Loc.L("体积上限要填一个大于 0 的数字（单位 MB）。");
         // The pattern rejects both an unparsable value (null) and anything above 1,000,000 kbps.
-        if (TargetMode == ReencodeTargetMode.Bitrate && ParsePositive(ManualKbpsText) is not <= 1e6) return Loc.L("视频码率要填一个大于 0 的数字（单位 kbps）。");
+        if (TargetMode == ReencodeTargetMode.ManualKbps && ParsePositive(ManualKbpsText) is not <= 1e6) return Loc.L("视频码率要填一个大于 0 的数字（单位 kbps）。");
 
         // While encoders is still null (not probed yet), HEVC is not blocked.
         return VideoCodec == Galvilia.Core.Encoders.VideoCodec.Hevc && encoders is not null && !HevcAvailable ? Loc.L("这台电脑上没有能用的 HEVC 编码器，请改用 H.264。") : null;
@@ -564,15 +564,15 @@ public partial class ConvertViewModel : LocalizedObservable
             row.IsEnabled = true;
             row.Detail = row.Format switch
             {
-                AudioExportFormat.M4A => Loc.L("兼容性最广"),
-                AudioExportFormat.MP3 => Loc.L("通用性最好"),
-                AudioExportFormat.WAV => Loc.L("无损，体积大"),
-                AudioExportFormat.FLAC => Loc.L("无损，体积约 WAV 一半"),
-                AudioExportFormat.ALAC => Loc.L("无损，适合苹果设备"),
+                AudioExportFormat.Aac => Loc.L("兼容性最广"),
+                AudioExportFormat.Mp3 => Loc.L("通用性最好"),
+                AudioExportFormat.Wav => Loc.L("无损，体积大"),
+                AudioExportFormat.Flac => Loc.L("无损，体积约 WAV 一半"),
+                AudioExportFormat.Alac => Loc.L("无损，适合苹果设备"),
                 _ => ""
             };
 
-            if (row.Format == AudioExportFormat.Custom)
+            if (row.Format == AudioExportFormat.Passthrough)
             {
                 if (IsMulti)
                 {
@@ -582,7 +582,7 @@ public partial class ConvertViewModel : LocalizedObservable
                 {
                     // A plan with a track but no extension means that track exists but can't be
                     // copied as it is.
-                    var plan = Source is null ? null : AudioExtract.Plan(Source, AudioPick, AudioOrdinal, ExplicitAudioIndex, AudioExportFormat.Custom);
+                    var plan = Source is null ? null : AudioExtract.Plan(Source, AudioPick, AudioOrdinal, ExplicitAudioIndex, AudioExportFormat.Passthrough);
                     if (plan?.Extension is { } extension)
                     {
                         row.Detail = Loc.Lf("零损失 → .{0}", extension);
@@ -605,7 +605,7 @@ public partial class ConvertViewModel : LocalizedObservable
     private RowCheck CheckRow(MediaItemViewModel item) => SelectedMode switch
     {
         ConvertMode.Remux => BatchPrecheck.ForRemux(item.Info, item.ProbeError, RemuxContainer, RemuxAudioPolicy),
-        ConvertMode.Audio => BatchPrecheck.ForAudio(item.Info, item.ProbeError, EffectivePreset(true)),
+        ConvertMode.AudioOnly => BatchPrecheck.ForAudio(item.Info, item.ProbeError, EffectivePreset(true)),
         _ => BatchPrecheck.ForReencode(item.Info, item.ProbeError, EffectivePreset(true)),
     };
 }

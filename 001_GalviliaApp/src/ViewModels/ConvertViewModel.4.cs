@@ -163,9 +163,9 @@ public partial class ConvertViewModel : LocalizedObservable
     {
         // Only the single-file page with the source-native format is affected. A format the user
         // picked directly, or a batch, is never changed here.
-        if (IsMulti || Source is null || AudioFormat != AudioExportFormat.SourceNative) return;
-        var selection = AudioExtract.Plan(Source, AudioPick, AudioOrdinal, ExplicitAudioIndex, AudioExportFormat.SourceNative);
-        if (selection?.Track is not null && selection.Extension is null) AudioFormat = AudioExportFormat.M4a;
+        if (IsMulti || Source is null || AudioFormat != AudioExportFormat.Passthrough) return;
+        var selection = AudioExtract.Plan(Source, AudioPick, AudioOrdinal, ExplicitAudioIndex, AudioExportFormat.Passthrough);
+        if (selection?.Track is not null && selection.Extension is null) AudioFormat = AudioExportFormat.Aac;
     }
 
     void OnTrackToggled(object? sender, PropertyChangedEventArgs e)
@@ -466,7 +466,7 @@ public partial class ConvertViewModel : LocalizedObservable
         if (CompletionAction != CompletionAction.None)
         {
             var targets = CompletionActions.Targets(ran.Select(j =>
-                (j.FromPanel, j.State == QueueJobState.Completed, j.Outcome?.OutputPath)));
+                (j.FromPanel, j.State == QueueJobState.Succeeded, j.Outcome?.OutputPath)));
             AppLog.Write("queue", $"completion action {CompletionActions.Key(CompletionAction)} targets={targets.Count}");
             CompletionActionRunner.Perform(CompletionAction, targets);
         }

@@ -78,7 +78,7 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private RemuxAudioPolicy remuxAudioPolicy = RemuxAudioPolicy.KeepAll;
+    private RemuxAudioPolicy remuxAudioPolicy = RemuxAudioPolicy.All;
 
     partial void OnRemuxAudioPolicyChanged(RemuxAudioPolicy value)
     {
@@ -194,7 +194,7 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private AudioPick audioPick = AudioPick.ByOrdinal;
+    private AudioPick audioPick = AudioPick.Ordinal;
 
     partial void OnAudioPickChanged(AudioPick value)
     {
@@ -219,7 +219,7 @@ public partial class ConvertViewModel : LocalizedObservable
     partial void OnExplicitAudioIndexChanged(int value) => SettingsChanged();
 
     [ObservableProperty]
-    private AudioExportFormat audioFormat = AudioExportFormat.M4a;
+    private AudioExportFormat audioFormat = AudioExportFormat.Aac;
 
     partial void OnAudioFormatChanged(AudioExportFormat value)
     {

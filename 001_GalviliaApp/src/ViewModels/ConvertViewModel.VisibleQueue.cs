@@ -11,16 +11,16 @@ public partial class ConvertViewModel
 {
     private static readonly IReadOnlyList<Choice<RemuxAudioPolicy>> AllAudioPolicies =
     [
-        new(RemuxAudioPolicy.KeepAll, () => CoreLoc.L("全部保留")),
-        new(RemuxAudioPolicy.KeepDefaultOnly, () => CoreLoc.L("只保留默认音轨")),
-        new(RemuxAudioPolicy.DiscardAll, () => CoreLoc.L("不保留音轨")),
+        new(RemuxAudioPolicy.All, () => CoreLoc.L("全部保留")),
+        new(RemuxAudioPolicy.DefaultOnly, () => CoreLoc.L("只保留默认音轨")),
+        new(RemuxAudioPolicy.None, () => CoreLoc.L("不保留音轨")),
         new(RemuxAudioPolicy.Custom, () => CoreLoc.L("逐条勾选")),
     ];
 
     private static readonly IReadOnlyList<Choice<AudioPick>> AllAudioPicks =
     [
-        new(AudioPick.DefaultTrack, () => CoreLoc.L("默认音轨")),
-        new(AudioPick.ByOrdinal, () => CoreLoc.L("按序号挑选")),
+        new(AudioPick.Default, () => CoreLoc.L("默认音轨")),
+        new(AudioPick.Ordinal, () => CoreLoc.L("按序号挑选")),
         new(AudioPick.Explicit, () => CoreLoc.L("指定音轨…")),
     ];
 

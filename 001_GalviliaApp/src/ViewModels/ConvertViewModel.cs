@@ -74,7 +74,7 @@ public partial class ConvertViewModel : LocalizedObservable
     /// </summary>
     public IReadOnlyList<Choice<AudioPick>> AudioPicks
         => IsMulti
-            ? [.. AllAudioPicks.Where(p => p.Value != AudioPick.ByIndex)]
+            ? [.. AllAudioPicks.Where(p => p.Value != AudioPick.Explicit)]
             : AllAudioPicks;
     public IReadOnlyList<Choice<int>> AudioOrdinals { get; }
     public ObservableCollection<Choice<int>> ExplicitAudioChoices { get; }
@@ -203,15 +203,15 @@ public partial class ConvertViewModel : LocalizedObservable
     public bool IsReencode => SelectedMode == ConvertMode.Reencode;
     public bool IsAudioOnly => SelectedMode == ConvertMode.AudioOnly;
     public bool IsRatioTarget => TargetMode == ReencodeTargetMode.Ratio;
-    public bool IsCapTarget => TargetMode == ReencodeTargetMode.SizeCap;
-    public bool IsManualTarget => TargetMode == ReencodeTargetMode.Manual;
+    public bool IsCapTarget => TargetMode == ReencodeTargetMode.CapMB;
+    public bool IsManualTarget => TargetMode == ReencodeTargetMode.ManualKbps;
     public string RatioLabel => Loc.Lf("缩小到原始体积的 {0}%", RatioPercent);
     /// <summary>
     /// Only size caps get the batch hint, since each file is capped separately; for example a 50 MB
     /// cap on three files allows up to 150 MB in total.
     /// </summary>
     public string? BatchTargetHint => IsMulti
-        ? (TargetMode == ReencodeTargetMode.SizeCap ? Loc.L("每个文件各自不超过这个体积（不是整批合计）") : null)
+        ? (TargetMode == ReencodeTargetMode.CapMB ? Loc.L("每个文件各自不超过这个体积（不是整批合计）") : null)
         : null;
     public bool SingleHasNoAudio => IsAudioOnly && !IsMulti && Source is { HasAudio: false };
     public bool ShowAudioSettings => IsAudioOnly && !SingleHasNoAudio;
@@ -220,8 +220,8 @@ public partial class ConvertViewModel : LocalizedObservable
     /// stream; one stream leaves nothing to choose.
     /// </summary>
     public bool ShowAudioPick => ShowAudioSettings && (IsMulti || (Source?.AudioStreams.Count() ?? 0) > 1);
-    public bool ShowAudioOrdinal => ShowAudioPick && AudioPick == AudioPick.ByLanguage;
-    public bool ShowExplicitAudio => ShowAudioPick && !IsMulti && AudioPick == AudioPick.ByIndex;
+    public bool ShowAudioOrdinal => ShowAudioPick && AudioPick == AudioPick.Ordinal;
+    public bool ShowExplicitAudio => ShowAudioPick && !IsMulti && AudioPick == AudioPick.Explicit;
     /// <summary>
     /// Fast start is always offered for re-encoding, only for containers that support it when
     /// remuxing, and never for audio extraction.
@@ -238,7 +238,7 @@ public partial class ConvertViewModel : LocalizedObservable
     /// A result panel exists only after a finished run, whether it succeeded, failed or was
     /// canceled.
     /// </summary>
-    public bool HasResult => Phase is ConvertPhase.Success or ConvertPhase.Failed or ConvertPhase.Canceled;
+    public bool HasResult => Phase is ConvertPhase.Succeeded or ConvertPhase.Failed or ConvertPhase.Cancelled;
     public bool HasDetail => !string.IsNullOrWhiteSpace(ResultDetail);
     /// <summary>
     /// Trim requires a single remux of a file with video and a positive duration; zero or unknown

@@ -320,7 +320,7 @@ public partial class MainViewModel : LocalizedObservable
         var intake = ExternalFileIntake.Classify(
             request.Paths,
             MediaFolderScanner.ReadableExtensions,
-            isContextMenu: request.Intent == ExternalIntent.Import);
+            allowDirectories: request.Intent == ExternalIntent.Open);
         // Each rejection's path and reason are appended so a refused drop or menu launch can be
         // traced from the log.
         AppLog.Write("external",
@@ -337,7 +337,7 @@ public partial class MainViewModel : LocalizedObservable
             return;
         }
         // 系统菜单是明确的工作意图，把已有主窗切换到对应工具页。
-        if (request.Intent != ExternalIntent.Import)
+        if (request.Intent != ExternalIntent.Open)
             Mode = AppMode.Convert;
         else if (Mode != AppMode.Player || License.HasProAccess)
             Mode = AppMode.Convert;
@@ -346,8 +346,8 @@ public partial class MainViewModel : LocalizedObservable
         await Convert.ImportAsync([.. intake.Files, .. intake.Folders]);
         if (intake.Files.Count > 0)
             Convert.SelectPaths(intake.Files);
-        if (request.Intent == ExternalIntent.ToMp4) Convert.SelectedMode = ConvertMode.Video;
-        else if (request.Intent == ExternalIntent.ToMp3) Convert.SelectedMode = ConvertMode.Audio;
+        if (request.Intent == ExternalIntent.Compress) Convert.SelectedMode = ConvertMode.Reencode;
+        else if (request.Intent == ExternalIntent.Remux) Convert.SelectedMode = ConvertMode.Remux;
     }
 
     public bool EnterFromHome(AppMode target)

@@ -92,7 +92,7 @@ public partial class SubtitleViewModel : LocalizedObservable
             fastStart, this.doc.Cues.Count, StyleSummary);
         var request = new ConvertRequest(Video, new ConvertPreset
         {
-            Id = "subtitle.burn", Name = Loc.L("字幕烧录"), Mode = ConvertMode.Transcode, FastStart = fastStart,
+            Id = "subtitle.burn", Name = Loc.L("字幕烧录"), Mode = ConvertMode.Reencode, FastStart = fastStart,
         }, Path.GetDirectoryName(outputPath)!)
         {
             SubtitleBurn = job,
@@ -263,10 +263,10 @@ public partial class SubtitleViewModel : LocalizedObservable
         syncingSelection = true;
         try
         {
-            if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Nse) || change.HasFlag(DocumentChange.Language))
-                RefreshRows(change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Language));
+            if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.View) || change.HasFlag(DocumentChange.Source))
+                RefreshRows(change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Source));
             if (change.HasFlag(DocumentChange.Selection) || change.HasFlag(DocumentChange.Cues)
-                || change.HasFlag(DocumentChange.Language) || change.HasFlag(DocumentChange.Nse))
+                || change.HasFlag(DocumentChange.Source) || change.HasFlag(DocumentChange.View))
             {
                 SelectionCount = doc.SelectionCount;
                 LoadDrafts();
@@ -278,7 +278,7 @@ public partial class SubtitleViewModel : LocalizedObservable
 
         // Target handling runs after the guarded block, so its property notifications are not
         // covered by the selection suppression.
-        if (change.HasFlag(DocumentChange.Target))
+        if (change.HasFlag(DocumentChange.Threshold))
         {
             foreach (var row in Rows) row.UpdateDerived(doc);
             // The threshold box is rewritten from the document, so a value the document adjusted
@@ -286,7 +286,7 @@ public partial class SubtitleViewModel : LocalizedObservable
             ThresholdText = doc.ResplitTargetMaxChars.ToString();
             OnPropertyChanged(nameof(ResplitTargetMaxChars));
         }
-        if (change.HasFlag(DocumentChange.Language))
+        if (change.HasFlag(DocumentChange.Source))
         {
             OnPropertyChanged(nameof(HasCues));
             OnPropertyChanged(nameof(SourceFileName));
@@ -294,9 +294,9 @@ public partial class SubtitleViewModel : LocalizedObservable
             OnTranslationSourceChanged();
             DocumentReplaced?.Invoke();
         }
-        if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Language)) NotifyKoreanWarning();
-        if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Language)
-            || change.HasFlag(DocumentChange.Nse)) AppearanceChanged?.Invoke();
+        if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Source)) NotifyKoreanWarning();
+        if (change.HasFlag(DocumentChange.Cues) || change.HasFlag(DocumentChange.Source)
+            || change.HasFlag(DocumentChange.View)) AppearanceChanged?.Invoke();
 
         OnPropertyChanged(nameof(CuesSummary));
         OnPropertyChanged(nameof(CountText));

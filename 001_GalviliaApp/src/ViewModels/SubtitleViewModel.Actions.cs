@@ -88,7 +88,7 @@ public partial class SubtitleViewModel
 
         // The cue under the playhead may be filtered out of the list: clear the filter before selecting it.
         if (!doc.DisplayCues.Any(c => c.Id == id))
-            Filter = CueFilter.None;
+            Filter = CueFilter.All;
 
         // Selection happens after the filter is cleared, so the row being revealed is present in
         // the displayed list.

@@ -39,10 +39,10 @@ public partial class SubtitleViewModel
     /// The LocalAI label depends on which offline backend is active; other providers all share the
     /// API settings label.
     /// </summary>
-    public string ApiSettingsLabel => TranslationProvider == TranslationProviderId.LocalAI
+    public string ApiSettingsLabel => TranslationProvider == TranslationProviderId.HyMT2
         ? (LocalAIBackend.UsesBreezeWhisper ? Loc.L("检测可用性…") : Loc.L("离线模型…"))
         : Loc.L("API 设置…");
-    public string? ApiSettingsToolTip => TranslationProvider == TranslationProviderId.LocalAI
+    public string? ApiSettingsToolTip => TranslationProvider == TranslationProviderId.HyMT2
         ? (LocalAIBackend.UsesBreezeWhisper
             ? Loc.L("检查本机 BreezeWhisper 能否离线翻译，没开着会打开它")
             : Loc.L("查看、下载或删除 Hy-MT2 离线翻译模型"))
@@ -66,7 +66,7 @@ public partial class SubtitleViewModel
 
     /// <summary>True when the chosen script mode asks for a rewrite the provider cannot do.</summary>
     public bool ScriptModeFallsBack =>
-        ScriptMode == ChineseScriptConversion.Mode.Unichinese &&
+        ScriptMode == ChineseScriptConversion.Mode.Idiomatic &&
         !TranslationProviders.CanRewriteChineseScript(TranslationProvider);
 
     /// <summary>The ⚠ callout shows only for a Chinese target.</summary>
@@ -90,7 +90,7 @@ public partial class SubtitleViewModel
         // The credential summary shows whether the translation model is downloaded; refresh it when that model changes.
         LocalModelStore.Shared.Changed += id =>
         {
-            if (id == LocalModelId.Translation)
+            if (id == LocalModelId.HyMT2)
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(RefreshCredentialSummary));
         };
     }
@@ -175,9 +175,9 @@ public partial class SubtitleViewModel
             HasCredentials = true;
             CredentialSummary = LocalAIBackend.UsesBreezeWhisper
                 ? Loc.L("本机离线 · 不要 Key · 需要 BreezeWhisper")
-                : (LocalModels.IsDownloaded(LocalModelId.Translation)
+                : (LocalModels.IsDownloaded(LocalModelId.HyMT2)
                     ? Loc.L("本机离线 · 不要 Key · 模型已下载")
-                    : Loc.Lf("本机离线 · 不要 Key · 首次使用需下载模型（{0}）", LocalModels.FormatBytes(LocalModels.TotalBytes(LocalModelId.Translation))));
+                    : Loc.Lf("本机离线 · 不要 Key · 首次使用需下载模型（{0}）", LocalModels.FormatBytes(LocalModels.TotalBytes(LocalModelId.HyMT2))));
             return;
         }
 
@@ -192,8 +192,8 @@ public partial class SubtitleViewModel
             ? "Key " + TranslationCredentials.Mask(credentials.ApiKey) + modelTail
             : TranslationProvider switch
             {
-                TranslationProviderId.ShuboDirectMt => Loc.L("还没填 APP ID 和密钥"),
-                TranslationProviderId.OpenAICompatible => Loc.L("还没填全 Base URL / Key / 模型名"),
+                TranslationProviderId.Baidu => Loc.L("还没填 APP ID 和密钥"),
+                TranslationProviderId.CustomOpenAICompatible => Loc.L("还没填全 Base URL / Key / 模型名"),
                 _ => Loc.L("还没填 API Key"),
             };
     }
@@ -233,7 +233,7 @@ public partial class SubtitleViewModel
     private static bool NeedsHyMT2Model(TranslationRequest request, IReadOnlyList<SubtitleCue> allCues)
     {
         // Only LocalAI without BreezeWhisper uses the Hy-MT2 model.
-        if (request.Provider != TranslationProviderId.LocalAI || LocalAIBackend.UsesBreezeWhisper)
+        if (request.Provider != TranslationProviderId.HyMT2 || LocalAIBackend.UsesBreezeWhisper)
             return false;
         // The model is needed unless the target is a Chinese script conversion that can be done
         // locally for this mode and provider.

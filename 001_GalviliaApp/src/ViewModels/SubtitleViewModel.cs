@@ -54,7 +54,7 @@ public partial class SubtitleViewModel : LocalizedObservable
     private ObservableCollection<CueRowViewModel>? rows;
 
     [ObservableProperty]
-    private CueFilter filter = CueFilter.None;
+    private CueFilter filter = CueFilter.All;
 
     [ObservableProperty]
     private SubtitleLayoutMetrics metrics = SubtitleLayoutMetrics.At(0);
@@ -131,7 +131,7 @@ public partial class SubtitleViewModel : LocalizedObservable
 
     /// <summary>导出用哪一行显示。</summary>
     [ObservableProperty]
-    private SubtitleExportMode displayMode = SubtitleExportMode.Both;
+    private SubtitleExportMode displayMode = SubtitleExportMode.Bilingual;
 
     /// <summary>字号。</summary>
     [ObservableProperty]
@@ -145,7 +145,7 @@ public partial class SubtitleViewModel : LocalizedObservable
     private SubtitleFontOption? font;
 
     [ObservableProperty]
-    private SubtitleEmphasisStyle emphasis = SubtitleEmphasisStyle.Plain;
+    private SubtitleEmphasisStyle emphasis = SubtitleEmphasisStyle.WhiteShadow;
 
     /// <summary>拖定位轴时开头那一刻的值；松开以后就丢掉。</summary>
     private double? dragAnchor;
@@ -279,15 +279,15 @@ public partial class SubtitleViewModel : LocalizedObservable
             var (shown, total) = doc.FilterCounts;
             // Filtering only narrows the visible list; the text reminds the user that export still
             // uses every cue. With no filter the count text is empty.
-            return Filter == CueFilter.None ? "" : "显示 {0} / {1} 行 · 导出仍然用全部行".Lf(shown, total);
+            return Filter == CueFilter.All ? "" : "显示 {0} / {1} 行 · 导出仍然用全部行".Lf(shown, total);
         }
     }
 
     public IReadOnlyList<Choice<CueFilter>> Filters { get; }
 
     public string TimeHeader => "起止时间".L() + Indicator(CueSortColumn.Time);
-    public string CharsHeader => "字符数".L() + Indicator(CueSortColumn.Chars);
-    public string CpsHeader => "字符/秒".L() + Indicator(CueSortColumn.Cps);
+    public string CharsHeader => "字符数".L() + Indicator(CueSortColumn.CharCount);
+    public string CpsHeader => "字符/秒".L() + Indicator(CueSortColumn.CharsPerSecond);
 
     /// <summary>
     /// The arrow is added only to the header of the active sort column: up for ascending, down for
@@ -297,8 +297,8 @@ public partial class SubtitleViewModel : LocalizedObservable
         doc.SortColumn != c ? "" : doc.SortAscending ? " ▲" : " ▼";
 
     public bool TimeSortActive => doc.SortColumn == CueSortColumn.Time;
-    public bool CharsSortActive => doc.SortColumn == CueSortColumn.Chars;
-    public bool CpsSortActive => doc.SortColumn == CueSortColumn.Cps;
+    public bool CharsSortActive => doc.SortColumn == CueSortColumn.CharCount;
+    public bool CpsSortActive => doc.SortColumn == CueSortColumn.CharsPerSecond;
 
     public ColumnLayout Columns { get; }
 

@@ -184,7 +184,7 @@ public partial class LiveTranscriptWindow : Window
         StatusText.Text = state switch
         {
             LiveTranscriptState.Running => Loc.Lf("正在识别「{0}」· 已识别 {1} 段", name, segments.Count),
-            LiveTranscriptState.Done => Loc.Lf("「{0}」识别完成 · 共 {1} 段", name, segments.Count),
+            LiveTranscriptState.Succeeded => Loc.Lf("「{0}」识别完成 · 共 {1} 段", name, segments.Count),
             LiveTranscriptState.Cancelled => Loc.Lf("「{0}」识别已取消 · 已识别 {1} 段", name, segments.Count),
             _ => Loc.Lf("「{0}」识别没有完成 · 已识别 {1} 段", name, segments.Count),
         };

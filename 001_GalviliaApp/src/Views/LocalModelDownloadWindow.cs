@@ -203,14 +203,14 @@ public sealed class LocalModelManageList : StackPanel
 			var onDisk = LocalModels.BytesOnDisk(row.Model) > 0;
 			// Available with bytes already on disk means a partial download, so the button offers
 			// to continue instead of starting fresh.
-			download.Content = status.State == LocalModelStore.State.Failed || (onDisk && status.State == LocalModelStore.State.Available)
+			download.Content = status.State == LocalModelStore.State.Failed || (onDisk && status.State == LocalModelStore.State.NotDownloaded)
 				? Loc.L("继续下载")
 				: Loc.L("下载");
 			cancel.Content = Loc.L("取消");
 			delete.Content = Loc.L("删除");
 			// A model with an unavailable reason never gets a download button, even after a
 			// failure.
-			download.Visibility = status.State is LocalModelStore.State.Available or LocalModelStore.State.Failed
+			download.Visibility = status.State is LocalModelStore.State.NotDownloaded or LocalModelStore.State.Failed
 				&& LocalModels.UnavailableReason(row.Model) is null
 				? Visibility.Visible : Visibility.Collapsed;
 			cancel.Visibility = status.State == LocalModelStore.State.Downloading ? Visibility.Visible : Visibility.Collapsed;

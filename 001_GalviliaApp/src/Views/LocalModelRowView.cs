@@ -108,7 +108,7 @@ public sealed class LocalModelRowView : StackPanel
 
         (icon.Text, icon.Foreground) = status.State switch
         {
-            LocalModelStore.State.Ready => ("\uE73E", ThemeService.Brush("Success")),
+            LocalModelStore.State.Downloaded => ("\uE73E", ThemeService.Brush("Success")),
             LocalModelStore.State.Downloading => ("\uE896", ThemeService.Brush("Accent")),
             LocalModelStore.State.Failed => ("\uE7BA", ThemeService.Brush("Danger")),
             _ => ("\uE896", ThemeService.Brush("TextTertiary"))
@@ -135,7 +135,7 @@ public sealed class LocalModelRowView : StackPanel
         {
             // Partial bytes are ignored for Ready models and when ShowsDiskUsage is off; zero
             // falls through to the summary.
-            var onDisk = ShowsDiskUsage && status.State != LocalModelStore.State.Ready
+            var onDisk = ShowsDiskUsage && status.State != LocalModelStore.State.Downloaded
                 ? LocalModels.BytesOnDisk(Model)
                 : 0;
             // An unavailability reason wins over partial progress and the summary, and also turns

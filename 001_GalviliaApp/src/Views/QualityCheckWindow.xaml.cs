@@ -65,7 +65,7 @@ public partial class QualityCheckWindow : Window
     void OnFilter(object sender, RoutedEventArgs e)
     {
         // Set the filter before closing so the caller sees it as soon as the dialog returns true.
-        vm.Filter = CueFilter.Issues;
+        vm.Filter = CueFilter.WithIssues;
         DialogResult = true;
     }
 

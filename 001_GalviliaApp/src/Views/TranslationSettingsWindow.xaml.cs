@@ -47,7 +47,7 @@ public partial class TranslationSettingsWindow : Window
         SignupLink.ToolTip = Loc.Lf("用浏览器打开 {0}", TranslationProviders.SignupUrl(provider));
 
         bool isBaidu = provider == TranslationProviderId.Baidu;
-        bool isCustom = provider == TranslationProviderId.OpenAICompatible;
+        bool isCustom = provider == TranslationProviderId.CustomOpenAICompatible;
         bool hasCatalogue = TranslationProviders.DefaultModel(provider) != null;
 
         SetRow(BaseUrlLabel, BaseUrlBox, isCustom);
@@ -105,7 +105,7 @@ public partial class TranslationSettingsWindow : Window
         if (!LocalAIBackend.UsesBreezeWhisper)
         {
             // Without BreezeWhisper: one model row to manage.
-            ModelHost.Content = new LocalModelManageList([LocalModelId.HyMT2_2B], false);
+            ModelHost.Content = new LocalModelManageList([LocalModelId.HyMT2], false);
             ModelHost.Visibility = Visibility.Visible;
             return;
         }
@@ -199,11 +199,11 @@ public partial class TranslationSettingsWindow : Window
         var entered = new TranslationCredentials(
             ApiKey: key.Length > 0 ? key : saved.ApiKey,
             AppId: provider == TranslationProviderId.Baidu ? AppIdBox.Text.Trim() : "",
-            BaseUrl: provider == TranslationProviderId.OpenAICompatible ? BaseUrlBox.Text.Trim() : "",
+            BaseUrl: provider == TranslationProviderId.CustomOpenAICompatible ? BaseUrlBox.Text.Trim() : "",
             Model: ChosenModel());
 
         // An empty Base URL passes this check and is caught by the required-fields check below.
-        if (provider == TranslationProviderId.OpenAICompatible && entered.BaseUrl.Length > 0
+        if (provider == TranslationProviderId.CustomOpenAICompatible && entered.BaseUrl.Length > 0
             && !(Uri.TryCreate(entered.BaseUrl, UriKind.Absolute, out var baseUri)
                  && (baseUri.Scheme == Uri.UriSchemeHttp || baseUri.Scheme == Uri.UriSchemeHttps)))
         {
@@ -224,7 +224,7 @@ public partial class TranslationSettingsWindow : Window
             string missing = provider switch
             {
                 TranslationProviderId.Baidu => Loc.L("百度翻译要填 APP ID 和密钥两项。"),
-                TranslationProviderId.OpenAICompatible => Loc.L("自定义接口要填全 Base URL、API Key 和模型名三项。"),
+                TranslationProviderId.CustomOpenAICompatible => Loc.L("自定义接口要填全 Base URL、API Key 和模型名三项。"),
                 _ => Loc.L("请填写 API Key。"),
             };
             ShowError(missing);
