@@ -1,9 +1,6 @@
-using Galvilia.Core.Cleanup;
-using Galvilia.Core.Export;
 using Galvilia.Core.LocalAI;
 using Galvilia.Core.Localization;
 using Galvilia.Core.Media;
-using Galvilia.Core.Jobs;
 
 namespace Galvilia.App.ViewModels;
 

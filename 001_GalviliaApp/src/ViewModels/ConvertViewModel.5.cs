@@ -11,10 +11,7 @@ using Galvilia.Core.Encoders;
 using Galvilia.Core.Localization;
 using Galvilia.Core.Media;
 using Galvilia.Core.Presentation;
-using Galvilia.Core.Probing;
 using Galvilia.Core.Queue;
-using Galvilia.Core.Safety;
-using Galvilia.Core.Tools;
 
 namespace Galvilia.App.ViewModels;
 

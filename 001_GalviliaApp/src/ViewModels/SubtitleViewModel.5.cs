@@ -3,22 +3,14 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Galvilia.App.Localization;
-using Galvilia.Core.Explanation;
 using Galvilia.Core.Localization;
 using Galvilia.Core.Media;
 using Galvilia.Core.Subtitles;
 using Galvilia.Core.Translation;
-using Galvilia.Core.Translation.Exceptions;
-using Galvilia.Core.Translation.Generic;
-using Galvilia.Core.Translation.Providers.DeepL;
-using Galvilia.Core.Translation.Providers.Google;
-using Galvilia.Core.Translation.Providers.Microsoft;
-using Galvilia.Core.Translation.Providers.OpenAI;
 using Galvilia.App.Services;
 using CommunityToolkit.Mvvm.Input;
 using System.Threading;
 using System.Windows.Input;
-using Galvilia.Core.Time;
 
 namespace Galvilia.App.ViewModels;
 
