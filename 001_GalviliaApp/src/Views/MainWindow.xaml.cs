@@ -1,0 +1,287 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using Galvilia.App.Services;
+using Galvilia.App.ViewModels;
+using Galvilia.Core.Appearance;
+using Galvilia.Core.Licensing;
+using Galvilia.Core.LocalAI;
+using Galvilia.Core.Localization;
+using Galvilia.Core.Subtitles;
+using Galvilia.Core.Watch;
+
+namespace Galvilia.App.Views;
+
+/// <summary>
+/// The shell: home, the four tools, the queue panel and the settings overlay (appearance, language,
+/// notifications, updates, local AI, watch folder, licence, diagnostics). Joins the view model to
+/// the process: external requests, the encoder probe, watching, the licence gate and the players.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly MainViewModel vm;
+    private bool lastProAccess;
+    // Set while the settings controls are filled from the stores, so their change handlers don't
+    // write the same values back.
+    private bool filling;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        ThemeService.Attach(this);
+        vm = new MainViewModel();
+        DataContext = vm;
+
+        vm.ShowSettings = () => OpenSettings(scrollToLicense: false);
+        vm.ShowShortcuts = () => KeyboardShortcutsWindow.ShowOrActivate(this);
+        vm.PropertyChanged += OnMainPropertyChanged;
+
+        // The convert page's player feeds the trim "use playhead" buttons.
+        vm.Convert.PlayheadTicks = () => ConvertView.Preview.CurrentTicks;
+        ConvertView.Preview.LoadedChanged += () => vm.Convert.CanUsePlayhead = ConvertView.Preview.IsMediaLoaded;
+
+        lastProAccess = vm.License.HasProAccess;
+        vm.License.Manager.Changed += () => Dispatcher.BeginInvoke(OnLicenseChanged);
+        LanguageService.Changed += FillSettings;
+        ThemeService.Changed += FillSettings;
+        vm.Watch.StateChanged += FillWatch;
+
+        ExternalEntryPoint.Attach(vm.HandleExternalAsync);
+        Loaded += OnLoaded;
+        Closing += OnClosing;
+        Closed += (_, _) =>
+        {
+            LanguageService.Changed -= FillSettings;
+            ThemeService.Changed -= FillSettings;
+        };
+    }
+
+    private async void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        FillSettings();
+        vm.StartWatch();
+        if (vm.IsBatch) _ = vm.Batch.ActivateAsync();
+        await vm.Convert.InitializeAsync();
+        await vm.License.Manager.RefreshStatusOnLaunchAsync();
+    }
+
+    private void OnClosing(object? sender, CancelEventArgs e)
+    {
+        SubtitleView.DisposePlayer();
+        ConvertView.Preview.DisposePlayer();
+    }
+
+    private void OnMainPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Leaving the subtitle tab (another tool, or home) silences its player and brings a
+        // detached or full-screen picture back.
+        if (e.PropertyName is nameof(MainViewModel.IsSubtitles) or nameof(MainViewModel.ShowWorkspace)
+            && !(vm.IsSubtitles && vm.ShowWorkspace))
+            SubtitleView.LeaveTab();
+        if (e.PropertyName is nameof(MainViewModel.ShowConvertPage) or nameof(MainViewModel.ShowWorkspace)
+            && !(vm.ShowConvertPage && vm.ShowWorkspace))
+            ConvertView.Preview.Pause();
+    }
+
+    // ---------- licence ----------
+
+    private void OnLicenseChanged()
+    {
+        // The gate, watching and batch credentials only follow a change of access, not every
+        // activation phase.
+        if (vm.License.HasProAccess != lastProAccess)
+        {
+            lastProAccess = vm.License.HasProAccess;
+            vm.OnLicenseAccessChanged();
+        }
+        FillLicense();
+    }
+
+    private void FillLicense()
+    {
+        var m = vm.License.Manager;
+        LicenseStatusText.Text = LicenseText.StatusLine(m.IsPro, m.StatusText, m.DaysRemaining, m.IsTrialActive, m.TrialDaysRemaining);
+        LicenseStatusText.Foreground = ThemeService.Brush(LicenseText.StatusToken(m.IsPro, m.IsTrialActive));
+        var phase = m.Phase;
+        ActivationPhaseText.Text = phase.Message;
+        ActivationPhaseText.Foreground = ThemeService.Brush(phase.IsError ? "Danger" : "TextSecondary");
+        ConnectionStatusText.Text = m.ConnectionStatus ?? "";
+        ActivateButton.IsEnabled = !phase.IsLoading;
+        OfflineRequestPanel.Visibility = m.CanRequestOfflineActivation ? Visibility.Visible : Visibility.Collapsed;
+        if (m.CanRequestOfflineActivation) OfflineRequestCodeBox.Text = m.OfflineActivationRequestCodeText();
+    }
+
+    private async void OnActivate(object sender, RoutedEventArgs e)
+    {
+        vm.License.Manager.ResetFailure();
+        await vm.License.Manager.ActivateAsync(ActivationKeyBox.Text);
+    }
+
+    private void OnCopyRequestCode(object sender, RoutedEventArgs e)
+    {
+        try { Clipboard.SetText(OfflineRequestCodeBox.Text); }
+        catch (System.Runtime.InteropServices.COMException ex) { AppLog.Write("license", "copy request code failed: " + ex.Message); }
+    }
+
+    private void OnLicensePill(object sender, RoutedEventArgs e) => OpenSettings(scrollToLicense: true);
+
+    // ---------- settings ----------
+
+    private void OpenSettings(bool scrollToLicense)
+    {
+        FillSettings();
+        SettingsPanel.Visibility = Visibility.Visible;
+        if (scrollToLicense) LicenseHeader.BringIntoView();
+    }
+
+    private void OnCloseSettings(object sender, RoutedEventArgs e) => SettingsPanel.Visibility = Visibility.Collapsed;
+
+    private void FillSettings()
+    {
+        var settings = ThemeService.Settings ?? ThemeService.LoadSettings();
+        filling = true;
+        try
+        {
+            Fill(ThemeBox, ThemeKinds.All, ThemeKinds.DisplayName, settings.Theme);
+            Fill(LanguageBox, AppLanguages.All, AppLanguages.DisplayName, LanguageService.Selected);
+            Fill(GpuModeBox, Enum.GetValues<LocalAIGpuMode>(), GpuModeName, settings.LocalAIGpuMode);
+            Fill(SegmentationBox, RecognitionSegmentations.All, RecognitionSegmentations.DisplayName, settings.RecognitionSegmentation);
+            BatchNoticeBox.IsChecked = settings.NotifyOnBatchCompletion;
+            UpdateCheckBox.IsChecked = settings.AutoCheckUpdates;
+            ToastPermissionText.Text = CompletionToast.QueryPermission() switch
+            {
+                ToastPermission.Denied => CompletionToast.DeniedDetail() ?? Loc.L("Windows 已禁止 Galvilia 发通知。"),
+                ToastPermission.Unavailable => Loc.L("这个版本的 Windows 不支持通知。"),
+                _ => "",
+            };
+            // The backend is chosen in the settings file; it is shown here, not switched.
+            BackendText.Text = LocalAIBackend.UsesBreezeWhisper ? "BreezeWhisper" : Loc.L("内置（本机）");
+        }
+        finally { filling = false; }
+        FillWatch();
+        FillLicense();
+    }
+
+    private static string GpuModeName(LocalAIGpuMode mode) => mode switch
+    {
+        LocalAIGpuMode.Gpu => Loc.L("只用 GPU"),
+        LocalAIGpuMode.Cpu => Loc.L("只用 CPU"),
+        _ => Loc.L("自动（先 GPU，失败再用 CPU）"),
+    };
+
+    /// <summary>Fills a combo box with values shown by their names and selects <paramref name="current"/>.</summary>
+    private static void Fill<T>(ComboBox box, IEnumerable<T> values, Func<T, string> name, T current)
+    {
+        box.DisplayMemberPath = "Value";
+        box.SelectedValuePath = "Key";
+        box.ItemsSource = values.Select(v => new KeyValuePair<T, string>(v, name(v))).ToList();
+        box.SelectedValue = current;
+    }
+
+    private static bool Picked<T>(ComboBox box, out T value)
+    {
+        value = box.SelectedValue is T v ? v : default!;
+        return box.SelectedValue is T;
+    }
+
+    private void OnThemeChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!filling && Picked(ThemeBox, out ThemeKind kind)) ThemeService.Apply(kind);
+    }
+
+    private void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (!filling && Picked(LanguageBox, out AppLanguage language)) LanguageService.Apply(language);
+    }
+
+    private void OnGpuModeChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (filling || !Picked(GpuModeBox, out LocalAIGpuMode mode)) return;
+        ThemeService.Settings?.SetLocalAIGpuMode(mode);
+        LocalAIBackend.GpuMode = mode;
+        AppLog.Write("settings", "localAIGpuMode=" + LocalAIGpuModes.Key(mode));
+    }
+
+    private void OnSegmentationChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (filling || !Picked(SegmentationBox, out RecognitionSegmentation mode)) return;
+        ThemeService.Settings?.SetRecognitionSegmentation(mode);
+        RecognitionSegmentations.Current = mode;
+        AppLog.Write("settings", "recognitionSegmentation=" + RecognitionSegmentations.Key(mode));
+    }
+
+    private void OnBatchNoticeClick(object sender, RoutedEventArgs e) =>
+        ThemeService.Settings?.SetNotifyOnBatchCompletion(BatchNoticeBox.IsChecked == true);
+
+    private void OnUpdateCheckClick(object sender, RoutedEventArgs e) =>
+        ThemeService.Settings?.SetAutoCheckUpdates(UpdateCheckBox.IsChecked == true);
+
+    private async void OnExportDiagnostics(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = Loc.L("导出诊断报告"),
+            FileName = $"Galvilia-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.txt",
+            Filter = Loc.L("文本文件|*.txt"),
+        };
+        if (dialog.ShowDialog(this) != true) return;
+        ExportDiagnosticsButton.IsEnabled = false;
+        try
+        {
+            var report = await DiagnosticReportService.BuildAsync(vm);
+            await File.WriteAllTextAsync(dialog.FileName, report);
+            Process.Start("explorer.exe", $"/select,\"{dialog.FileName}\"");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            AppLog.Write("diagnostics", "export failed: " + ex.Message);
+            ThemedDialog.Warn(Loc.L("诊断报告写不进这个位置，请换一个文件夹。"), Loc.L("导出诊断报告"));
+        }
+        finally { ExportDiagnosticsButton.IsEnabled = true; }
+    }
+
+    // ---------- watch folder ----------
+
+    private void FillWatch()
+    {
+        var config = vm.Watch.Manager.Config;
+        filling = true;
+        try
+        {
+            WatchEnabledBox.IsChecked = config.IsEnabled;
+            WatchMoveBox.IsChecked = config.MoveSourceAfterSuccess;
+            Fill(WatchKindBox, Enum.GetValues<WatchActionKind>(), k => (config.Preset with { Kind = k }).Summary, config.Preset.Kind);
+            Fill(WatchContainerBox, WatchAction.Containers, c => c.ToUpperInvariant(), config.Preset.Container);
+        }
+        finally { filling = false; }
+    }
+
+    private void OnPickWorkspace(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = Loc.L("选择自动处理的工作区文件夹") };
+        if (dialog.ShowDialog(this) != true) return;
+        if (vm.Watch.Manager.SetWorkspace(dialog.FolderName) is { } problem)
+            ThemedDialog.Warn((string)problem, Loc.L("自动处理"));
+    }
+
+    private void OnClearWorkspace(object sender, RoutedEventArgs e) => vm.Watch.Manager.ClearConfiguration();
+
+    private void OnWatchEnabledClick(object sender, RoutedEventArgs e) => vm.Watch.Manager.SetEnabled(WatchEnabledBox.IsChecked == true);
+
+    private void OnWatchMoveClick(object sender, RoutedEventArgs e) => vm.Watch.Manager.SetMoveSourceAfterSuccess(WatchMoveBox.IsChecked == true);
+
+    private void OnWatchPresetChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (filling || !Picked(WatchKindBox, out WatchActionKind kind) || !Picked(WatchContainerBox, out string? container)) return;
+        vm.Watch.Manager.UpdatePreset(vm.Watch.Manager.Config.Preset with { Kind = kind, Container = container! });
+    }
+
+    private void OnWatchRetry(object sender, RoutedEventArgs e) => vm.Watch.Manager.RetryFailed();
+
+    private void OnWatchOpenQueue(object sender, RoutedEventArgs e)
+    {
+        SettingsPanel.Visibility = Visibility.Collapsed;
+        vm.Watch.OpenQueue?.Invoke();
+    }
+}
