@@ -77,7 +77,7 @@ public partial class SubtitleViewModel : LocalizedObservable
     /// <returns>File name of the output, or <c>null</c> when nothing was queued.</returns>
     public string? EnqueueBurn(string outputPath, int? maxHeight,
         Galvilia.Core.Subtitles.BitrateMode videoMode, int videoKbps, Galvilia.Core.Subtitles.BitrateMode audioMode, int audioKbps,
-        bool fastStart)
+        bool fastStart, BurnEncoding? encoding = null)
     {
         // A null result here, or from BuildAss, means nothing is queued and no notice is shown.
         if (Video == null || Font == null) return null;
@@ -89,7 +89,7 @@ public partial class SubtitleViewModel : LocalizedObservable
 
         var job = new SubtitleBurnJob(ass, AppPaths.FontsDir, container, maxHeight,
             videoMode, videoKbps, audioMode, audioKbps,
-            fastStart, this.doc.Cues.Count, StyleSummary);
+            fastStart, this.doc.Cues.Count, StyleSummary) { Encoding = encoding ?? BurnEncoding.Legacy };
         var request = new ConvertRequest(Video, new ConvertPreset
         {
             Id = "subtitle.burn", Name = Loc.L("字幕烧录"), Mode = ConvertMode.Reencode, FastStart = fastStart,
