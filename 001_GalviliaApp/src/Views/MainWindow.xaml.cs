@@ -8,6 +8,7 @@ using Galvilia.Core.Appearance;
 using Galvilia.Core.Licensing;
 using Galvilia.Core.LocalAI;
 using Galvilia.Core.Localization;
+using Galvilia.Core.Queue;
 using Galvilia.Core.Subtitles;
 using Galvilia.Core.Watch;
 
@@ -46,6 +47,11 @@ public partial class MainWindow : Window
         LanguageService.Changed += FillSettings;
         ThemeService.Changed += FillSettings;
         vm.Watch.StateChanged += FillWatch;
+
+        // "Shut down when done": the queue panel's switch arms it for one run; the countdown can cancel it.
+        QueueShutdown.Confirm = () => new ShutdownCountdownWindow(60, this).ShowDialog() == true;
+        ShutdownWhenDone.Click += (_, _) => QueueShutdown.Armed = ShutdownWhenDone.IsChecked == true;
+        vm.Convert.Queue.RunCompleted += _ => ShutdownWhenDone.IsChecked = QueueShutdown.Armed;
 
         ExternalEntryPoint.Attach(vm.HandleExternalAsync);
         Loaded += OnLoaded;
