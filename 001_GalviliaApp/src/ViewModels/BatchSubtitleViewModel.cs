@@ -1874,7 +1874,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             if (summary.SkippedNoSubtitle > 0)
             {
                 CapabilityResult? check = Manager.RecognitionCheck;
-                parts.Add(check is not null && check.Outcome != CapabilityOutcome.Available
+                parts.Add(check is not null && check.Outcome != CapabilityOutcome.Ok
                     ? Loc.Lf("{0} 个没有字幕、已跳过：{1}", summary.SkippedNoSubtitle, BatchSubtitleManager.RecognitionGuidance(check))
                     : Loc.Lf("{0} 个没有字幕、已跳过", summary.SkippedNoSubtitle));
             }

@@ -138,10 +138,10 @@ public partial class BreezeWhisperWindow : Window
     {
         (string title, string message) = result.Outcome switch
         {
-            CapabilityOutcome.Absent => (
+            CapabilityOutcome.NotInstalled => (
                 Loc.L("未检测到 BreezeWhisper"),
                 Loc.L("生成字幕需要同系列 App「BreezeWhisper」。安装后点「重新检测」。")),
-            CapabilityOutcome.TooOld => (
+            CapabilityOutcome.Outdated => (
                 Loc.L("BreezeWhisper 版本太旧"),
                 Loc.L("当前版本的 BreezeWhisper 不支持生成字幕，请升级到最新版后重试。")),
             // Installed, but nothing answered: ask the user to open it by hand.
