@@ -27,6 +27,8 @@ public enum LocalModelRepo
 /// <summary>模型文件的一个下载源（镜像）；有哪些源、地址在哪，由 LocalModelSources 给出。</summary>
 public enum LocalModelSource
 {
+    HuggingFace,
+    HfMirror,
 }
 
 /// <summary>
