@@ -44,8 +44,8 @@ public partial class MainWindow : Window
 
         lastProAccess = vm.License.HasProAccess;
         vm.License.Manager.Changed += () => Dispatcher.BeginInvoke(OnLicenseChanged);
-        LanguageService.Changed += FillSettings;
-        ThemeService.Changed += FillSettings;
+        LanguageService.Changed += OnLanguageSwitched;
+        ThemeService.Changed += FillLicense;
         vm.Watch.StateChanged += FillWatch;
 
         // "Shut down when done": the queue panel's switch arms it for one run; the countdown can cancel it.
@@ -58,8 +58,8 @@ public partial class MainWindow : Window
         Closing += OnClosing;
         Closed += (_, _) =>
         {
-            LanguageService.Changed -= FillSettings;
-            ThemeService.Changed -= FillSettings;
+            LanguageService.Changed -= OnLanguageSwitched;
+            ThemeService.Changed -= FillLicense;
         };
     }
 
@@ -142,6 +142,9 @@ public partial class MainWindow : Window
     }
 
     private void OnCloseSettings(object sender, RoutedEventArgs e) => SettingsPanel.Visibility = Visibility.Collapsed;
+
+    // The language box is refilled after its own selection change has finished.
+    private void OnLanguageSwitched() => Dispatcher.BeginInvoke(FillSettings);
 
     private void FillSettings()
     {
