@@ -1,6 +1,6 @@
 // Stand-in for ElevenLabs' speech-to-text endpoint (POST v1/speech-to-text, multipart, header xi-api-key). It
 // checks the key, reads the uploaded Ogg Opus file's length from its last page and answers with one word every
-// half second of it (four to a sentence) in ElevenLabs' reply shape; quota and 5xx answers when a test asks.
+// half second of it (four to a sentence; Simplified Chinese for zh) in ElevenLabs' reply shape; quota and 5xx answers when a test asks.
 using System.Buffers.Binary;
 using System.Net;
 using System.Text;
@@ -45,12 +45,15 @@ public sealed class ElevenLabsService : StubServer
         LastFields = parts.Where(p => p.Key != "file").ToDictionary(p => p.Key, p => Encoding.UTF8.GetString(p.Value));
         var words = new List<Word>();
         int count = (int)Math.Floor(seconds / 0.5);
+        var language = LastFields.TryGetValue("language_code", out var code) ? code : "eng";
+        // Chinese comes back as Simplified characters with no spacing, as Scribe writes Mandarin.
+        var chinese = language is "zh" or "zho" or "cmn";
         for (int i = 0; i < count; i++)
         {
-            if (i > 0) words.Add(new Word(" ", i * 0.5 - 0.1, i * 0.5, "spacing"));
-            words.Add(new Word($"word{i + 1}" + (i % 4 == 3 ? "." : ""), i * 0.5, i * 0.5 + 0.4, "word"));
+            if (i > 0 && !chinese) words.Add(new Word(" ", i * 0.5 - 0.1, i * 0.5, "spacing"));
+            var end = i % 4 == 3 ? (chinese ? "。" : ".") : "";
+            words.Add(new Word((chinese ? $"第{i + 1}个" : $"word{i + 1}") + end, i * 0.5, i * 0.5 + 0.4, "word"));
         }
-        var language = LastFields.TryGetValue("language_code", out var code) ? code : "eng";
         await WriteJsonAsync(response, new
         {
             language_code = language,
