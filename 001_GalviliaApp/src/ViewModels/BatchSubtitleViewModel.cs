@@ -971,7 +971,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             string? folder = Manager.OutputFolder;
             // The output-folder link appears only when that folder is where output goes and it
             // exists on disk.
-            return folder != null && Directory.Exists(folder) && Manager.Style.Location == BatchOutputLocation.OutputFolder;
+            return folder != null && Directory.Exists(folder) && Manager.Style.Location == BatchOutputLocation.Subfolder;
         }
     }
 

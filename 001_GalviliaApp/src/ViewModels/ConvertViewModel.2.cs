@@ -199,7 +199,7 @@ public partial class ConvertViewModel : LocalizedObservable
         // A running queue outranks the file's own phase; the checks are in order, so the first one
         // that matches decides the stage.
         var stage =
-            IsQueueRunning ? StatusStage.Running :
+            IsQueueRunning ? StatusStage.Converting :
             Phase == ConvertPhase.NoFile ? StatusStage.NoFile :
             Phase == ConvertPhase.Probing ? StatusStage.Probing :
             Phase == ConvertPhase.Succeeded ? StatusStage.Succeeded :

@@ -326,7 +326,7 @@ public partial class ConvertViewModel : LocalizedObservable
             InfoSimpleText = MediaInfoText.Simple(info);
 
             // Rebuilt on each focus, not cached with the item: the rows follow the checkbox too.
-            InfoRows = InfoDetailed ? MediaInfoText.Detailed(info).Select(r => new InfoRow(r.Label, r.Value)).ToList() : [];
+            InfoRows = InfoDetailed ? MediaInfoText.Detailed(info).Select(r => new InfoRow(r.Key, r.Value)).ToList() : [];
         }
         else
         {
@@ -425,7 +425,8 @@ public partial class ConvertViewModel : LocalizedObservable
 
         // A recompute owns these outright — they are rebuilt from the same state
         // per branch below.
-        RiskText = QualityRiskText = QualityNoteText = ReencodeNotes = RemuxPlan = BlockedText = null;
+        RiskText = QualityRiskText = QualityNoteText = ReencodeNotes = BlockedText = null;
+        RemuxPlan = null;
 
         UpdateAudioFormatRows();
         // A multi-selection takes the batch path, because there is no single Source to estimate

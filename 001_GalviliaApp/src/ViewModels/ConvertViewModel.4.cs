@@ -453,7 +453,7 @@ public partial class ConvertViewModel : LocalizedObservable
         // Skipped counts every selected row that was not enqueued, including rows without info.
         var skipped = selected.Count - readyItems.Count;
         var batchMode = mode;   // the snapshot the closure captures
-        ShowEnqueued(LocText.Of(() => BatchPrecheck.EnqueuedMessage(batchMode, readyCount, skipped)));
+        ShowEnqueued(LocText.Of(() => BatchPrecheck.EnqueuedMessage(batchMode, readyCount, skipped, null)));
         AppLog.Write("queue", $"batch enqueue {readyItems.Count} / {selected.Count} mode={SelectedMode} container={RemuxContainer}");
     }
 

@@ -180,7 +180,7 @@ public partial class ConvertViewModel : LocalizedObservable
         ResultDetail = res.Detail;
     }
 
-    private void ShowResult(ConvertPhase p, LocText title, LocText message, LocText detail, string? output, string? log)
+    private void ShowResult(ConvertPhase p, LocText title, LocText message, LocText detail, string? output = null, string? log = null)
     {
         // The LocText triple is kept alongside the rendered strings so RenderResult can run again
         // later from the same source.

@@ -69,7 +69,7 @@ public partial class ConvertViewModel : LocalizedObservable
     }
 
     [ObservableProperty]
-    private string remuxContainer = ContainerFormats.Mkv;
+    private string remuxContainer = "mkv";
 
     partial void OnRemuxContainerChanged(string value)
     {

@@ -116,7 +116,7 @@ public partial class ConvertViewModel : LocalizedObservable
     [ObservableProperty] string? logPath;
     (LocText Title, LocText Message, LocText Detail)? resultTexts;
     LocText? keyframeFailure;
-    readonly List<(string Name, LocText Reason, string? Path)> importFailures = [];
+    readonly List<(string Name, LocText Message, string Detail)> importFailures = [];
     readonly ConcurrencyGate probeGate;
     readonly ConcurrencyGate thumbGate;
     int importBatchSize;

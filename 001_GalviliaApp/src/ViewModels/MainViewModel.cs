@@ -102,7 +102,7 @@ public partial class MainViewModel : LocalizedObservable
                 ?? FfmpegPaths.FromDirectory(System.IO.Path.Combine(AppContext.BaseDirectory, "ffmpeg")),
             LogDirectory = AppPaths.LogDir,
             Encoders = () => Convert.EncoderResult,
-            Font = SubtitleFontCatalog.Resolve(subtitleFonts),
+            Font = SubtitleFontCatalog.Resolve(subtitleFonts, null),
             Fonts = subtitleFonts,
             FontsDir = AppPaths.FontsDir,
             Credentials = keys,

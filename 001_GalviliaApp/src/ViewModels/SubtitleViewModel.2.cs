@@ -204,7 +204,7 @@ public partial class SubtitleViewModel : LocalizedObservable
         previewSpeed = 1;
         DisplayModes = [.. SubtitleExportModes.All.Select(m => new Choice<Galvilia.Core.Subtitles.SubtitleExportMode>(m, () => SubtitleExportModes.DisplayName(m)))];
         EmphasisChoices = [.. SubtitleEmphasisStyles.All.Select(s => new Choice<SubtitleEmphasisStyle>(s, () => SubtitleEmphasisStyles.DisplayName(s)))];
-        displayMode = Galvilia.Core.Subtitles.SubtitleExportMode.Both;
+        displayMode = Galvilia.Core.Subtitles.SubtitleExportMode.Bilingual;
         fontSize = 28;
         verticalPosition = 0.04;
         rowIndex = new Dictionary<Guid, CueRowViewModel>();

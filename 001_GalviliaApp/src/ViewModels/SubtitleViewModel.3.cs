@@ -29,12 +29,12 @@ namespace Galvilia.App.ViewModels
             switch (kind)
             {
                 case ColumnResizeKind.TimeRight:
-                    w.Time = SubtitleColumnWidths.ClampTime(start + delta);
+                    w = w with { Time = SubtitleColumnWidths.ClampTime(start + delta) };
                     break;
                 case ColumnResizeKind.ContentRight:
                     // The count column sits to the right of content, so dragging the content edge
                     // right (a positive delta) narrows the count column.
-                    w.CharCount = SubtitleColumnWidths.ClampMeta(start - delta);
+                    w = w with { CharCount = SubtitleColumnWidths.ClampMeta(start - delta) };
                     break;
                 case ColumnResizeKind.CharCountRight:
                 {
@@ -48,14 +48,14 @@ namespace Galvilia.App.ViewModels
                     // The count column is recomputed from the original sum minus the final rate,
                     // so the pair still adds up to start + startOther. For example, 60 + 80 stays
                     // 140 even when the rate clamps.
-                    w.CharCount = SubtitleColumnWidths.ClampMeta(start + startOther - appliedRate);
-                    w.CharsPerSecond = appliedRate;
+                    w = w with { CharCount = SubtitleColumnWidths.ClampMeta(start + startOther - appliedRate) };
+                    w = w with { CharsPerSecond = appliedRate };
                     break;
                 }
                 case ColumnResizeKind.ActionLeft:
                     // The action column is anchored on its left edge, so a positive delta shrinks
                     // it.
-                    w.Action = SubtitleColumnWidths.ClampAction(start - delta);
+                    w = w with { Action = SubtitleColumnWidths.ClampAction(start - delta) };
                     break;
             }
             // The store may adjust or reject the widths, so the columns are read back from
@@ -521,7 +521,7 @@ namespace Galvilia.App.ViewModels
             // A hidden match resets the filter so the selected row is visible. Otherwise the jump
             // would appear to do nothing.
             if (!doc.DisplayCues.Any(c => c.Id == match.CueId)) Filter = CueFilter.All;
-            doc.SelectCue(match.CueId, range: false, toggle: false);
+            doc.SelectCue(match.CueId, extendingSelection: false, togglingSelection: false);
             RevealRequested?.Invoke(match.CueId);
         }
 

@@ -35,7 +35,7 @@ namespace Galvilia.App.ViewModels
             // subtitles untouched and nothing has started yet.
             if (NeedsHyMT2Model(request, cues)
                 && !LocalModelDownloadWindow.EnsureReady(
-                    OwnerWindow, LocalModelId.HyMT2,
+                    OwnerWindow, [LocalModelId.HyMT2],
                     () => Loc.L("Hy-MT2 离线翻译要先下载翻译模型，下完自动开始翻译。")))
             {
                 AppLog.Write("translation", "hymt2 model not downloaded; translation not started");

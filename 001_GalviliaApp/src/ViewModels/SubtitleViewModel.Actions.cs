@@ -90,7 +90,7 @@ public partial class SubtitleViewModel
 
         // Selection happens after the filter is cleared, so the row being revealed is present in
         // the displayed list.
-        doc.SelectCue(id);
+        doc.SelectCue(id, false, false);
         RevealRequested?.Invoke(id);
     }
 

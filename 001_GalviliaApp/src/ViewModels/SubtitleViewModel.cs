@@ -57,7 +57,7 @@ public partial class SubtitleViewModel : LocalizedObservable
     private CueFilter filter = CueFilter.All;
 
     [ObservableProperty]
-    private SubtitleLayoutMetrics metrics = SubtitleLayoutMetrics.At(0);
+    private SubtitleLayoutMetrics metrics = SubtitleLayoutDensities.Metrics(0);
 
     [ObservableProperty]
     private Thickness rowPadding = new(10, 7, 8, 7);
@@ -135,11 +135,11 @@ public partial class SubtitleViewModel : LocalizedObservable
 
     /// <summary>字号。</summary>
     [ObservableProperty]
-    private double fontSize = SubtitleAppearance.DefaultFontSize;
+    private double fontSize = SubtitleAppearance.FontSizeDefault;
 
     /// <summary>断句区离底边占画面高度的比例。</summary>
     [ObservableProperty]
-    private double verticalPosition = SubtitleAppearance.DefaultPosition;
+    private double verticalPosition = SubtitleAppearance.PositionDefault;
 
     [ObservableProperty]
     private SubtitleFontOption? font;

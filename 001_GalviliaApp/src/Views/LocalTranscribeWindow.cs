@@ -233,7 +233,7 @@ public partial class LocalTranscribeWindow : Window
         // Blocks while the download runs; false means the model is still not on disk, for example
         // after the download was cancelled.
         if (!LocalModelDownloadWindow.EnsureReady(this, [model],
-                () => Loc.L("生成字幕需要先下载识别模型。下载完会自动开始生成。"), attempt: null))
+                () => Loc.L("生成字幕需要先下载识别模型。下载完会自动开始生成。"), readyTitle: null))
         {
             // The model is not ready yet, so the picker stays on screen.
             RefreshStart();

@@ -50,10 +50,10 @@ public partial class ShiftTimeWindow : Window
             TargetChoices.Children.Add(button);
         }
 
-        // Prefer the Chinese lines when there are any, otherwise the source lines.
-        var first = vm.Document.TimeShiftIndices(TimeShiftTarget.Chinese).Count > 0
-            ? TimeShiftTarget.Chinese
-            : TimeShiftTarget.Source;
+        // Prefer the selected lines when there are any, otherwise all lines.
+        var first = vm.Document.TimeShiftIndices(TimeShiftTarget.Selected).Count > 0
+            ? TimeShiftTarget.Selected
+            : TimeShiftTarget.All;
         foreach (var button in targetButtons)
         {
             if ((TimeShiftTarget)button.Tag == first)
@@ -86,10 +86,10 @@ public partial class ShiftTimeWindow : Window
     }
 
     /// <summary>
-    /// Falls back to Source when nothing is checked, which only happens if no target button exists.
+    /// Falls back to All when nothing is checked, which only happens if no target button exists.
     /// </summary>
     private TimeShiftTarget Target =>
-        targetButtons.FirstOrDefault(b => b.IsChecked == true)?.Tag is TimeShiftTarget t ? t : TimeShiftTarget.Source;
+        targetButtons.FirstOrDefault(b => b.IsChecked == true)?.Tag is TimeShiftTarget t ? t : TimeShiftTarget.All;
 
     private void OnModeChanged(object sender, RoutedEventArgs e)
     {

@@ -72,7 +72,7 @@ public partial class StyleCheckWindow : Window
             var run = await estimate(cts.Token);
             EstimatePending.Visibility = Visibility.Collapsed;
             EstimateList.ItemsSource = BatchSubtitleViewModel.EstimateLines(
-                run, translates, spaceIsDisk: true, includeFinishTimes: true);
+                run, translates, includeBurn: true);
             // Start needs both flags; a run the estimate cannot start keeps the button disabled
             // and the reason in its tooltip.
             estimateOk = run.CanStart;
