@@ -22,10 +22,10 @@ public static class UpdateService
     public static Version? CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version;
 
     /// <summary>
-    /// Where the feed is read from: the <c>GALVILIA_UPDATE_FEED</c> environment variable unless set
-    /// here. Empty means there is no feed to ask, and no check runs.
+    /// Where the feed is read from. The product's address is not in this source tree, so it is empty
+    /// until the host sets it; empty means there is no feed to ask, and no check runs.
     /// </summary>
-    public static string FeedUrl { get; set; } = Environment.GetEnvironmentVariable("GALVILIA_UPDATE_FEED") ?? "";
+    public static string FeedUrl { get; set; } = "";
 
     /// <summary>The feed's release when it is newer than <see cref="CurrentVersion"/>, else null.</summary>
     public static async Task<Release?> CheckAsync(CancellationToken ct = default)
