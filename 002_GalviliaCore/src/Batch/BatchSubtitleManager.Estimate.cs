@@ -9,8 +9,8 @@ public sealed partial class BatchSubtitleManager
     /// How one sibling SRT would go through preparation, read the way PrepareOneAsync reads it: its
     /// characters after the before-translation split, whether the language check would skip it, and
     /// whether a local script conversion takes the place of the translation. Null when the file can't
-    /// be read or parsed. Kept per file and per the style choices that change the answer, until the
-    /// file is written again.
+    /// be read or parsed. Kept per file and per the style choices that change the answer, stamped with
+    /// the file's write time, so a file written since is read again.
     /// </summary>
     private EstimateEntry? EstimateOne(string siblingSrt, BatchLayout layout, BatchStyle style, BatchServices services)
     {
@@ -20,9 +20,8 @@ public sealed partial class BatchSubtitleManager
         {
             var modified = File.GetLastWriteTimeUtc(siblingSrt);
             lock (estimateCache)
-                if (estimateCache.TryGetValue(key, out var hit) && modified < hit.SampledAt) return hit.Entry;
+                if (estimateCache.TryGetValue(key, out var hit) && hit.SampledAt == modified) return hit.Entry;
 
-            var sampledAt = DateTime.UtcNow;
             IEnumerable<SrtCue> cues = SrtParser.Parse(SubtitleTextFile.ReadAllText(siblingSrt).Text);
             if (maxChars is int max) cues = cues.SelectMany(c => SentenceSplitter.ForceSplitByLength(c, max));
             var texts = cues.Select(c => c.Text).ToList();
@@ -31,7 +30,7 @@ public sealed partial class BatchSubtitleManager
                 SubtitleLanguageDetector.SkipNote(texts, style.TargetLanguageName, services.Language) != null,
                 ChineseScriptConversion.DirectionFor(texts, style.TargetLanguageName) != null
                     && ChineseScriptConversion.UsesLocalConversion(style.ScriptMode, style.Provider));
-            lock (estimateCache) estimateCache[key] = (sampledAt, entry);
+            lock (estimateCache) estimateCache[key] = (modified, entry);
             return entry;
         }
         catch (Exception ex) when (ex is SrtParseException or IOException or UnauthorizedAccessException) { return null; }

@@ -1,0 +1,87 @@
+using Galvilia.Core.Convert;
+using Galvilia.Core.Encoders;
+using Galvilia.Core.Media;
+using Galvilia.Core.Subtitles;
+
+namespace Galvilia.Core.Tests.Subtitles;
+
+public class SubtitleVideoTests
+{
+    private const string FontsDir = "/usr/share/fonts/truetype/dejavu";
+    private const string Srt = "1\n00:00:00,500 --> 00:00:02,500\nBurned line\n\n2\n00:00:02,500 --> 00:00:03,000\nSecond\n";
+    private static readonly EncoderProbeResult NoProductEncoders = new("test", DateTime.UtcNow, []);
+
+    private static SubtitleDocument Document()
+    {
+        var doc = new SubtitleDocument();
+        doc.ImportSrt(Srt, "clip.srt");
+        return doc;
+    }
+
+    [Fact]
+    public async Task Burns_subtitles_through_the_converter_with_an_external_x264_ffmpeg()
+    {
+        using var media = new TestMedia();
+        var source = await MediaProbe.ProbeAsync(media.Paths, media.Video());
+        var external = await ExternalFfmpeg.FindAsync("/usr/bin/ffmpeg", media.Paths.FfmpegExe);
+        Assert.True(external is { Usable: true }, external?.ToString());
+
+        var doc = Document();
+        var font = new SubtitleFontOption("dejavu", "DejaVu Sans", false, false, FontFile.TryLoad(Path.Combine(FontsDir, "DejaVuSans.ttf"))!);
+        var ass = SubtitleAssBuilder.Build(doc.AssCues(SubtitleExportMode.OriginalOnly), source.Width, source.Height, new SubtitleAppearance(), font);
+        var job = new SubtitleBurnJob(ass, FontsDir, "mp4", null, BitrateMode.Auto, 0, BitrateMode.Auto, 0, true, doc.Cues.Count, "test")
+        {
+            Encoding = new BurnEncoding(BurnEncoderKind.X264, BurnRateControl.TwoPass, BurnEncoding.DefaultCrf, "ultrafast") { ExternalFfmpeg = external!.Path },
+        };
+        var request = new ConvertRequest(source, new ConvertPreset { Id = "subtitle.burn", Name = "burn", Mode = ConvertMode.Reencode, FastStart = true },
+            Directory.CreateDirectory(media.PathOf("out")).FullName)
+        { SubtitleBurn = job, OutputBaseName = "clip-burned", OutputExtension = "mp4" };
+
+        var outcome = await new Converter(media.Paths, media.PathOf("logs")).RunAsync(request, NoProductEncoders);
+
+        Assert.True(outcome.Status == ConvertStatus.Succeeded, $"{outcome.UserMessage}\n{outcome.Detail}");
+        Assert.Equal("libx264", outcome.EncoderUsed);
+        var burned = await MediaProbe.ProbeAsync(media.Paths, outcome.OutputPath!);
+        Assert.Equal(("h264", 320, 240), (burned.PrimaryVideo!.CodecName, burned.Width, burned.Height));
+        Assert.True(burned.HasAudio);
+        Assert.Equal(3, burned.DurationSeconds, 0);
+
+        // The text is in the pixels: the bottom band of a frame at 1.5 s differs from the source's.
+        static byte[] Band(TestMedia m, string video, string name) =>
+            File.ReadAllBytes(m.Make(name, "-ss", "1.5", "-i", video, "-frames:v", "1", "-vf", "crop=320:40:0:200", "-f", "rawvideo", "-pix_fmt", "gray"));
+        var before = Band(media, source.Path, "before.gray");
+        var after = Band(media, outcome.OutputPath!, "after.gray");
+        Assert.True(before.Zip(after).Count(p => Math.Abs(p.First - p.Second) > 64) > 100);
+    }
+
+    [Theory]
+    [InlineData("mp4", "mov_text")]
+    [InlineData("mkv", "subrip")]
+    public async Task Muxes_the_displayed_subtitles_as_a_soft_track(string container, string codec)
+    {
+        using var media = new TestMedia();
+        var source = await MediaProbe.ProbeAsync(media.Paths, media.Video());
+        var doc = Document();
+        // As SubtitleViewModel.EnqueueMux builds it.
+        var request = new ConvertRequest(source, new ConvertPreset
+        {
+            Id = "subtitle.mux", Name = "mux", Mode = ConvertMode.Remux, RemuxContainer = container, FastStart = true,
+        }, media.Dir)
+        {
+            SubtitleMux = new SubtitleMuxJob(doc.ExportSrt(SubtitleExportMode.OriginalOnly), container, true, doc.Cues.Count),
+            OutputBaseName = "clip-soft",
+            OutputExtension = container,
+        };
+
+        var outcome = await new Converter(media.Paths, media.PathOf("logs")).RunAsync(request, NoProductEncoders);
+
+        Assert.True(outcome.Status == ConvertStatus.Succeeded, $"{outcome.UserMessage}\n{outcome.Detail}");
+        var muxed = await MediaProbe.ProbeAsync(media.Paths, outcome.OutputPath!);
+        Assert.Equal(["video", "audio", "subtitle"], muxed.Streams.Select(s => s.CodecType));
+        Assert.Equal(codec, muxed.Streams[2].CodecName);
+        // Matroska moves every track by the video's codec delay (23 ms here), so times are compared loosely.
+        var back = SrtParser.Parse(File.ReadAllText(media.Make("back.srt", "-i", outcome.OutputPath!, "-map", "0:s:0", "-f", "srt")));
+        Assert.Equal(SrtParser.Parse(Srt).Select(c => c.Text), back.Select(c => c.Text));
+        Assert.All(SrtParser.Parse(Srt).Zip(back), p => Assert.Equal(p.First.Start, p.Second.Start, 0.05));
+    }
+}
