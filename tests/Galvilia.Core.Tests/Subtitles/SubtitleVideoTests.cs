@@ -84,4 +84,27 @@ public class SubtitleVideoTests
         Assert.Equal(SrtParser.Parse(Srt).Select(c => c.Text), back.Select(c => c.Text));
         Assert.All(SrtParser.Parse(Srt).Zip(back), p => Assert.Equal(p.First.Start, p.Second.Start, 0.05));
     }
+
+    [Fact]
+    public async Task Overlay_renders_a_cue_to_a_transparent_raster_with_its_ink_box_and_caches_it()
+    {
+        using var media = new TestMedia();
+        var font = new SubtitleFontOption("dejavu", "DejaVu Sans", false, false, FontFile.TryLoad(Path.Combine(FontsDir, "DejaVuSans.ttf"))!);
+        var renderer = new SubtitleOverlayRenderer(media.Paths, FontsDir);
+        var ass = SubtitleAssBuilder.BuildSingle(new AssCue(0, 1, "Overlay", ""), 320, 240, new SubtitleAppearance(), font);
+        var key = SubtitleOverlayRenderer.KeyFor(ass, 320, 240);
+        Assert.Null(renderer.Cached(key));
+
+        var raster = await renderer.RenderAsync(key, ass, 320, 240, CancellationToken.None);
+
+        Assert.Equal(320 * 240 * 4, raster.Rgba.Length);
+        Assert.False(raster.IsEmpty);
+        Assert.True(raster.Top > 120 && raster.Bottom < 240 && raster.Left > 0 && raster.Right < 319, raster.ToString());
+        Assert.Equal(0, raster.Rgba[3]);
+        Assert.Same(raster, renderer.Cached(key));
+        Assert.NotEqual(key, SubtitleOverlayRenderer.KeyFor(ass, 640, 480));
+
+        var blank = SubtitleAssBuilder.BuildSingle(new AssCue(0, 1, " ", ""), 320, 240, new SubtitleAppearance(), font);
+        Assert.True((await renderer.RenderAsync("blank", blank, 320, 240, CancellationToken.None)).IsEmpty);
+    }
 }
