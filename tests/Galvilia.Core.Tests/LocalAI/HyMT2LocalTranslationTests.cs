@@ -1,8 +1,12 @@
 using Galvilia.Core.LocalAI;
+using Galvilia.Core.Translation;
 
 namespace Galvilia.Core.Tests.LocalAI;
 
-/// <summary>Hy-MT2 local translation: HyMT2Translator -> LlamaServerHost -> the llama-server stand-in (stubs/LlamaServer).</summary>
+/// <summary>
+/// Hy-MT2 local translation: BuiltInHyMT2TranslationAdapter -> HyMT2Translator -> LlamaServerHost -> the llama-server
+/// stand-in (stubs/LlamaServer).
+/// </summary>
 [Collection("LocalAI")]
 public sealed class HyMT2LocalTranslationTests : IDisposable
 {
@@ -33,7 +37,8 @@ public sealed class HyMT2LocalTranslationTests : IDisposable
             "We will meet at the station.", "Lunch is on the train.", "See you tomorrow.", "",
         ];
 
-        var translated = await HyMT2Translator.Shared.TranslateBatchAsync(lines, "en", CancellationToken.None);
+        var translated = await new BuiltInHyMT2TranslationAdapter()
+            .TranslateAsync(lines, "English", TranslationCredentials.Empty, CancellationToken.None);
 
         Assert.Equal([.. lines[..^1].Select(l => "英语：" + l), ""], translated);
     }
