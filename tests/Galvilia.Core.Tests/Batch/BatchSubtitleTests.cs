@@ -11,7 +11,7 @@ public class BatchSubtitleTests
     private const string Srt = "1\n00:00:00,500 --> 00:00:02,000\nFirst line\n\n2\n00:00:02,000 --> 00:00:02,900\nSecond line\n";
 
     // No translation service: these runs translate nothing, so a call would be a fault.
-    private static BatchServices Services(TestMedia media, EncoderProbeResult? encoders = null) => new()
+    internal static BatchServices Services(TestMedia media, EncoderProbeResult? encoders = null) => new()
     {
         Paths = media.Paths,
         LogDirectory = media.PathOf("logs"),
