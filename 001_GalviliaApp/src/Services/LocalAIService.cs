@@ -28,12 +28,20 @@ public static class LocalAIService
         RecognitionSegmentations.Current = settings.RecognitionSegmentation;
 
         LocalModelStore.Shared.Log = message => AppLog.Write("localai", message);
+        // Only the Hy-MT2 server keeps a model file open in this process; the recognizers run in workers that end with their job.
+        LocalModelStore.Shared.ReleaseEngine = id =>
+        {
+            if (id == LocalModelId.HyMT2) LlamaServerHost.Shared.Stop();
+            return Task.FromResult(true);
+        };
         AppLog.Write("localai", $"models={LocalModels.Root} breezeWhisper={LocalAIBackend.UsesBreezeWhisper} gpu={LocalAIGpuModes.Key(LocalAIBackend.GpuMode)}");
     }
 
-    /// <summary>Cancels model downloads still running; what arrived stays for the next start to resume.</summary>
+    /// <summary>Cancels model downloads still running (what arrived stays for the next start to resume) and ends the
+    /// Hy-MT2 server.</summary>
     public static void Shutdown()
     {
+        LlamaServerHost.Shared.Stop();
         var store = LocalModelStore.Shared;
         foreach (var id in Enum.GetValues<LocalModelId>())
             if (store.IsDownloading(id)) store.CancelDownload(id);
