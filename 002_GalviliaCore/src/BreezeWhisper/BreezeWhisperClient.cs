@@ -25,7 +25,6 @@ public sealed class BreezeWhisperClient : IDisposable
     static readonly TimeSpan StartWait = TimeSpan.FromSeconds(60);
     static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
     static readonly TimeSpan ShortTimeout = TimeSpan.FromSeconds(5);
-    static readonly TimeSpan TranslateTimeout = TimeSpan.FromSeconds(300);
 
     /// <summary>Scratch area for the extracted audio the service reads.</summary>
     public static string TempRoot => Path.Combine(Path.GetTempPath(), "Galvilia", "breezewhisper");
@@ -102,12 +101,12 @@ public sealed class BreezeWhisperClient : IDisposable
     /// <summary>
     /// Sends one translate request. The response is null when the body is not a contract reply (the caller
     /// reads the status then). Throws <see cref="HttpRequestException"/> when the service can't be reached and
-    /// <see cref="TimeoutException"/> when it does not answer in time.
+    /// <see cref="TimeoutException"/> when it does not answer within <paramref name="timeout"/>.
     /// </summary>
     public async Task<(int Status, BreezeWhisperContract.TranslateResponse? Response, string Raw)> TranslateAsync(
-        BreezeWhisperContract.TranslateRequest request, CancellationToken ct)
+        BreezeWhisperContract.TranslateRequest request, TimeSpan timeout, CancellationToken ct)
     {
-        var (code, body) = await SendAsync(HttpMethod.Post, "v1/translate", request, TranslateTimeout, ct).ConfigureAwait(false);
+        var (code, body) = await SendAsync(HttpMethod.Post, "v1/translate", request, timeout, ct).ConfigureAwait(false);
         diag?.Invoke($"translate {request.Texts.Count} line(s) → {request.TargetLanguage}: HTTP {code}");
         return (code, BreezeWhisperContract.Deserialize<BreezeWhisperContract.TranslateResponse>(body), body);
     }

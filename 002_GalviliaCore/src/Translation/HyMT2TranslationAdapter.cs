@@ -67,7 +67,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
                     Texts = texts,
                     TargetLanguage = code,
                     ClientVersion = ClientVersion,
-                }, ct).ConfigureAwait(false);
+                }, RequestTimeout, ct).ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
