@@ -35,6 +35,7 @@ public sealed record QueueRunProgress(
                 case QueueJobState.Queued:
                     break;
                 case QueueJobState.Running:
+                case QueueJobState.Paused:
                     // Progress is clamped to 0..1 so a bad live ratio cannot push the overall
                     // fraction past 100%.
                     var f = Math.Clamp(j.Progress, 0d, 1d);
@@ -43,7 +44,7 @@ public sealed record QueueRunProgress(
                     // 1-based, e.g. i = 2 shows as item 3.
                     if (currentIndex is null) { currentIndex = i + 1; currentName = j.Name; currentFraction = f; }
                     break;
-                // Any state other than Queued or running counts as finished and contributes a
+                // Any state other than Queued, Running or Paused counts as finished and contributes a
                 // full 1 to the sum.
                 default: // Done / Failed / Canceled 皆已結束
                     sum += 1;

@@ -94,6 +94,7 @@ public sealed class ConvertQueueTests : IDisposable
         Assert.Equal(QueueJobState.Paused, slow.State);
         Assert.Equal(QueueText.StateLabel(QueueJobState.Paused), slow.StateLabel);
         Assert.True(slow.CanResume && !slow.CanPause);
+        Assert.Equal((0, 1), (queue.RunProgress!.Finished, queue.RunProgress.CurrentIndex)); // paused is not finished
         var pausedAt = slow.Progress;
         Thread.Sleep(600);
         Assert.Equal(pausedAt, slow.Progress); // the process really stands still
