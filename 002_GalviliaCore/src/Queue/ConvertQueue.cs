@@ -16,14 +16,20 @@ namespace Galvilia.Core.Queue;
 /// A run lasts from the first job started while idle until no job is waiting; <see cref="RunProgress"/>
 /// covers that run and <see cref="RunCompleted"/> ends it.
 /// </summary>
-public sealed class ConvertQueue(
-    Func<QueueJob, IProgress<ConvertProgress>, Action<Process>, CancellationToken, Task<ConvertOutcome>> runJob)
-    : INotifyPropertyChanged
+public sealed class ConvertQueue : INotifyPropertyChanged
 {
+    private readonly Func<QueueJob, IProgress<ConvertProgress>, Action<Process>, CancellationToken, Task<ConvertOutcome>> runJob;
     private readonly HashSet<QueueJob> unseen = [];
     private List<QueueJob>? run;
     private CancellationTokenSource? activeCts;
     private Process? activeProcess;
+
+    public ConvertQueue(Func<QueueJob, IProgress<ConvertProgress>, Action<Process>, CancellationToken, Task<ConvertOutcome>> runJob)
+    {
+        this.runJob = runJob;
+        // A language switch re-translates what the rows show themselves.
+        Loc.Changed += () => { foreach (var job in Jobs) job.RaiseTexts(); };
+    }
 
     public ObservableCollection<QueueJob> Jobs { get; } = [];
 
