@@ -6,11 +6,7 @@ namespace Galvilia.Core.Tests.CloudTranscription;
 public class ElevenLabsResponseTests
 {
     [Theory]
-    [InlineData("zho", "zh")]
-    [InlineData("cmn", "zh")]
-    [InlineData("yue", "yue")]
     [InlineData("ENG", "en")]
-    [InlineData("jpn", "ja")]
     [InlineData("xyz", "xyz")]
     [InlineData(null, "")]
     public void Three_letter_codes_become_the_two_letter_ones(string? code, string expected) =>

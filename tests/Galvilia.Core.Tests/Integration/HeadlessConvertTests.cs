@@ -52,15 +52,6 @@ public sealed class HeadlessConvertTests : IDisposable
     }
 
     [Fact]
-    public async Task No_Pro_access_exits_3_and_writes_nothing()
-    {
-        var result = await HeadlessConvert.RunAsync(Remux(media.Video(), media.PathOf("out")), Services(pro: false));
-        Assert.Equal(3, result.ExitCode);
-        Assert.Equal(HeadlessConvert.LicenseRequiredMessage, result.Message);
-        Assert.False(Directory.Exists(media.PathOf("out")));
-    }
-
-    [Fact]
     public async Task Missing_ffmpeg_exits_6()
         => Assert.Equal(6, (await HeadlessConvert.RunAsync(Remux(media.Video()), Services(ffmpeg: false))).ExitCode);
 

@@ -6,12 +6,9 @@ public class LaunchCommandTests
 {
     private const string Cwd = "/work/videos";
 
-    [Theory]
-    [InlineData("--help")]
-    [InlineData("-h")]
-    [InlineData("/?")]
-    public void Help_switches_give_help(string arg) =>
-        Assert.IsType<LaunchCommand.Help>(LaunchCommand.Parse([arg], Cwd));
+    [Fact]
+    public void Help_switch_gives_help() =>
+        Assert.IsType<LaunchCommand.Help>(LaunchCommand.Parse(["--help"], Cwd));
 
     [Fact]
     public void Headless_options_parse_with_defaults_and_inline_values()

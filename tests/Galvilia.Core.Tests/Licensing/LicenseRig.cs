@@ -13,6 +13,11 @@ internal sealed class FileSlot(string path) : IProtectedSlot
     public bool Write(string value) { File.WriteAllText(path, value); return true; }
 }
 
+/// <summary>Tests that reach <see cref="LicenseRig.Unreachable"/> run alone: another test's stand-in could take the
+/// port that was found free.</summary>
+[CollectionDefinition("Unreachable licence server", DisableParallelization = true)]
+public sealed class UnreachableLicenceServerCollection;
+
 /// <summary>The licence manager wired the way the App's LicenseService.Create wires it, over temp-file slots and a
 /// clock the test moves.</summary>
 internal sealed class LicenseRig : IDisposable

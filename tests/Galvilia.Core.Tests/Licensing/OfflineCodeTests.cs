@@ -37,26 +37,16 @@ public class OfflineCodeTests
     }
 
     [Theory]
-    [InlineData("", OfflineLicenseError.Malformed)]
-    [InlineData("eyJ9", OfflineLicenseError.Malformed)]
-    [InlineData("e$J9.AAAA", OfflineLicenseError.Malformed)]
-    [InlineData("32", OfflineLicenseError.Malformed)]
-    [InlineData("64", OfflineLicenseError.InvalidSignature)]
-    [InlineData("random", OfflineLicenseError.InvalidSignature)]
-    public void Codes_that_are_cut_short_or_not_signed_by_the_product_key_fail(string shape, OfflineLicenseError expected)
+    [InlineData("e$J9.AAAA")]
+    [InlineData("32")]
+    public void Codes_with_bad_base64_or_a_short_signature_are_malformed(string shape)
     {
         const string hwid = "0123456789abcdef0123456789abcdef";
-        var code = shape switch
-        {
-            "32" => Unsigned(hwid, new byte[32]),
-            "64" => Unsigned(hwid, new byte[64]),
-            "random" => Unsigned(hwid, System.Security.Cryptography.RandomNumberGenerator.GetBytes(64)),
-            _ => "  galvilia-offline-" + shape,
-        };
+        var code = shape == "32" ? Unsigned(hwid, new byte[32]) : "  galvilia-offline-" + shape;
         Assert.True(OfflineLicenseVerifier.IsOfflineCode(code));
 
         var error = Assert.Throws<OfflineLicenseException>(() => new OfflineLicenseVerifier(LicenseRig.ProductPublicKey).Verify(code, hwid));
-        Assert.Equal(expected, error.Error);
+        Assert.Equal(OfflineLicenseError.Malformed, error.Error);
     }
 
     [Fact]

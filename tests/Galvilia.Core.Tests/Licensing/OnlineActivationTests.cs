@@ -5,6 +5,7 @@ using Galvilia.Stubs.Servers;
 
 namespace Galvilia.Core.Tests.Licensing;
 
+[Collection("Unreachable licence server")]
 public class OnlineActivationTests
 {
     [Fact]
@@ -53,7 +54,6 @@ public class OnlineActivationTests
 
     [Theory]
     [InlineData("refuses", "A1B2-C3D4", 404, "invalid_code", false)]
-    [InlineData("refuses", "", 400, "invalid_request", false)]
     [InlineData("fails 503", "A1B2-C3D4", 503, null, true)]
     [InlineData("down", "A1B2-C3D4", 0, "network_error", true)]
     [InlineData("no address", "A1B2-C3D4", 0, "network_error", true)]

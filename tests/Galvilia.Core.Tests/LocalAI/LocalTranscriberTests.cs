@@ -5,6 +5,13 @@ using Galvilia.Core.LocalAI;
 namespace Galvilia.Core.Tests.LocalAI;
 
 /// <summary>
+/// The LocalAI tests set process-wide settings (model root, download address, server and worker paths, GPU mode), and
+/// LlamaServerHost hands its stand-in a port it found free, so they run alone, after the parallel tests.
+/// </summary>
+[CollectionDefinition("LocalAI", DisableParallelization = true)]
+public sealed class LocalAICollection;
+
+/// <summary>
 /// LocalTranscriber as the App joins it: WorkerStartInfo starts the worker (here tests/LocalAIWorkerHost in place of
 /// Galvilia.exe --localai-worker). No Whisper model can be had here, so the "downloaded" model is a file of the exact
 /// length that the worker fails to load.

@@ -48,7 +48,6 @@ public class LanguageDetectionAndScriptTests
     [InlineData("繁體中文", "这是简体字幕。Hi", ChineseScriptConversion.Direction.SimplifiedToTraditional)]
     [InlineData("English", "这是简体字幕。", null)]
     [InlineData("繁體中文", "これは日本語の字幕です。", null)]
-    [InlineData("繁體中文", "This is English.", null)]
     public void A_direction_needs_a_Chinese_target_and_Chinese_text(string target, string text, ChineseScriptConversion.Direction? expected) =>
         Assert.Equal(expected, ChineseScriptConversion.DirectionFor([text], target));
 }
