@@ -347,6 +347,7 @@ public partial class MainViewModel : LocalizedObservable
         if (intake.Files.Count > 0)
             Convert.SelectPaths(intake.Files);
         if (request.Intent == ExternalIntent.Compress) Convert.SelectedMode = ConvertMode.Reencode;
+        else if (request.Intent == ExternalIntent.Remux) Convert.SelectedMode = ConvertMode.Remux;
     }
 
     public bool EnterFromHome(AppMode target)

@@ -66,6 +66,8 @@ public partial class MainWindow : Window
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         FillSettings();
+        // Without Pro the window starts on the player, as a licence change would put it there.
+        vm.EnforceLicenseGate();
         vm.StartWatch();
         if (vm.IsBatch) _ = vm.Batch.ActivateAsync();
         await vm.Convert.InitializeAsync();
