@@ -28,6 +28,9 @@ public static partial class ChineseScriptConversion
     private static readonly Lazy<Dictionary<int, string>?> ToTraditional = new(() => LoadTable("STCharacters.txt"));
     private static readonly Lazy<Dictionary<int, string>?> ToSimplified = new(() => LoadTable("TSCharacters.txt"));
 
+    /// <summary>The order the script-mode pickers list.</summary>
+    public static IReadOnlyList<Mode> Modes { get; } = [Mode.None, Mode.SimplifiedToTraditional, Mode.Idiomatic];
+
     /// <summary>
     /// Converts character by character; characters without an entry stay as they are.
     /// Returns <c>null</c> when the table cannot be loaded, so callers keep the input.
@@ -89,6 +92,13 @@ public static partial class ChineseScriptConversion
         Mode.Idiomatic => Loc.L("字形和用词一起改"),
         _ => Loc.L("照常翻译"),
     };
+
+    public static string DisplayName(Mode mode) => Title(mode);
+
+    /// <summary>Who does the work: this machine for free, or the translation service.</summary>
+    public static string Kind(Mode mode) => mode == Mode.SimplifiedToTraditional
+        ? Loc.L("本机转换，不花钱")
+        : Loc.L("翻译服务");
 
     public static string Hint(Mode mode) => mode switch
     {

@@ -57,6 +57,15 @@ public static class TranslationProviders
         _ => Localization.Loc.L("自定义 OpenAI 兼容接口"),
     };
 
+    /// <summary>下拉框里名字旁边的小字：服务在哪儿跑。</summary>
+    public static string Kind(TranslationProviderId id) => id switch
+    {
+        TranslationProviderId.HyMT2 => Localization.Loc.L("本机离线"),
+        TranslationProviderId.Baidu => Localization.Loc.L("国内服务"),
+        TranslationProviderId.CustomOpenAICompatible => Localization.Loc.L("自定义接口"),
+        _ => Localization.Loc.L("海外服务"),
+    };
+
     /// <summary>写进译文的服务商信息里，空间有限，用短名。</summary>
     public static string ShortName(TranslationProviderId id) =>
         id == TranslationProviderId.HyMT2 ? "Hy-MT2" : DisplayName(id);
