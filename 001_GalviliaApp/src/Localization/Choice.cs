@@ -12,3 +12,10 @@ public sealed class Choice<T>(T value, Func<string> label) : LocalizedObservable
 
     public override string ToString() => Label;
 }
+
+/// <summary>Builds pickers whose label is an item's name followed by its kind ("DeepL · 机器翻译").</summary>
+public static class NamedChoice
+{
+    public static IReadOnlyList<Choice<T>> From<T>(IEnumerable<T> items, Func<T, string> name, Func<T, string> kind) =>
+        [.. items.Select(item => new Choice<T>(item, () => string.IsNullOrEmpty(kind(item)) ? name(item) : $"{name(item)} · {kind(item)}"))];
+}

@@ -25,9 +25,11 @@ public partial class SubtitleViewModel
     private SubtitleTranslator Translator =>
         translator ??= new SubtitleTranslator(id => TranslationAdapterFactory.Create(id, Endpoints), 3, null);
 
-    public IReadOnlyList<Choice<TranslationProviderId>> ProviderChoices { get; }
+    public IReadOnlyList<Choice<TranslationProviderId>> ProviderChoices { get; } =
+        NamedChoice.From(TranslationProviders.All, TranslationProviders.DisplayName, TranslationProviders.Kind);
 
-    public IReadOnlyList<Choice<ChineseScriptConversion.Mode>> ScriptModeChoices { get; }
+    public IReadOnlyList<Choice<ChineseScriptConversion.Mode>> ScriptModeChoices { get; } =
+        NamedChoice.From(ChineseScriptConversion.Modes, ChineseScriptConversion.DisplayName, ChineseScriptConversion.Kind);
 
     /// <summary>Open while the command strip shows the translate tab.</summary>
     public bool IsTranslateTabOpen => CommandCategory == SubtitleCommandCategory.Translate && !CommandStripCollapsed;

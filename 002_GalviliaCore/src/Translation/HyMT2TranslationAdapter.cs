@@ -71,7 +71,7 @@ public sealed class HyMT2TranslationAdapter : ITranslationAdapter
             }
             catch (HttpRequestException ex)
             {
-                // Marked cacheable because the tool may just be closed, and the same batch can
+                // Marked retryable because the tool may just be closed, and the same batch can
                 // succeed later.
                 throw TranslationException.Offline(
                     Loc.L("连不上 BreezeWhisper，这一批没有翻译。请确认它的窗口开着，然后重试。"),
