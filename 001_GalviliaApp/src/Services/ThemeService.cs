@@ -16,14 +16,14 @@ public static class ThemeService
     static ResourceDictionary? resources;
     static ResourceDictionary? themeDictionary;
 
-    /// <summary>The settings store, once <see cref="Initialize"/> has run.</summary>
+    /// <summary>The settings store, once <see cref="Initialize"/> or <see cref="LoadSettings"/> has read it.</summary>
     public static AppSettingsStore? Settings { get; private set; }
 
     /// <summary>Raised after the theme's brushes have been swapped.</summary>
     public static event Action? Changed;
 
-    /// <summary>A fresh read of the settings file.</summary>
-    public static AppSettingsStore LoadSettings() => new(AppPaths.SettingsFile);
+    /// <summary>The one store of the settings file, read on first use, so every save goes through the same copy.</summary>
+    public static AppSettingsStore LoadSettings() => Settings ??= new(AppPaths.SettingsFile);
 
     /// <summary>Merges the shared styles and the saved theme into <paramref name="appResources"/>; a second call does nothing.</summary>
     public static void Initialize(ResourceDictionary appResources)

@@ -10,13 +10,14 @@ using Galvilia.Core.LocalAI;
 using Galvilia.Core.Localization;
 using Galvilia.Core.Queue;
 using Galvilia.Core.Subtitles;
+using Galvilia.Core.Translation;
 using Galvilia.Core.Watch;
 
 namespace Galvilia.App.Views;
 
 /// <summary>
 /// The shell: home, the four tools, the queue panel and the settings overlay (appearance, language,
-/// notifications, updates, local AI, watch folder, licence, diagnostics). Joins the view model to
+/// notifications, updates, local AI, generating subtitles, offline models, watch folder, licence, diagnostics). Joins the view model to
 /// the process: external requests, the encoder probe, watching, the licence gate and the players.
 /// </summary>
 public partial class MainWindow : Window
@@ -53,13 +54,16 @@ public partial class MainWindow : Window
         ShutdownWhenDone.Click += (_, _) => QueueShutdown.Armed = ShutdownWhenDone.IsChecked == true;
         vm.Convert.Queue.RunCompleted += _ => ShutdownWhenDone.IsChecked = QueueShutdown.Armed;
 
-        ExternalEntryPoint.Attach(vm.HandleExternalAsync);
+        LocalModelsHost.Content = new LocalModelManageList(LocalModels.All, true);
+        ElevenLabsService.KeyChanged += OnElevenLabsKeyChanged;
+
         Loaded += OnLoaded;
         Closing += OnClosing;
         Closed += (_, _) =>
         {
             LanguageService.Changed -= OnLanguageSwitched;
             ThemeService.Changed -= FillLicense;
+            ElevenLabsService.KeyChanged -= OnElevenLabsKeyChanged;
         };
     }
 
@@ -71,6 +75,8 @@ public partial class MainWindow : Window
         vm.StartWatch();
         if (vm.IsBatch) _ = vm.Batch.ActivateAsync();
         await vm.Convert.InitializeAsync();
+        // Files handed over at launch wait until ffmpeg has been located.
+        ExternalEntryPoint.Attach(vm.HandleExternalAsync);
         await vm.License.Manager.RefreshStatusOnLaunchAsync();
     }
 
@@ -170,6 +176,7 @@ public partial class MainWindow : Window
             BackendText.Text = LocalAIBackend.UsesBreezeWhisper ? "BreezeWhisper" : Loc.L("内置（本机）");
         }
         finally { filling = false; }
+        FillElevenLabsKey();
         FillWatch();
         FillLicense();
     }
@@ -250,6 +257,29 @@ public partial class MainWindow : Window
             ThemedDialog.Warn(Loc.L("诊断报告写不进这个位置，请换一个文件夹。"), Loc.L("导出诊断报告"));
         }
         finally { ExportDiagnosticsButton.IsEnabled = true; }
+    }
+
+    // ---------- generate subtitles ----------
+
+    private void FillElevenLabsKey()
+    {
+        var key = ElevenLabsService.LoadKey();
+        ElevenLabsKeyText.Text = key.Length > 0
+            ? Loc.Lf("已保存：{0}。留空再保存即可删除。", TranslationCredentials.Mask(key))
+            : Loc.L("还没有保存。");
+    }
+
+    // The key can also be saved from the generate-subtitles window, on any thread.
+    private void OnElevenLabsKeyChanged() => Dispatcher.BeginInvoke(FillElevenLabsKey);
+
+    private void OnSaveElevenLabsKey(object sender, RoutedEventArgs e)
+    {
+        if (ElevenLabsService.SaveKey(ElevenLabsKeyBox.Password) is { } failure)
+        {
+            ElevenLabsKeyText.Text = Loc.Lf("API Key 没能保存：{0}", failure);
+            return;
+        }
+        ElevenLabsKeyBox.Clear();
     }
 
     // ---------- watch folder ----------
