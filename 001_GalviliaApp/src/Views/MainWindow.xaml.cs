@@ -74,9 +74,10 @@ public partial class MainWindow : Window
         vm.EnforceLicenseGate();
         vm.StartWatch();
         if (vm.IsBatch) _ = vm.Batch.ActivateAsync();
-        await vm.Convert.InitializeAsync();
-        // Files handed over at launch wait until ffmpeg has been located.
+        // InitializeAsync locates ffmpeg before its first wait; files handed over at launch wait for that.
+        var initializing = vm.Convert.InitializeAsync();
         ExternalEntryPoint.Attach(vm.HandleExternalAsync);
+        await initializing;
         await vm.License.Manager.RefreshStatusOnLaunchAsync();
     }
 
