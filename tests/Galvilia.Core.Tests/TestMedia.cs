@@ -4,18 +4,30 @@ using Galvilia.Core.Ffmpeg;
 namespace Galvilia.Core.Tests;
 
 /// <summary>A temp folder laid out the way the program expects (ffmpeg/ffmpeg.exe, ffmpeg/ffprobe.exe beside it,
-/// here links to Debian's ffmpeg), with small media made by ffmpeg's lavfi sources.</summary>
+/// here links to the bundled build's stand-in, stubs/Ffmpeg/ffmpeg, and Debian's ffprobe), with small media made by
+/// ffmpeg's lavfi sources.</summary>
 public sealed class TestMedia : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("galvilia-test-").FullName;
     public FfmpegPaths Paths { get; }
 
+    /// <summary>stubs/Ffmpeg/ffmpeg in the checkout that holds this build's output.</summary>
+    private static readonly string BundledFfmpeg = FindBundledFfmpeg();
+
     public TestMedia()
     {
         var bin = Directory.CreateDirectory(Path.Combine(Dir, "ffmpeg")).FullName;
-        File.CreateSymbolicLink(Path.Combine(bin, "ffmpeg.exe"), "/usr/bin/ffmpeg");
+        File.CreateSymbolicLink(Path.Combine(bin, "ffmpeg.exe"), BundledFfmpeg);
         File.CreateSymbolicLink(Path.Combine(bin, "ffprobe.exe"), "/usr/bin/ffprobe");
         Paths = FfmpegPaths.Locate(Dir)!;
+    }
+
+    private static string FindBundledFfmpeg()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+            if (Path.Combine(dir.FullName, "stubs", "Ffmpeg", "ffmpeg") is var script && File.Exists(script))
+                return script;
+        throw new FileNotFoundException("stubs/Ffmpeg/ffmpeg not found above " + AppContext.BaseDirectory);
     }
 
     public string PathOf(string name) => Path.Combine(Dir, name);

@@ -1,5 +1,6 @@
 using Galvilia.Core.Batch;
 using Galvilia.Core.Encoders;
+using Galvilia.Core.Media;
 using Galvilia.Core.Subtitles;
 using Galvilia.Core.Translation;
 
@@ -43,8 +44,8 @@ public class BatchSubtitleTests
         File.WriteAllText(media.PathOf("embedded.srt"), Srt);
         media.Make("videos/c.mkv", "-i", clip, "-i", media.PathOf("embedded.srt"), "-map", "0", "-map", "1", "-c", "copy", "-c:s", "srt");
 
-        // Joined as MainViewModel joins it, with the real encoder probe (which finds none of the
-        // product's H.264 encoders on this machine).
+        // Joined as MainViewModel joins it, with the real encoder probe (which finds the bundled
+        // build's software encoders on this machine).
         var encoders = await EncoderProbe.ProbeAsync(media.Paths, "test");
         var manager = new BatchSubtitleManager(Services(media, encoders));
         manager.SetStyle(new BatchStyle { Mode = SubtitleExportMode.OriginalOnly });
@@ -96,12 +97,17 @@ public class BatchSubtitleTests
         Assert.Equal(manager.SelectedKeys.Order(), restored.SelectedKeys.Order());
         Assert.All(restored.Items, i => Assert.Equal(BatchStage.Prepared, i.Stage));
 
-        // Burning goes through the Converter with the product's own encoders, none of which runs
-        // here, so each item fails with that reason and no burned video appears.
+        // Burning goes through the Converter with the job's default encoding: no GPU here, so the
+        // bundled software encoder burns each item into a playable H.264 file.
         await restored.StartAsync(includeBurn: true);
-        Assert.True(restored.LastSummary is { Failed: 3, Finished: 0 });
-        Assert.All(restored.Items, i => Assert.Equal(BatchStage.Failed, i.Stage));
-        Assert.All(restored.Items, i => Assert.False(File.Exists(restored.Resolver.BurnedPath(i, SubtitleExportMode.OriginalOnly))));
+        Assert.True(restored.LastSummary is { Failed: 0, Finished: 3 });
+        Assert.All(restored.Items, i => Assert.Equal(BatchStage.Done, i.Stage));
+        foreach (var item in restored.Items)
+        {
+            var burned = await MediaProbe.ProbeAsync(media.Paths, restored.Resolver.BurnedPath(item, SubtitleExportMode.OriginalOnly));
+            Assert.Equal("h264", burned.PrimaryVideo!.CodecName);
+            Assert.Equal(3, burned.DurationSeconds, 0);
+        }
     }
 
     [Fact]

@@ -1,6 +1,9 @@
 using Galvilia.Core.Convert;
 using Galvilia.Core.Encoders;
+using Galvilia.Core.Localization;
 using Galvilia.Core.Media;
+using Galvilia.Core.Presentation;
+using Galvilia.Core.Queue;
 
 namespace Galvilia.Core.Tests.Convert;
 
@@ -107,39 +110,48 @@ public sealed class ConvertJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task Reencode_without_a_usable_encoder_ends_in_NoUsableEncoder()
+    public async Task Compress_from_the_convert_panel_runs_through_the_queue_to_an_H264_MP4_near_its_target_size()
     {
+        // The bundled build's software encoders work here; the hardware ones find no GPU.
         var probe = await EncoderProbe.ProbeAsync(media.Paths, "test-env");
+        Assert.Equal(["libopenh264", "libkvazaar"], probe.Entries.Where(e => e.Works).Select(e => e.FfmpegName));
 
-        // This ffmpeg has none of the product's encoders (no GPU, no OpenH264/Kvazaar): every candidate
-        // was tried and failed with a reason.
-        Assert.Equal(EncoderProbe.Candidates(VideoCodec.H264).Concat(EncoderProbe.Candidates(VideoCodec.Hevc)).Select(c => c.FfmpegName),
-            probe.Entries.Select(e => e.FfmpegName));
-        Assert.All(probe.Entries, e => Assert.False(string.IsNullOrEmpty(e.FailureSummary)));
-        Assert.Empty(EncoderProbe.Usable(VideoCodec.H264, probe));
+        var source = await Probe(media.Make("big.mp4",
+            "-f", "lavfi", "-i", "testsrc2=size=640x360:rate=25:duration=4", "-f", "lavfi", "-i", "sine=frequency=440:duration=4",
+            "-c:v", "libx264", "-b:v", "2000k", "-c:a", "aac", "-shortest"));
+        var panel = ConvertPanelSettings.FactoryDefault with
+        {
+            Mode = ConvertMode.Reencode, TargetMode = ReencodeTargetMode.Ratio, RatioPercent = 50, TargetHeight = null,
+        };
+        var request = new ConvertRequest(source, panel.ToPreset(fastStart: true), output);
 
-        var source = await Probe(media.Video());
-        var preset = new ConvertPreset { Mode = ConvertMode.Reencode, TargetMode = ReencodeTargetMode.Ratio, RatioPercent = 50 };
-        var outcome = await Run(new ConvertRequest(source, preset, output), probe);
+        // As ConvertViewModel.Start enqueues it and RunJobAsync runs it.
+        var queue = new ConvertQueue((job, progress, onStarted, ct) =>
+            new Converter(media.Paths, media.PathOf("logs")).RunAsync(job.Request, probe, progress, ct, onStarted));
+        var finished = new TaskCompletionSource<QueueJob>();
+        queue.JobFinished += finished.SetResult;
+        queue.TryEnqueue(request, LocText.Of(() => QueueText.OperationLabel(request)), fromPanel: true);
+        var done = await finished.Task.WaitAsync(TimeSpan.FromSeconds(60));
 
-        Assert.Equal(ConvertStatus.Failed, outcome.Status);
-        Assert.Equal(ConvertErrorKind.NoUsableEncoder, outcome.ErrorKind);
-        Assert.Contains("h264_nvenc", outcome.Detail!.ToString());
-        Assert.Empty(Directory.GetFiles(output));
+        Assert.True(done.State == QueueJobState.Succeeded, done.Output.Text);
+        Assert.Equal("libopenh264", done.Outcome!.EncoderUsed);
+        var result = await Probe(done.Outcome.OutputPath!);
+        Assert.Equal(("h264", ".mp4"), (result.PrimaryVideo!.CodecName, Path.GetExtension(result.Path)));
+        Assert.InRange(new FileInfo(result.Path).Length, source.FileSize * 0.45, source.FileSize * 0.55);
     }
 
     [Fact]
     public async Task Reencode_falls_back_to_the_next_encoder_when_one_cannot_open()
     {
         // A probe that (wrongly) passed NVENC and OpenH264: NVENC cannot open here, so the run moves on
-        // to OpenH264, which this ffmpeg does not have either.
+        // to OpenH264, which finishes the job.
         var encoders = new EncoderProbeResult("test", DateTime.UtcNow,
             [new("h264_nvenc", true, null), new("libopenh264", true, null)]);
         var source = await Probe(media.Video());
 
         var outcome = await Run(new ConvertRequest(source, new ConvertPreset { Mode = ConvertMode.Reencode }, output), encoders);
 
-        Assert.Equal(ConvertStatus.Failed, outcome.Status);
+        Assert.Equal(ConvertStatus.Succeeded, outcome.Status);
         Assert.Equal("libopenh264", outcome.EncoderUsed);
         Assert.Contains(outcome.Notes, n => n.ToString().Contains("OpenH264"));
     }

@@ -64,12 +64,13 @@ public sealed class HeadlessConvertTests : IDisposable
     }
 
     [Fact]
-    public async Task Compress_without_a_usable_encoder_exits_1_and_a_failed_probe_exits_6()
+    public async Task Compress_exits_0_with_the_output_path_and_a_failed_probe_exits_6()
     {
         var compress = new LaunchCommand.Headless(HeadlessAction.Compress, media.Video(), 50, "mp4", null);
-        var noEncoder = await HeadlessConvert.RunAsync(compress, Services());
-        Assert.Equal(1, noEncoder.ExitCode);
-        Assert.Null(noEncoder.OutputPath);
+        var compressed = await HeadlessConvert.RunAsync(compress, Services());
+        Assert.Equal(0, compressed.ExitCode);
+        Assert.Equal(media.PathOf("clip-compressed.mp4"), compressed.OutputPath);
+        Assert.True(File.Exists(compressed.OutputPath));
 
         var probeFails = await HeadlessConvert.RunAsync(compress,
             Services(encoders: _ => throw new InvalidOperationException("ffmpeg -version failed")));

@@ -18,29 +18,32 @@ public class SubtitleVideoTests
         return doc;
     }
 
-    [Fact]
-    public async Task Burns_subtitles_through_the_converter_with_an_external_x264_ffmpeg()
+    [Theory]
+    [InlineData(BurnEncoderKind.X264, "libx264")]    // two-pass x264 through an external ffmpeg
+    [InlineData(BurnEncoderKind.Gpu, "libopenh264")] // the default kind: no GPU here, so the bundled software encoder
+    public async Task Burns_subtitles_through_the_converter(BurnEncoderKind kind, string encoder)
     {
         using var media = new TestMedia();
         var source = await MediaProbe.ProbeAsync(media.Paths, media.Video());
         var external = await ExternalFfmpeg.FindAsync("/usr/bin/ffmpeg", media.Paths.FfmpegExe);
         Assert.True(external is { Usable: true }, external?.ToString());
+        var encoding = kind == BurnEncoderKind.X264
+            ? new BurnEncoding(BurnEncoderKind.X264, BurnRateControl.TwoPass, BurnEncoding.DefaultCrf, "ultrafast") { ExternalFfmpeg = external!.Path }
+            : BurnEncoding.Default;
 
         var doc = Document();
         var font = new SubtitleFontOption("dejavu", "DejaVu Sans", false, false, FontFile.TryLoad(Path.Combine(FontsDir, "DejaVuSans.ttf"))!);
         var ass = SubtitleAssBuilder.Build(doc.AssCues(SubtitleExportMode.OriginalOnly), source.Width, source.Height, new SubtitleAppearance(), font);
         var job = new SubtitleBurnJob(ass, FontsDir, "mp4", null, BitrateMode.Auto, 0, BitrateMode.Auto, 0, true, doc.Cues.Count, "test")
-        {
-            Encoding = new BurnEncoding(BurnEncoderKind.X264, BurnRateControl.TwoPass, BurnEncoding.DefaultCrf, "ultrafast") { ExternalFfmpeg = external!.Path },
-        };
+        { Encoding = encoding };
         var request = new ConvertRequest(source, new ConvertPreset { Id = "subtitle.burn", Name = "burn", Mode = ConvertMode.Reencode, FastStart = true },
             Directory.CreateDirectory(media.PathOf("out")).FullName)
         { SubtitleBurn = job, OutputBaseName = "clip-burned", OutputExtension = "mp4" };
 
-        var outcome = await new Converter(media.Paths, media.PathOf("logs")).RunAsync(request, NoProductEncoders);
+        var outcome = await new Converter(media.Paths, media.PathOf("logs")).RunAsync(request, await EncoderProbe.ProbeAsync(media.Paths, "test"));
 
         Assert.True(outcome.Status == ConvertStatus.Succeeded, $"{outcome.UserMessage}\n{outcome.Detail}");
-        Assert.Equal("libx264", outcome.EncoderUsed);
+        Assert.Equal(encoder, outcome.EncoderUsed);
         var burned = await MediaProbe.ProbeAsync(media.Paths, outcome.OutputPath!);
         Assert.Equal(("h264", 320, 240), (burned.PrimaryVideo!.CodecName, burned.Width, burned.Height));
         Assert.True(burned.HasAudio);

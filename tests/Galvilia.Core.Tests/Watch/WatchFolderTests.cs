@@ -9,7 +9,7 @@ namespace Galvilia.Core.Tests.Watch;
 public class WatchFolderTests
 {
     [Fact]
-    public async Task Dropped_file_is_remuxed_into_the_output_and_the_source_moves_while_a_broken_one_fails()
+    public async Task Dropped_file_is_compressed_by_the_default_preset_and_the_source_moves_while_a_broken_one_fails()
     {
         using var media = new TestMedia();
         var clip = media.Video();
@@ -18,7 +18,7 @@ public class WatchFolderTests
 
         // Joined as MainViewModel joins them: the queue runs each job through a new Converter, the
         // watch manager probes with ffprobe and hears back through JobFinished.
-        var encoders = new EncoderProbeResult("test", DateTime.UtcNow, []);
+        var encoders = await EncoderProbe.ProbeAsync(media.Paths, "test");
         var queue = new ConvertQueue((job, progress, onStarted, ct) =>
             new Converter(media.Paths, media.PathOf("logs")).RunAsync(job.Request, encoders, progress, ct, onStarted));
         using var watch = new WatchFolderManager(new WatchFolderServices
@@ -30,7 +30,6 @@ public class WatchFolderTests
         }, new WatchFolderStore(storePath));
         queue.JobFinished += job => watch.HandleJobFinished(job.Request, job.State, job.Outcome?.OutputPath, job.Outcome?.UserMessage);
 
-        watch.UpdatePreset(new WatchAction { Kind = WatchActionKind.Remux, Container = "mkv" });
         watch.SetMoveSourceAfterSuccess(true);
         watch.SetEnabled(true);
         Assert.Null(watch.SetWorkspace(workspace));
@@ -40,7 +39,7 @@ public class WatchFolderTests
         File.Copy(clip, Path.Combine(sub, "clip.mp4"));
         File.WriteAllBytes(Path.Combine(watch.InboxPath!, "broken.mp4"), Enumerable.Range(0, 4096).Select(i => (byte)(i * 7)).ToArray());
 
-        var output = Path.Combine(watch.OutputPath!, "sub", "clip-breeze.mkv");
+        var output = Path.Combine(watch.OutputPath!, "sub", "clip-compressed.mp4");
         var moved = Path.Combine(watch.ProcessedPath!, "sub", "clip.mp4");
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!(File.Exists(moved) && watch.FailedCount == 1) && DateTime.UtcNow < deadline)
@@ -50,6 +49,7 @@ public class WatchFolderTests
         Assert.False(File.Exists(Path.Combine(sub, "clip.mp4")));
         var info = await MediaProbe.ProbeAsync(media.Paths, output);
         Assert.True(info.HasVideo && info.HasAudio);
+        Assert.Equal("h264", info.PrimaryVideo!.CodecName);
         Assert.Equal(3, info.DurationSeconds, 0);
         Assert.Equal("broken.mp4", watch.LastFailure?.FileName);
 
