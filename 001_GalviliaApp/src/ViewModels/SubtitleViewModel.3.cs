@@ -144,7 +144,8 @@ namespace Galvilia.App.ViewModels
             }
             // Reloading the same video, compared case-insensitively, keeps the current cues and
             // skips the confirmation.
-            if (HasCues && !string.Equals(path, VideoPath, StringComparison.OrdinalIgnoreCase))
+            bool sameVideo = string.Equals(path, VideoPath, StringComparison.OrdinalIgnoreCase);
+            if (HasCues && !sameVideo)
             {
                 bool ok = ThemedDialog.Confirm(Loc.L("换成另一个视频会清掉当前这份字幕（不会动磁盘上的 SRT 文件）。\n没导出的修改会丢失。仍要换视频吗？"),
                     Loc.L("换视频会清掉当前字幕"));
@@ -156,9 +157,9 @@ namespace Galvilia.App.ViewModels
             VideoPath = path;
             Video = null;
             IsProbingVideo = true;
-            // Cues are cleared before the await, so a failed or cancelled probe still leaves the
-            // document empty.
-            if (HasCues) doc.Clear();
+            // Cues of a different video are cleared before the await, so a failed or cancelled
+            // probe still leaves the document empty.
+            if (HasCues && !sameVideo) doc.Clear();
             try
             {
                 Video = await MediaProbe.ProbeAsync(paths, path);
