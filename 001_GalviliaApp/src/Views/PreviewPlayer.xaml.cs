@@ -433,7 +433,7 @@ public partial class PreviewPlayer
     {
         // Loaded fires again each time the control re-enters the tree; the player is created only
         // once.
-        if (player is not null) return;
+        if (player is not null) { if (IsMediaLoaded) tick.Start(); return; }
         if (!PlayerEngine.IsAvailable) { ShowNotice(Core.Localization.LocText.Lf("预览不可用：{0}\n转换功能不受影响。", PlayerEngine.Error!)); return; }
 
         FlyleafLib.Config config = new();
