@@ -102,6 +102,8 @@ public partial class SubtitlePage : UserControl
         var cached = renderer.Cached(key);
         if (cached is not null)
         {
+            overlayCts?.Cancel();
+            pendingKey = null;
             shownKey = key;
             Preview.SetOverlayRaster(cached);
             // After a cue is shown, warm the cache with the next cue so it can be drawn without
