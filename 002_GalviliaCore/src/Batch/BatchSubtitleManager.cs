@@ -195,9 +195,9 @@ public sealed partial class BatchSubtitleManager
         var paths = await Task.Run(() => MediaFolderScanner.CollectMediaPaths(folder, VideoExtensions, recurse, cts.Token,
             dir => outputRoot != null && IsSameOrUnder(dir, outputRoot),
             file => productSuffixes.Count > 0 && BatchNaming.LooksLikeProduct(file, productSuffixes, VideoExtensions)));
-        // A cancelled scan drops the folder, the list and the selection entirely rather than
-        // keeping a partial result.
-        if (cts.IsCancellationRequested) { ResetAfterCancelledScan(); return; }
+        // A cancelled scan that no newer scan has replaced drops the folder, the list and the
+        // selection entirely rather than keeping a partial result.
+        if (cts.IsCancellationRequested) { if (scanCts == cts) ResetAfterCancelledScan(); return; }
         if (paths == null)
         {
             ScanState = BatchScanState.Failed;
@@ -206,15 +206,23 @@ public sealed partial class BatchSubtitleManager
             return;
         }
 
-        var built = paths.Select(p => new BatchItem { Key = RelativePath(p, folder), Path = p }).ToList();
+        var built = paths.Select(p =>
+        {
+            var key = RelativePath(p, folder);
+            // A key already used by a kept external item is replaced by the full path, so no two
+            // items share a key.
+            if (carried.Any(c => string.Equals(c.Key, key, StringComparison.OrdinalIgnoreCase))) key = p;
+            return new BatchItem { Key = key, Path = p };
+        }).ToList();
         ScanProgress = (0, built.Count);
         Notify();
 
         await ProbeAllAsync(built, cts.Token);
-        if (cts.IsCancellationRequested) { ResetAfterCancelledScan(); return; }
+        if (cts.IsCancellationRequested) { if (scanCts == cts) ResetAfterCancelledScan(); return; }
 
+        var externals = items.Where(i => i.IsExternal).ToList();
         items.Clear();
-        items.AddRange(carried);
+        items.AddRange(externals);
         items.AddRange(built);
         // Derived stages can be set only after the output folder is resolved, since the stage
         // depends on which product files exist there.
@@ -279,7 +287,8 @@ public sealed partial class BatchSubtitleManager
 
         // A folder scan already running keeps its own progress; only an idle manager shows this
         // add as a scan.
-        if (ScanState != BatchScanState.Scanning)
+        var showsScan = ScanState != BatchScanState.Scanning;
+        if (showsScan)
         {
             ScanState = BatchScanState.Scanning;
             ScanProgress = (0, fresh.Count);
@@ -295,8 +304,11 @@ public sealed partial class BatchSubtitleManager
         foreach (var item in fresh.Where(i => i.Stage != BatchStage.Failed && (restore == null || restore.Contains(i.Key))))
             selected.Add(item.Key);
         ApplyMinimumDurationFilter();
-        ScanProgress = null;
-        ScanState = BatchScanState.Ready;
+        if (showsScan)
+        {
+            ScanProgress = null;
+            ScanState = BatchScanState.Ready;
+        }
         Log($"added {fresh.Count} external videos");
         Notify();
     }

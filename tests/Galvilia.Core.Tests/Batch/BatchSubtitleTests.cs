@@ -111,6 +111,29 @@ public class BatchSubtitleTests
     }
 
     [Fact]
+    public async Task A_newer_scan_keeps_its_folder_and_a_folder_video_never_shares_an_external_items_key()
+    {
+        using var media = new TestMedia();
+        var clip = media.Video(seconds: 1);
+        var external = Path.Combine(Directory.CreateDirectory(media.PathOf("elsewhere")).FullName, "a.mp4");
+        File.Copy(clip, external);
+        var first = Directory.CreateDirectory(media.PathOf("first")).FullName;
+        var second = Directory.CreateDirectory(media.PathOf("second")).FullName;
+        File.Copy(clip, Path.Combine(second, "a.mp4"));
+
+        var manager = new BatchSubtitleManager(Services(media));
+        await manager.AddFilesAsync([external]);
+        // A folder dropped while the previous one is still being read replaces it.
+        var replaced = manager.ScanAsync(first);
+        await manager.ScanAsync(second);
+        await replaced;
+
+        Assert.Equal((second, BatchScanState.Ready), (manager.Folder, manager.ScanState));
+        Assert.NotNull(manager.OutputFolder);
+        Assert.Equal(2, manager.Items.Select(i => i.Key).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+    }
+
+    [Fact]
     public async Task Estimate_counts_characters_to_translate_skips_text_already_in_the_target_and_rereads_a_changed_file()
     {
         using var media = new TestMedia();
