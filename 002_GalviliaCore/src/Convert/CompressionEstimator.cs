@@ -90,7 +90,7 @@ public static class CompressionEstimator
             {
                 // 目标体积占原始体积的百分比，先乘再除。
                 ReencodeTargetMode.Ratio => (long)(originalBytes * p.RatioPercent / 100.0),
-                _ => Math.Min(originalBytes, capBytes),
+                _ => originalBytes > 0 ? Math.Min(originalBytes, capBytes) : capBytes,
             };
             // bytes×8/seconds/1000 gives kbps. For example, 10,000,000 bytes over 100 s is 800
             // total, leaving 672 for video.
@@ -141,6 +141,6 @@ public static class CompressionEstimator
             quality = Loc.Lf("码率约 {0} kbps，画面可能偏糊", videoKbps);
 
         // A quality note alone does not make the estimate risky.
-        return new Estimate(videoKbps, estimated, risky || bigger || blocked is not null, msg, QualityNote: quality);
+        return new Estimate(videoKbps, estimated, risky || bigger || blocked is not null, msg, BlockedReason: blocked, QualityNote: quality);
     }
 }

@@ -141,6 +141,18 @@ public sealed class ConvertJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Compress_to_a_size_cap_below_the_practical_minimum_is_refused_before_encoding()
+    {
+        var source = await Probe(media.Video());
+        var preset = new ConvertPreset { Mode = ConvertMode.Reencode, TargetMode = ReencodeTargetMode.CapMB, CapMB = 0.05 };
+
+        var outcome = await Run(new ConvertRequest(source, preset, output));
+
+        Assert.Equal(ConvertErrorKind.InvalidRequest, outcome.ErrorKind);
+        Assert.Empty(Directory.GetFiles(output));
+    }
+
+    [Fact]
     public async Task Reencode_falls_back_to_the_next_encoder_when_one_cannot_open()
     {
         // A probe that (wrongly) passed NVENC and OpenH264: NVENC cannot open here, so the run moves on
