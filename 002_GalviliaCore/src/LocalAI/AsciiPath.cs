@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Galvilia.Core.LocalAI;
@@ -87,9 +88,9 @@ public static class AsciiPath
         }
         Directory.CreateDirectory(cacheDir);
         string fileName = Path.GetFileName(path);
-        // A non-ASCII file name becomes "file" plus its extension, so two such files in one
-        // cacheSub share a destination and replace each other when their sizes differ.
-        string destination = Path.Combine(cacheDir, IsAscii(fileName) ? fileName : $"file{Path.GetExtension(path)}");
+        // A non-ASCII file name becomes "file", a hash of its full path and its extension, so
+        // two such files in one cacheSub get separate destinations.
+        string destination = Path.Combine(cacheDir, IsAscii(fileName) ? fileName : $"file-{System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(path)))[..16]}{Path.GetExtension(path)}");
         var source = new FileInfo(path);
         var existing = new FileInfo(destination);
         if (existing.Exists && existing.Length == source.Length)
