@@ -253,6 +253,9 @@ public static class CrispAsrEngine
         }
         return name switch
         {
+            "chinese" => "zh", "english" => "en", "japanese" => "ja", "korean" => "ko",
+            "french" => "fr", "german" => "de", "spanish" => "es", "italian" => "it",
+            "portuguese" => "pt", "russian" => "ru",
             "cantonese" => "yue", "arabic" => "ar", "indonesian" => "id", "thai" => "th",
             "vietnamese" => "vi", "turkish" => "tr", "hindi" => "hi", "malay" => "ms",
             "swedish" => "sv", "danish" => "da", "finnish" => "fi", "czech" => "cs",
