@@ -312,7 +312,7 @@ public sealed class LocalModelDownloader {
 		} catch (OperationCanceledException) when (token.IsCancellationRequested) {
 			watch.Stop();
 			// Cut off by the deadline or a faster source: data that already arrived still counts for the speed estimate.
-			return status == 206 && got > 0 ? Result(null, true, "", cut: true) : Result(LocalDownloadIssue.Network, true, status == 0 ? "no response" : "no data", cut: true);
+			return status is 200 or 206 && got > 0 ? Result(null, true, "", cut: true) : Result(LocalDownloadIssue.Network, true, status == 0 ? "no response" : "no data", cut: true);
 		} catch (Exception e) {
 			var (issue, retryable) = Classify(e, have > 0);
 			return Result(issue, retryable, $"{e.GetType().Name}: {e.Message}");
