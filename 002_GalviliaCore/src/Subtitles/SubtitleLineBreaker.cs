@@ -115,6 +115,14 @@ public static class SubtitleLineBreaker
                 TrimTrailingSpaces();
             }
             Flush();
+            // 超宽的单词换到新行后同样要按字符切开。
+            if (!token.IsCjk && measure(token.Text) > maxWidth)
+            {
+                var pieces = HardSplit((bring2?.Text ?? "") + token.Text, maxWidth, measure).ToList();
+                for (var i = 0; i < pieces.Count - 1; i++) lines.Add(pieces[i]);
+                line.Add(new Token(pieces[^1], IsSpace: false, IsCjk: false, NoBreakBefore: false));
+                continue;
+            }
             if (bring2 is { } b) line.Add(b);
             line.Add(token);
         }

@@ -18,6 +18,12 @@ public class SubtitleTextRulesTests
     }
 
     [Fact]
+    public void A_word_wider_than_the_row_is_split_even_after_other_words()
+    {
+        Assert.Equal(["a", "bbbbb", "bbbbb", "bb"], SubtitleLineBreaker.Wrap("a bbbbbbbbbbbb", 5, s => s.Length));
+    }
+
+    [Fact]
     public void Text_files_are_decoded_by_bom_then_strict_utf8()
     {
         var dir = Directory.CreateTempSubdirectory("galvilia-text-").FullName;
