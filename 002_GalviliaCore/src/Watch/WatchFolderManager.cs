@@ -1340,6 +1340,11 @@ public sealed class WatchFolderManager : IDisposable
             if (!records.TryGetValue(request, out record))
                 return;
 
+            // A paused job keeps its record and stays in flight, so a rescan during the pause does
+            // not enqueue its source again.
+            if (state is not (QueueJobState.Succeeded or QueueJobState.Failed or QueueJobState.Cancelled))
+                return; // paused: the queue may resume it, keep watching
+
             inFlight.Remove(record.PathKey);
             if (record.IdKey is not null)
                 inFlightIds.Remove(record.IdKey);
@@ -1378,12 +1383,6 @@ public sealed class WatchFolderManager : IDisposable
                     RecordFailureLocked(fileName, description);
                     TrimRecordsLocked();
                     break;
-
-                default:
-                    // A paused job keeps its record and stays in flight; inFlight was already
-                    // cleared above, though, so a rescan during the pause is held back only by the
-                    // processed and failed ledgers.
-                    return; // paused: the queue may resume it, keep watching
             }
         }
 
