@@ -22,7 +22,7 @@ public sealed class UnreachableLicenceServerCollection;
 /// clock the test moves.</summary>
 internal sealed class LicenseRig : IDisposable
 {
-    /// <summary>The App's offline public key (001_GalviliaApp/src/Services/LicenseService.cs), passed as it is.</summary>
+    /// <summary>The App's offline public key (Galvilia.App/src/Services/LicenseService.cs), passed as it is.</summary>
     public const string ProductPublicKey = "+1jf6Faj5HbvoREIuT26VQ5HDcSsUGf8h7A62yaewvc=";
 
     private long ticks = new DateTimeOffset(2026, 3, 1, 12, 0, 0, TimeSpan.Zero).UtcTicks;
