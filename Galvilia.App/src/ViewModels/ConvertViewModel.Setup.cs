@@ -335,7 +335,7 @@ public partial class ConvertViewModel : LocalizedObservable
             applyingSettings = false;
         }
 
-        // THIS-session: a trim set on the last file is not carried into this one.
+        // A trim set on the last file is not carried into this one.
         if (TrimEnabled)
         {
             ResetTrim();

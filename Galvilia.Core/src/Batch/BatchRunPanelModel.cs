@@ -3,7 +3,6 @@ using Galvilia.Core.Localization;
 namespace Galvilia.Core.Batch;
 
 /// 批量处理一轮进度条上方的「翻译文件 / 生成视频」两行 + 总进度。
-/// [theme: Batch]
 public sealed record BatchRunProgress(IReadOnlyList<BatchRunProgress.Row> Rows, bool Translates)
 {
     /// <summary>
@@ -45,10 +44,10 @@ public sealed record BatchRunProgress(IReadOnlyList<BatchRunProgress.Row> Rows, 
             : Loc.L("压制视频");
 }
 
-/// 批量处理正在等的那一摊进度 [theme: Batch]
+/// 批量处理正在等的那一摊进度
 public sealed record BatchActiveProgress(string Key, BatchRunPhase Phase, LocText Label, double? Fraction);
 
-/// 批量处理这一轮跑完后的小结 [theme: Batch]
+/// 批量处理这一轮跑完后的小结
 public sealed record BatchRunSummary(
     int Finished, int Failed, int SkippedByLanguage, int SkippedNoSubtitle, bool WasStopped, TimeSpan Elapsed,
     int TranslatedCharacters = 0, string OutputFolderName = null, int Recognized = 0)
@@ -80,7 +79,7 @@ public sealed record BatchRunSummary(
     }
 }
 
-/// 批量处理里，因为翻译额度 / 限流或 BreezeWhisper 正忙而暂停在等的这一条 [theme: Batch]
+/// 批量处理里，因为翻译额度 / 限流或 BreezeWhisper 正忙而暂停在等的这一条
 public sealed record BatchQuotaNote(string ItemName, string Reason, int Attempt, bool BreezeWhisperBusy = false)
 {
     /// 暂停的标题，BreezeWhisper 正忙时换成对应的说法。

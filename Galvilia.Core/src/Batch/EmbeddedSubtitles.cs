@@ -8,7 +8,7 @@ namespace Galvilia.Core.Batch;
 
 /// <summary>
 /// Pick a video's own subtitle stream for the embedded-subtitles route (the "内嵌" option of the
-/// 字幕 ▼ menu, design/24), then pull it out with ffmpeg so the normal from-file pipeline — load,
+/// 字幕 ▼ menu), then pull it out with ffmpeg so the normal from-file pipeline — load,
 /// clean, translate — takes over with an ordinary .srt.
 /// </summary>
 public static class EmbeddedSubtitles
@@ -33,8 +33,6 @@ public static class EmbeddedSubtitles
 	///   4. container order
 	/// Ranked by a `ThenBy` chain, not one weighted key: the truths are ordinal, and sums are where
 	/// the silent tie-break bugs hide.
-	///
-	/// reference: design/24-embedded-subtitles.md §3
 	/// </summary>
 	public static StreamInfo? PickTrack(IEnumerable<StreamInfo> streams, string? preferredLanguage)
 	{

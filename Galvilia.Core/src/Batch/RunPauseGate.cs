@@ -7,7 +7,7 @@ namespace Galvilia.Core.Batch;
 
 /// <summary>
 /// Stops a run from taking new work while the user pauses it from the queue screen's 点击暂停进程
-/// (design/27). Only callers that wait at this gate hold back; work already running keeps running.
+/// Only callers that wait at this gate hold back; work already running keeps running.
 /// </summary>
 public sealed class RunPauseGate
 {

@@ -215,9 +215,9 @@ public sealed record TranscribeChoice(string Model, string Language);
 public sealed class TranscribeOptions
 {
     /// <summary>
-    /// Everyday spoken audio = SenseVoice: signed off on 05:45:20–05:54:50 (inference 1.4s) and
-    /// 03:27:36–03:39:06, where neither Whisper's best-language attempt nor any Whisper model returned
-    /// the spoken Japanese. A different architecture, not a bigger Whisper.
+    /// Everyday spoken audio = SenseVoice: on everyday Japanese speech neither Whisper's best-language
+    /// attempt nor any Whisper model returned the spoken Japanese. A different architecture, not a
+    /// bigger Whisper.
     /// </summary>
     public const string SenseVoiceEngine = "senseVoice";
 

@@ -114,7 +114,7 @@ public sealed class ElevenLabsTranscriber
                     string piece = Path.Combine(dir, $"chunk{i}.ogg");
                     double start = i * len;
                     // The last piece asks ffmpeg for one second more than remains, so rounding in
-                    // the split points cannot drop the tail. Line 117 clamps the recorded length
+                    // the split points cannot drop the tail. The Math.Min below clamps the recorded length
                     // back to the real remainder.
                     double pieceLen = i == n - 1 ? duration - start + 1 : len;   // 最后一段补到末尾
                     var fail2 = await EncodeAsync(["-ss", Seconds(start), "-i", audio, "-t", Seconds(pieceLen)], piece, ct)
@@ -380,7 +380,7 @@ public sealed class ElevenLabsTranscriber
     {
         var h = response.Headers.RetryAfter;
         if (h?.Delta is { } d) return d;
-        // An HTTP-date in the past becomes zero, which line 258 then ignores.
+        // An HTTP-date in the past becomes zero, which SendAsync's Retry-After check then ignores.
         if (h?.Date is { } when) { var w = when - DateTimeOffset.UtcNow; return w > TimeSpan.Zero ? w : TimeSpan.Zero; }
         return null;
     }

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Galvilia.Core.LocalAI;
 
 /// <summary>
-/// Layer 3, Hy-MT2 edition. Subtitle lines are grouped into ||| requests, with the response validated
+/// Hy-MT2 translation. Subtitle lines are grouped into ||| requests, with the response validated
 /// line by line and a joined re-split as the fallback.
 /// </summary>
 public sealed class HyMT2Translator

@@ -18,7 +18,7 @@ public enum BadgeTint
 public sealed record RowBadge(string Text, BadgeTint Tint, string? Help);
 
 /// <summary>
-/// 佇列項目的綠／黃／紅評估結果（<see cref="RowCheckRules.Evaluate"/>）。Galvilia#59。
+/// 佇列項目的綠／黃／紅評估結果（<see cref="RowCheckRules.Evaluate"/>）。
 /// <c>Badges</c> 為狀態列的徽章內容；<c>IsEnqueueable</c> 表示可否入列。
 /// 徽章語意：Text＝短標籤，Tint＝語意色 token，Help＝hover 長解釋（null＝無 tooltip）。
 /// </summary>

@@ -114,7 +114,7 @@ public sealed class QueueJob : INotifyPropertyChanged
 
     public bool CanReveal => State == QueueJobState.Succeeded && Outcome?.OutputPath is not null;
 
-    // ---- Display text (advisory; the engine's own stderr always rides along - 7.1) -
+    // ---- Display text (advisory; the engine's own stderr always rides along) -
 
     public string StateLabel => QueueText.StateLabel(State);
 

@@ -1,7 +1,7 @@
 namespace Galvilia.Core.Queue;
 
 /// <summary>
-/// 佇列執行中的整體進度彙總（<see cref="QueueRunProgress.Compute"/>）。Galvilia#25。
+/// 佇列執行中的整體進度彙總（<see cref="QueueRunProgress.Compute"/>）。
 /// 純計算 record：吃「列出的佇列狀態 + 作業狀態」算出『目前第幾張／全部共幾張、整體百分比』，
 /// <c>CurrentFraction</c> 只在「第一張執行中的那張」有值（其餘為 null——轉檔中只會有一張
 /// 且在最前面，但本入參允許亂序以保險），<c>Fraction</c> 在有項目時永遠有值（零張則整份為 null）。

@@ -2,7 +2,7 @@ using Galvilia.Core.Localization;
 
 namespace Galvilia.Core.Subtitles;
 
-/// <summary>纯字幕导出（P1）：模式/文件名/写盘。只读字幕数据，缺译文自动退化，不含 UI / BurnIn。</summary>
+/// <summary>纯字幕导出：模式/文件名/写盘。只读字幕数据，缺译文自动退化，不含 UI / BurnIn。</summary>
 public static class SubtitleExportModes
 {
     /// <summary>

@@ -4,10 +4,10 @@ using System.Text.Json.Nodes;
 
 namespace Galvilia.Core.Subtitles;
 
-/// <summary>Phase 11.3 - the remembered subtitle panel column widths.
+/// <summary>The remembered subtitle panel column widths.
 /// Persisted as JSON (<c>ui-state.json</c>) through <see cref="SubtitleColumnWidths"/>' clamping, so an
 /// edited or corrupt file can never restore a column too narrow to grip or to break the table.
-/// The same store remembers the density preference, and later the command-strip state, so a
+/// The same store remembers the density preference and the command-strip state, so a
 /// user keeps their panel's shape between sessions.
 ///
 /// <para>Lenient on read (a damaged file means defaults); every write is atomic (temp file plus
@@ -85,7 +85,7 @@ public sealed class SubtitleUiStore
     }
 
     /// <summary>Remembers the preferred density. Saved at once: unlike a drag, it changes at
-    /// a single click (the 11.3.4 button) and must survive a crash like any user gesture.</summary>
+    /// a single click (the density toggle) and must survive a crash like any user gesture.</summary>
     public void SetDensity(SubtitleLayoutDensity density)
     {
         if (density == Density)

@@ -4,7 +4,7 @@ using Galvilia.Core.Localization;
 namespace Galvilia.Core.Translation;
 
 /// <summary>
-/// The second rule of the language skip (design/27): ask the subtitle its own language — the cue
+/// The second rule of the language skip: ask the subtitle its own language — the cue
 /// texts, never the file — and answer yes only when the words, their script, and the chosen target
 /// language and variant all agree. The decision runs once per run over the whole translatable
 /// group, never per file; it never edits a byte — the cues pass through untouched.

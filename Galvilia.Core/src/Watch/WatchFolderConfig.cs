@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace Galvilia.Core.Watch;
 
-/// <summary>감시 폴더 설정과 중복 방지 키 목록(§7.2.1).</summary>
+/// <summary>감시 폴더 설정과 중복 방지 키 목록.</summary>
 public sealed record WatchFolderConfig
 {
     public bool IsEnabled { get; init; }
@@ -21,7 +21,7 @@ public sealed record WatchFolderConfig
     public WatchAction Preset { get; init; } = new();
     public bool MoveSourceAfterSuccess { get; init; }
 
-    /// <summary>중복 방지 정본 키. 새 버전은 이 두 목록만 쓴다(§7.3.5).</summary>
+    /// <summary>중복 방지 정본 키. 새 버전은 이 두 목록만 쓴다.</summary>
     public IReadOnlyList<string> ProcessedKeys { get; init; } = [];
     /// <summary>
     /// Empty rather than null by default, so callers can enumerate these lists without null checks;
@@ -29,7 +29,7 @@ public sealed record WatchFolderConfig
     /// </summary>
     public IReadOnlyList<string> FailedKeys { get; init; } = [];
 
-    /// <summary>v1에서 이전된 id 전용 목록. <b>읽기 전용으로만 유지</b>한다(§7.3.5.6).</summary>
+    /// <summary>v1에서 이전된 id 전용 목록. <b>읽기 전용으로만 유지</b>한다.</summary>
     public IReadOnlyList<string> ProcessedIds { get; init; } = [];
     /// <summary>
     /// Legacy id lists are still loaded and kept, but new entries go only to ProcessedKeys and
@@ -46,7 +46,7 @@ public sealed record WatchFolderConfig
     [JsonIgnore]
     public bool IsConfigured => !string.IsNullOrWhiteSpace(WorkspacePath);
 
-    /// <summary>역할로 하위 폴더를 고른다(§7.2.1).</summary>
+    /// <summary>역할로 하위 폴더를 고른다.</summary>
     public WatchSubdirectory this[WatchRole role] => role switch
     {
         WatchRole.Inbox => Inbox,
@@ -54,7 +54,7 @@ public sealed record WatchFolderConfig
         _ => Output,
     };
 
-    /// <summary>역할로 하위 폴더를 바꾼 사본을 만든다(§7.2.1).</summary>
+    /// <summary>역할로 하위 폴더를 바꾼 사본을 만든다.</summary>
     public WatchFolderConfig With(WatchRole role, WatchSubdirectory value) => role switch
     {
         WatchRole.Inbox => this with { Inbox = value },

@@ -5,7 +5,7 @@ using Galvilia.Core.Media;
 
 namespace Galvilia.Core.Watch;
 
-/// <summary>감시 폴더 활동 항목(§7.3.9). 문구는 LocText로 보관된다.</summary>
+/// <summary>감시 폴더 활동 항목. 문구는 LocText로 보관된다.</summary>
 public sealed record WatchActivity(string FileName, LocText Text, bool IsFailure, DateTime Time)
 {
     /// <summary>
@@ -15,26 +15,26 @@ public sealed record WatchActivity(string FileName, LocText Text, bool IsFailure
 }
 
 /// <summary>
-/// 감시 폴더 엔진 외부 경계(§7.3.2). 전부 주입한다.
+/// 감시 폴더 엔진 외부 경계. 전부 주입한다.
 /// </summary>
 public sealed class WatchFolderServices
 {
-    /// <summary>미디어 파일의 컨테이너·트랙 정보를 읽는다(§7.3.3).</summary>
+    /// <summary>미디어 파일의 컨테이너·트랙 정보를 읽는다.</summary>
     public required Func<string, CancellationToken, Task<MediaInfo>> Probe { get; init; }
 
-    /// <summary>변환 요청을 작업 대기열에 추가한다(§7.3.6.2). 추가되지 않으면 false.</summary>
+    /// <summary>변환 요청을 작업 대기열에 추가한다. 추가되지 않으면 false.</summary>
     public required Func<ConvertRequest, LocText, bool> Enqueue { get; init; }
 
-    /// <summary>상세 로그 기록(§5.11).</summary>
+    /// <summary>상세 로그 기록.</summary>
     public Action<string>? Log { get; init; }
 
-    /// <summary>빠른 시작 허용 여부(§7.3.6.1).</summary>
+    /// <summary>빠른 시작 허용 여부.</summary>
     public Func<bool> FastStart { get; init; } = () => true;
 
-    /// <summary>지금 Pro 접근 권한이 있는가(§7.3.6.4).</summary>
+    /// <summary>지금 Pro 접근 권한이 있는가.</summary>
     public Func<bool> HasProAccess { get; init; } = () => true;
 
-    /// <summary>지원 읽기 확장자(§7.3.4).</summary>
+    /// <summary>지원 읽기 확장자.</summary>
     public IReadOnlySet<string> ReadableExtensions { get; init; } = MediaFolderScanner.ReadableExtensions;
 
     /// <summary>
@@ -43,24 +43,24 @@ public sealed class WatchFolderServices
     /// </summary>
     public Func<DateTime> Now { get; init; } = () => DateTime.UtcNow;
 
-    /// <summary>최초 관찰 후 이 간격으로 두 번째 관찰(§7.3.5.3).</summary>
+    /// <summary>최초 관찰 후 이 간격으로 두 번째 관찰.</summary>
     public TimeSpan SampleInterval { get; init; } = TimeSpan.FromSeconds(1);
 
-    /// <summary>변환 시작에 필요한 연속 안정 표본 수(§7.3.5.3).</summary>
+    /// <summary>변환 시작에 필요한 연속 안정 표본 수.</summary>
     public int RequiredStableTicks { get; init; } = 8;
 
-    /// <summary>타임아웃(§7.3.5.4) — StabilityTracker.DefaultTimeout이 정본이다.</summary>
+    /// <summary>타임아웃 — StabilityTracker.DefaultTimeout이 정본이다.</summary>
     public TimeSpan StabilityTimeout { get; init; } = StabilityTracker.DefaultTimeout;
 
-    /// <summary>FSW 트리거 묶음 창(§7.3.8.4).</summary>
+    /// <summary>FSW 트리거 묶음 창.</summary>
     public TimeSpan ScanDebounce { get; init; } = TimeSpan.FromMilliseconds(300);
 
-    /// <summary>안전 재스캔 간격(§7.3.8.4).</summary>
+    /// <summary>안전 재스캔 간격.</summary>
     public TimeSpan SafetyRescanInterval { get; init; } = TimeSpan.FromSeconds(30);
 
-    /// <summary>자동화 폴더 폴링 주기(§7.4.8).</summary>
+    /// <summary>자동화 폴더 폴링 주기.</summary>
     public TimeSpan PollingInterval { get; init; } = TimeSpan.FromSeconds(5);
 
-    /// <summary>FSW 보조 채널 사용 여부(§7.3.6).</summary>
+    /// <summary>FSW 보조 채널 사용 여부.</summary>
     public bool UseFileSystemWatcher { get; init; } = true;
 }

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Galvilia.Core.Watch;
 
 /// <summary>
-/// watch-folder.v1.json 저장소(§28). JSON은 UTF-8, 이름은 문자열이라 한글도 그대로 보존된다.
+/// watch-folder.v1.json 저장소. JSON은 UTF-8, 이름은 문자열이라 한글도 그대로 보존된다.
 /// 쓸 때는 임시 파일 후 교체한다.
 /// </summary>
 public sealed class WatchFolderStore(string filePath)
