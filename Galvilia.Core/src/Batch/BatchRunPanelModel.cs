@@ -70,11 +70,11 @@ public sealed record BatchRunSummary(
         // away from zero, so 59.5 becomes 60 and shows as "1 分", not "60 秒".
         int s = Math.Max(0, (int)Math.Round(double.IsFinite(seconds) ? seconds : 0, MidpointRounding.AwayFromZero));
         if (s < 60) return Loc.Lf("{0} 秒", s);
-        int q = s / 60, sec = s % 60;
-        if (q < 60) return sec == 0 ? Loc.Lf("{0} 分", q) : Loc.Lf("{0} 分 {1} 秒", q, sec);
-        // q is whole minutes; 4325 s gives q = 72, sec = 5, so hour = 1, min = 12 and the seconds
-        // are dropped: "1 小时 12 分".
-        int hour = q / 60, min = q % 60;
+        int minutes = s / 60, sec = s % 60;
+        if (minutes < 60) return sec == 0 ? Loc.Lf("{0} 分", minutes) : Loc.Lf("{0} 分 {1} 秒", minutes, sec);
+        // 4325 s gives minutes = 72, sec = 5, so hour = 1, min = 12 and the seconds are dropped:
+        // "1 小时 12 分".
+        int hour = minutes / 60, min = minutes % 60;
         return min == 0 ? Loc.Lf("{0} 小时", hour) : Loc.Lf("{0} 小时 {1} 分", hour, min);
     }
 }

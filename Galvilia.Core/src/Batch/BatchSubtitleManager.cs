@@ -1045,7 +1045,7 @@ public sealed partial class BatchSubtitleManager
             IReadOnlyList<SrtCue> sourceCues;
             try
             {
-                sourceCues = SrtParser.Parse(SubtitleTextFile.ReadAllText(source).Item1);
+                sourceCues = SrtParser.Parse(SubtitleTextFile.ReadAllText(source).Text);
             }
             catch (SrtParseException error) { Fail(item, LocText.Lf("原始字幕读不出来：{0}\n\n{1}\n{2}", error.Message, source, error.Detail)); return false; }
             catch (IOException error) { Fail(item, LocText.Lf("原始字幕读不出来：{0}\n\n{1}", error.Message, source)); return false; }
@@ -1136,8 +1136,8 @@ public sealed partial class BatchSubtitleManager
                 }
 
                 for (var i = 0; i < cues.Count; i++)
-                    if (outcome.Translated.TryGetValue(cues[i].Id, out var zh))
-                        cues[i] = cues[i] with { TranslatedText = string.IsNullOrWhiteSpace(zh.Item2) ? null : zh.Item2 };
+                    if (outcome.Translated.TryGetValue(cues[i].Id, out var pair))
+                        cues[i] = cues[i] with { TranslatedText = string.IsNullOrWhiteSpace(pair.Translation) ? null : pair.Translation };
 
                 // A cue counts as untranslated only if it has a letter or digit and no
                 // translation, so cues of pure punctuation or blank text never fail the item.
@@ -1274,7 +1274,7 @@ public sealed partial class BatchSubtitleManager
 
             // The burn reads the prepared SRT back from disk rather than using in-memory cues, so
             // items that were already Prepared before the run burn the same way as new ones.
-            var prepared = SrtParser.Parse(SubtitleTextFile.ReadAllText(resolver.PreparedSrtPath(item, mode)).Item1);
+            var prepared = SrtParser.Parse(SubtitleTextFile.ReadAllText(resolver.PreparedSrtPath(item, mode)).Text);
             var ass = BuildBurnAss(prepared, media, layout, mode, font, style.Emphasis);
 
             var containerExtension = Path.GetExtension(burned).TrimStart('.');
@@ -1505,7 +1505,7 @@ public sealed partial class BatchSubtitleManager
         var layout = style.LayoutFor(item.EffectiveOrientation);
         // With a known duration, the still is taken at 15% of the video, but never before 0.1 s;
         // with an unknown duration it is taken at 0.
-        var stillLength = item.DurationSeconds > 0 ? Math.Max(0.1, item.DurationSeconds * 0.15) : 0;
+        var stillSeconds = item.DurationSeconds > 0 ? Math.Max(0.1, item.DurationSeconds * 0.15) : 0;
 
         // A prepared SRT shows the real output, so it wins over the source and the sample text.
         if (FirstCue(new BatchOutputResolver(style, OutputFolder).PreparedSrtPath(item, mode), null) is { } prepared)
@@ -1532,7 +1532,7 @@ public sealed partial class BatchSubtitleManager
         return new PreviewText(
             BatchChoices.IsTwoLine(mode) ? mode == SubtitleExportMode.Bilingual ? $"{BatchStylePreview.SampleCueText}\nThis line shows the second row" : $"This line shows the second row\n{BatchStylePreview.SampleCueText}" : BatchStylePreview.SampleCueText,
             true,
-            Loc.L("文字为示例，字号、位置、字体和描边与成品一致。"), stillLength, true);
+            Loc.L("文字为示例，字号、位置、字体和描边与成品一致。"), stillSeconds, true);
     }
 
     /// <summary>读不了、解析失败或没有非空字幕时返回 null。</summary>
@@ -1541,7 +1541,7 @@ public sealed partial class BatchSubtitleManager
         try
         {
             if (!File.Exists(path)) return null;
-            IEnumerable<SrtCue> cues = SrtParser.Parse(SubtitleTextFile.ReadAllText(path).Item1);
+            IEnumerable<SrtCue> cues = SrtParser.Parse(SubtitleTextFile.ReadAllText(path).Text);
             if (maxChars is int max) cues = cues.SelectMany(c => SentenceSplitter.ForceSplitByLength(c, max));
             // 跳过空白句。
             foreach (var cue in cues)
@@ -1607,11 +1607,11 @@ public sealed partial class BatchSubtitleManager
     /// <summary>按给定样式把一帧画面和字幕合成出来，给样式面板实时预览。</summary>
     public async Task<LivePreviewResult> RenderLivePreviewAsync(string? focusKey, VideoOrientation orientation, BatchStyle style, CancellationToken ct = default)
     {
-        var stacking = items.Where(i => selected.Contains(i.Key) && i.EffectiveOrientation == orientation && i.Media is { HasVideo: true }).ToList();
+        var candidates = items.Where(i => selected.Contains(i.Key) && i.EffectiveOrientation == orientation && i.Media is { HasVideo: true }).ToList();
         var focused = focusKey is { } key ? items.FirstOrDefault(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase)) : null;
         // With no focus key, an item that has a sidecar or prepared subtitle is chosen before any
         // other selected item.
-        focused ??= stacking.FirstOrDefault(i => i.SiblingSrt != null || File.Exists(new BatchOutputResolver(style, OutputFolder).PreparedSrtPath(i, style.EffectiveMode))) ?? stacking.FirstOrDefault();
+        focused ??= candidates.FirstOrDefault(i => i.SiblingSrt != null || File.Exists(new BatchOutputResolver(style, OutputFolder).PreparedSrtPath(i, style.EffectiveMode))) ?? candidates.FirstOrDefault();
         var item = focused;
         if (item?.Media is not { HasVideo: true }) item = null;
         var font = FontFor(style) ?? throw new InvalidOperationException(Loc.L("找不到字幕字体"));

@@ -117,10 +117,10 @@ public sealed class ElevenLabsTranscriber
                     // the split points cannot drop the tail. The Math.Min below clamps the recorded length
                     // back to the real remainder.
                     double pieceLen = i == n - 1 ? duration - start + 1 : len;   // 最后一段补到末尾
-                    var fail2 = await EncodeAsync(["-ss", Seconds(start), "-i", audio, "-t", Seconds(pieceLen)], piece, ct)
+                    var pieceFailed = await EncodeAsync(["-ss", Seconds(start), "-i", audio, "-t", Seconds(pieceLen)], piece, ct)
                         .ConfigureAwait(false);
                     if (ct.IsCancellationRequested) return new TranscribeOutcome.Cancelled();
-                    if (fail2 is not null) return fail2;
+                    if (pieceFailed is not null) return pieceFailed;
                     chunks.Add((piece, start, Math.Min(pieceLen, duration - start)));
                 }
             }
@@ -150,13 +150,13 @@ public sealed class ElevenLabsTranscriber
                 var parsed = result.Parsed!;
                 // The language tag is normalized before it is used, because Normalize only
                 // converts script when the tag is exactly "zh" or "yue".
-                string language_ = ElevenLabsResponse.NormalizeLanguage(parsed.Language);
+                string pieceLanguage = ElevenLabsResponse.NormalizeLanguage(parsed.Language);
                 // The first piece's language is the one reported for the whole video. Each segment
                 // still keeps its own piece's language.
-                detected ??= language_;
+                detected ??= pieceLanguage;
 
                 // Scribe 给的就是精确到词的时间戳，直接按这一段在视频里的起点平移。
-                segments.AddRange(ElevenLabsResponse.ToSegments(parsed.Words, offset, language_));
+                segments.AddRange(ElevenLabsResponse.ToSegments(parsed.Words, offset, pieceLanguage));
             }
 
             // ElevenLabs 按输入语言原样写，这里按 ZhVariant 统一简繁，去掉空段。
@@ -205,9 +205,9 @@ public sealed class ElevenLabsTranscriber
             content.Add(new StringContent("false"), "diarize");
             // When the fraction reaches 1 the phase switches to "transcribing", since the server
             // is working from then until the response arrives.
-            var wav = new UploadContent(file, f => { uploaded(f); if (f >= 1) uploadDone(); });
-            wav.Headers.ContentType = new MediaTypeHeaderValue("audio/ogg");
-            content.Add(wav, "file", "audio.ogg");
+            var audioContent = new UploadContent(file, f => { uploaded(f); if (f >= 1) uploadDone(); });
+            audioContent.Headers.ContentType = new MediaTypeHeaderValue("audio/ogg");
+            content.Add(audioContent, "file", "audio.ogg");
 
             using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = content };
             // Only surrounding whitespace is trimmed from the key. A key that is whitespace only
@@ -251,8 +251,8 @@ public sealed class ElevenLabsTranscriber
                 // response to read it from.
                 if (attempt < RetryDelays.Count)
                 {
-                    var failed = await WaitAsync(RetryDelays[attempt], ct).ConfigureAwait(false);
-                    if (failed is not null) return failed;
+                    var cancelled = await WaitAsync(RetryDelays[attempt], ct).ConfigureAwait(false);
+                    if (cancelled is not null) return cancelled;
                     attempt++;
                     continue;
                 }

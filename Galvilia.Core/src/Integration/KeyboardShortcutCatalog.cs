@@ -97,16 +97,16 @@ public static class KeyboardShortcutCatalog
 
             // Every key but the last counts as a modifier. For ["↑", "↓"], "↑" is read as a
             // modifier, is not one of the three accepted names, and the row gets no signature.
-            var normalizedModifiers = keys.Take(keys.Count - 1).ToList();
+            var givenModifiers = keys.Take(keys.Count - 1).ToList();
             // The match is exact and case-sensitive, so "ctrl" or "Control" here also yields null.
             // FromWpf maps "Control" to "Ctrl" before calling this.
-            if (normalizedModifiers.Any(m => !ModifierOrder.Contains(m)))
+            if (givenModifiers.Any(m => !ModifierOrder.Contains(m)))
                 return null;
 
             // Order comes from ModifierOrder, not from input order, and repeated modifiers
             // collapse. For example, ["Shift", "Ctrl", "Z"] and ["Ctrl", "Shift", "Shift", "Z"]
             // both give "Ctrl+Shift+Z".
-            var modifiers = ModifierOrder.Where(normalizedModifiers.Contains).ToList();
+            var modifiers = ModifierOrder.Where(givenModifiers.Contains).ToList();
             // Uppercased so "a" and "A" match. This also turns "Delete" into "DELETE", which is
             // why the check below compares against the uppercase form.
             var key = keys[^1].ToUpperInvariant();

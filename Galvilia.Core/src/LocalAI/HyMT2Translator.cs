@@ -105,8 +105,8 @@ public sealed class HyMT2Translator
             {
                 // This runs after every group has finished, because the cleanup compares each
                 // result with its own source line.
-                var (cleaned, was) = HyMT2Prompt.StripCarriedPunctuation(texts[i], result[i]);
-                if (was) { result[i] = cleaned; stripped++; }
+                var (cleaned, changed) = HyMT2Prompt.StripCarriedPunctuation(texts[i], result[i]);
+                if (changed) { result[i] = cleaned; stripped++; }
             }
 
             Log?.Invoke($"Hy-MT2 {texts.Count} lines -> {groups.Count} groups (merged {merged} / re-split {reSplit} / failed {failed})"

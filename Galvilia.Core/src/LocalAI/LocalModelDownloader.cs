@@ -186,16 +186,16 @@ public sealed class LocalModelDownloader {
 				if (bytesUntrusted) {
 					TryDelete(partial);
 					progress.ResetCurrentFile();
-					var blame = issue.Kind == LocalDownloadIssueKind.SizeMismatch && source is { } sizeTo ? new List<LocalModelSource> { sizeTo } : new List<LocalModelSource>(contributors);
+					var blame = issue.Kind == LocalDownloadIssueKind.SizeMismatch && source is { } mismatchedSource ? new List<LocalModelSource> { mismatchedSource } : new List<LocalModelSource>(contributors);
 					foreach (var b in blame) {
 						excluded.Add(b);
 						failures[b] = new LocalSourceFailure(b, issue, detail);
 					}
 					contributors.Clear();
-				} else if (source is { } to) {
-					failures[to] = new LocalSourceFailure(to, issue, detail);
+				} else if (source is { } failedSource) {
+					failures[failedSource] = new LocalSourceFailure(failedSource, issue, detail);
 					if (!retryable)
-						excluded.Add(to);
+						excluded.Add(failedSource);
 				}
 				if (Sources.All(excluded.Contains))
 					throw Combined(failures, e);

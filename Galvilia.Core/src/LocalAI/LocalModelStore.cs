@@ -167,8 +167,8 @@ public sealed class LocalModelStore
             // Only a LocalModelDownloadException carries text meant for the person. Any other
             // exception gets the fixed localized retry message, and its full detail goes only to
             // the log.
-            var message = error is LocalModelDownloadException transport
-                ? transport.Issue.Message
+            var message = error is LocalModelDownloadException downloadError
+                ? downloadError.Issue.Message
                 : Galvilia.Core.Localization.Loc.L("下载没能完成，请点「重试」。");
             Log?.Invoke($"model {LocalModels.Key(id)}: download failed: {error}");
             lock (gate) errors[id] = message;

@@ -71,9 +71,9 @@ public static class LocalModels
         // Trust the remembered model only when it is both supported on this machine and fully
         // downloaded; the checks run together so a remembered Large v3 on a low-memory machine is
         // never returned.
-        if (ForTranscribeModel(rememberedModel) is { } reAppend && available.Contains(reAppend) && IsDownloaded(reAppend))
+        if (ForTranscribeModel(rememberedModel) is { } rememberedReady && available.Contains(rememberedReady) && IsDownloaded(rememberedReady))
         {
-            return reAppend;
+            return rememberedReady;
         }
         // Next, the first supported model in TranscriptionModels order that is already downloaded,
         // so Turbo wins when several are installed.

@@ -177,9 +177,9 @@ public static class BatchPrecheck
         {
             // This matches the row badge by its localized text, so the wording here and in
             // ForRemux must stay the same string.
-            var noneSave = rows.Count(r => r.IsEnqueueable && r.Badges.Any(b => b.Text == Loc.L("输出跟源一致")));
-            if (noneSave > 0)
-                head += Loc.Lf("\n其中 {0} 个与源封装相同且所有轨都保留，输出内容跟源文件一致", noneSave);
+            var identicalCopies = rows.Count(r => r.IsEnqueueable && r.Badges.Any(b => b.Text == Loc.L("输出跟源一致")));
+            if (identicalCopies > 0)
+                head += Loc.Lf("\n其中 {0} 个与源封装相同且所有轨都保留，输出内容跟源文件一致", identicalCopies);
         }
 
         string? failed = null;

@@ -18,9 +18,9 @@ public static class ExternalFfmpeg
         var found = new List<string>();
         // Entries are split on the platform separator with blanks dropped and each one trimmed; an
         // unset PATH yields no candidates.
-        var seen = (pathVariable ?? Environment.GetEnvironmentVariable("PATH") ?? "").Split(
+        var entries = (pathVariable ?? Environment.GetEnvironmentVariable("PATH") ?? "").Split(
             System.IO.Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (var dir in seen)
+        foreach (var dir in entries)
         {
             string full;
             // Quotes around an entry are stripped. Any entry that GetFullPath rejects is skipped

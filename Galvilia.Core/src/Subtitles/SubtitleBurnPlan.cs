@@ -171,9 +171,9 @@ public sealed record SubtitleBurnPlan(int OutputHeight, bool Scales, int VideoKb
         // Image watermark: the scaled, rotated and subtitled chain becomes the base, the image is
         // overlaid onto it, and the timestamp reset runs after the overlay. Positions use the
         // rotated frame size.
-        var (padW, padH) = FrameSize(source, job);
-        string watermark = image.ImageFilter(padW);
-        string overlay = $"overlay={image.OverlayPosition(padW, padH)}"
+        var (frameW, frameH) = FrameSize(source, job);
+        string watermark = image.ImageFilter(frameW);
+        string overlay = $"overlay={image.OverlayPosition(frameW, frameH)}"
                        + ((timestamps is not null ? "," + timestamps : "") + "[v]");
         return (
             $"[0:V:0]{string.Join(',', prefix)}[base];[1:v]{watermark}[wm];[base][wm]{overlay}",

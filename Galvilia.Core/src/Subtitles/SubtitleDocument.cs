@@ -1087,8 +1087,8 @@ public sealed class SubtitleDocument
 
     private AssCue ToAssCue(SubtitleCue cue, SubtitleExportMode mode)
     {
-        var (current, near) = SubtitleExportModes.DisplayLines(cue, mode, Punctuation);
-        return new AssCue(cue.Start, cue.End, current, near);
+        var (primary, secondary) = SubtitleExportModes.DisplayLines(cue, mode, Punctuation);
+        return new AssCue(cue.Start, cue.End, primary, secondary);
     }
 
     public IReadOnlyList<AssCue> AssCues(SubtitleExportMode mode) =>

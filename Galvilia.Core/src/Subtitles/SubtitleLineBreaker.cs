@@ -86,13 +86,13 @@ public static class SubtitleLineBreaker
                 // with one, the mark stays on an over-wide row instead.
                 if (last > 0 && nonSpace >= 2)
                 {
-                    var bring = line[last];
+                    var carried = line[last];
                     // Cuts from the carried token to the end, which also drops spaces that
                     // followed it.
                     line.RemoveRange(last, line.Count - last);
                     TrimTrailingSpaces();
                     Flush();
-                    line.Add(bring);
+                    line.Add(carried);
                     line.Add(token);
                 }
                 else
@@ -104,13 +104,13 @@ public static class SubtitleLineBreaker
                 continue;
             }
 
-            Token? bring2 = null;
+            Token? carriedOpener = null;
             var lastToken = line.Count > 0 ? line[^1] : default;
             // An opening bracket or quote at the row's end moves down with the token that follows
             // it. The Count > 1 check keeps a row that holds only the bracket from being emptied.
             if (line.Count > 1 && !lastToken.IsSpace && NoBreakAfter.Contains(lastToken.Text, StringComparison.Ordinal))
             {
-                bring2 = lastToken;
+                carriedOpener = lastToken;
                 line.RemoveAt(line.Count - 1);
                 TrimTrailingSpaces();
             }
@@ -118,12 +118,12 @@ public static class SubtitleLineBreaker
             // 超宽的单词换到新行后同样要按字符切开。
             if (!token.IsCjk && measure(token.Text) > maxWidth)
             {
-                var pieces = HardSplit((bring2?.Text ?? "") + token.Text, maxWidth, measure).ToList();
+                var pieces = HardSplit((carriedOpener?.Text ?? "") + token.Text, maxWidth, measure).ToList();
                 for (var i = 0; i < pieces.Count - 1; i++) lines.Add(pieces[i]);
                 line.Add(new Token(pieces[^1], IsSpace: false, IsCjk: false, NoBreakBefore: false));
                 continue;
             }
-            if (bring2 is { } b) line.Add(b);
+            if (carriedOpener is { } b) line.Add(b);
             line.Add(token);
         }
 

@@ -311,27 +311,27 @@ public sealed class DeepLDocumentTranslator {
         if (!text.Contains(' '))
             return text;
         var e = CueText.Elements(text);
-        var sb = new List<string>(e.Length);
+        var kept = new List<string>(e.Length);
         var i = 0;
         while (i < e.Length) {
             if (e[i] == " ") {
                 var j = i;
                 while (j < e.Length && e[j] == " ") j++;
-                // sb holds only the elements kept so far, so a run of spaces is judged by the
+                // kept holds only the elements kept so far, so a run of spaces is judged by the
                 // elements on either side of the whole run. An end of the string on either side
                 // keeps the spaces.
-                var prevCjk = sb.Count > 0 && IsCjk(sb[^1]);
+                var prevCjk = kept.Count > 0 && IsCjk(kept[^1]);
                 var nextCjk = j < e.Length && IsCjk(e[j]);
                 if (!(prevCjk && nextCjk)) {
                     for (var k = i; k < j; k++)
-                        sb.Add(e[k]);
+                        kept.Add(e[k]);
                 }
                 i = j;
             } else {
-                sb.Add(e[i++]);
+                kept.Add(e[i++]);
             }
         }
-        return string.Concat(sb);
+        return string.Concat(kept);
     }
 
     /// <summary>True for a CJK ideograph/syllabary element (one grapheme from <see cref="CueText.Elements"/>).</summary>
@@ -471,18 +471,18 @@ public sealed class DeepLDocumentTranslator {
                 b.Add(k);
                 continue;
             }
-            var ws = string.IsNullOrWhiteSpace(p);
-            var wt = string.IsNullOrWhiteSpace(c);
+            var spaceP = string.IsNullOrWhiteSpace(p);
+            var spaceC = string.IsNullOrWhiteSpace(c);
             // A change between whitespace and non-whitespace is always a boundary. Inside a run of
             // non-space elements, a boundary is added only where word and non-word characters
             // meet, so "don't" is never split.
-            if (ws != wt) { // existing whitespace separators anchor cuts
+            if (spaceP != spaceC) { // existing whitespace separators anchor cuts
                 b.Add(k);
                 continue;
             }
             var wordP = IsWordChar(p);
             var wordC = IsWordChar(c);
-            if (!ws && wordP != wordC)
+            if (!spaceP && wordP != wordC)
                 b.Add(k);
         }
         return b;

@@ -172,11 +172,11 @@ public sealed class SubtitleTranslationRunner
                 return result;
             }
 
-            var offset = result.CacheHits > 0 && progress != null
+            var offsetProgress = result.CacheHits > 0 && progress != null
                 ? new OffsetProgress(progress, result.CacheHits)
                 : progress;
 
-            var doc = await _documentTranslator.TranslateAsync(misses, request.TargetLanguageName, request.Credentials, offset, ct, missStarts)
+            var doc = await _documentTranslator.TranslateAsync(misses, request.TargetLanguageName, request.Credentials, offsetProgress, ct, missStarts)
                 .ConfigureAwait(false);
             if (ct.IsCancellationRequested)
             {
@@ -205,7 +205,7 @@ public sealed class SubtitleTranslationRunner
                     request.Provider,
                     request.TargetLanguageName,
                     request.Credentials,
-                    offset,
+                    offsetProgress,
                     ct).ConfigureAwait(false);
 
                 result.ToppedUp = topup.Translated.Count;
@@ -221,7 +221,7 @@ public sealed class SubtitleTranslationRunner
                 request.Provider,
                 request.TargetLanguageName,
                 request.Credentials,
-                offset,
+                offsetProgress,
                 ct).ConfigureAwait(false);
             Merge(result, fallback, byId);
             return result;

@@ -919,7 +919,7 @@ public sealed class WatchFolderManager : IDisposable
         }
 
         string inbox;
-        string[][] sourceAncestors;
+        string[][] excludedDirs;
         lock (gate)
         {
             if (gen != generation || !isActive)
@@ -929,17 +929,16 @@ public sealed class WatchFolderManager : IDisposable
             // If the processed or output directory lies under the inbox, listing
             // the inbox would otherwise feed their files straight back into the
             // next pass.
-            var excluded = new List<string[]>();
-            excluded.AddRange(new[] { processedPath, outputPath }
+            excludedDirs = new[] { processedPath, outputPath }
                 .Select(p => p is null ? null : WatchPathRules.CanonicalComponents(p))
-                .OfType<string[]>());
-            sourceAncestors = excluded.ToArray();
+                .OfType<string[]>()
+                .ToArray();
         }
 
         // Enumerate outside the lock: directories can be large, and the probe
         // dispatcher needs the same lock to release completed jobs.
         var found = new List<(string Path, long Size, DateTime Modified)>();
-        Enumerate(new DirectoryInfo(inbox), sourceAncestors, found);
+        Enumerate(new DirectoryInfo(inbox), excludedDirs, found);
 
         var now = services.Now();
         int newlySeen = 0;
@@ -1431,11 +1430,11 @@ public sealed class WatchFolderManager : IDisposable
             return;
         }
 
-        string? processedP;
+        string? processedDir;
         string? workspace;
         lock (gate)
         {
-            processedP = processedPath;
+            processedDir = processedPath;
             workspace = config.WorkspacePath;
         }
 
@@ -1447,7 +1446,7 @@ public sealed class WatchFolderManager : IDisposable
             return;
         }
 
-        if (processedP is null || !Directory.Exists(processedP))
+        if (processedDir is null || !Directory.Exists(processedDir))
         {
             AddActivity(fileName, LocText.L("找不到「已处理」文件夹，原始文件保留原地"), isFailure: true);
             return;
@@ -1455,11 +1454,11 @@ public sealed class WatchFolderManager : IDisposable
 
         // inbox/sub/a.mp4 → processed/sub/a.mp4
         var relativeDir = WatchPathRules.RelativeDirectoryComponents(record.SourcePath, record.InboxPath!);
-        var moveDir = processedP;
+        var moveDir = processedDir;
         if (relativeDir is not null)
-            moveDir = relativeDir.Aggregate(processedP, Path.Combine);
+            moveDir = relativeDir.Aggregate(processedDir, Path.Combine);
         else
-            AddActivity(fileName, LocText.Lf("原始文件移到「{0}」根目录", Path.GetFileName(processedP)));
+            AddActivity(fileName, LocText.Lf("原始文件移到「{0}」根目录", Path.GetFileName(processedDir)));
 
         // The destination must not be the source's own directory, or the move
         // does nothing and a rescan can pick the file up again.
@@ -1485,7 +1484,7 @@ public sealed class WatchFolderManager : IDisposable
         catch (Exception ex)
         {
             Log("create " + moveDir + " failed: " + ex.Message);
-            AddActivity(fileName, LocText.Lf("无法在「{0}」创建子文件夹，原始文件保留原地", Path.GetFileName(processedP)), isFailure: true);
+            AddActivity(fileName, LocText.Lf("无法在「{0}」创建子文件夹，原始文件保留原地", Path.GetFileName(processedDir)), isFailure: true);
             return;
         }
 
@@ -1499,7 +1498,7 @@ public sealed class WatchFolderManager : IDisposable
         Log("moved source " + record.SourcePath + " -> " + destination);
         AddActivity(
             fileName,
-            LocText.Lf("原始文件已移到「{0}\\{1}」", Path.GetFileName(processedP), Path.GetRelativePath(processedP!, destination))
+            LocText.Lf("原始文件已移到「{0}\\{1}」", Path.GetFileName(processedDir), Path.GetRelativePath(processedDir!, destination))
         );
     }
 
