@@ -113,8 +113,8 @@ public static class CliHost
     private static void EnsureConsole()
     {
         // A zero handle or INVALID_HANDLE_VALUE (-1) both mean no stream is attached.
-        var hasOut = GetStdHandle(StdOutput) is var h1 && h1 != IntPtr.Zero && h1 != new IntPtr(-1);
-        var hasErr = GetStdHandle(StdError) is var h2 && h2 != IntPtr.Zero && h2 != new IntPtr(-1);
+        var hasOut = GetStdHandle(StdOutput) is var outHandle && outHandle != IntPtr.Zero && outHandle != new IntPtr(-1);
+        var hasErr = GetStdHandle(StdError) is var errHandle && errHandle != IntPtr.Zero && errHandle != new IntPtr(-1);
         if (hasOut && hasErr) return; // 输出被接走了（管道 / 重定向）：保持安静，什么也别弄
         // Without a parent console, for example when launched from Explorer, output is simply
         // dropped.

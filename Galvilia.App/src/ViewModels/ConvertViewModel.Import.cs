@@ -62,14 +62,14 @@ public partial class ConvertViewModel : LocalizedObservable
             {
                 foreach (var folder in folders)
                 {
-                    var paths_ = MediaFolderScanner.CollectMediaPaths(folder, MediaFolderScanner.ReadableExtensions, include, cts.Token);
+                    var folderPaths = MediaFolderScanner.CollectMediaPaths(folder, MediaFolderScanner.ReadableExtensions, include, cts.Token);
                     // Stops between folders as soon as a newer drop cancels this scan.
                     if (cts.IsCancellationRequested) return;
 
                     // A null result means the folder couldn't be read, which is different from an
                     // empty list meaning nothing was found.
-                    if (paths_ is null) unreadable.Add(Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
-                    else found.AddRange(paths_);
+                    if (folderPaths is null) unreadable.Add(Path.GetFileName(Path.TrimEndingDirectorySeparator(folder)));
+                    else found.AddRange(folderPaths);
                 }
             });
         }

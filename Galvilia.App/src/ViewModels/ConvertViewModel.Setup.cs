@@ -292,8 +292,8 @@ public partial class ConvertViewModel : LocalizedObservable
         applyingSettings = true;
         try
         {
-            // With several files there is no single file default to follow, so FileDefault turns
-            // into KeepAll.
+            // With several files there is no single file whose tracks were picked, so Custom turns
+            // into All.
             RemuxAudioPolicy = IsMulti && s.RemuxAudioPolicy == RemuxAudioPolicy.Custom
                 ? RemuxAudioPolicy.All : s.RemuxAudioPolicy;
             RemuxContainer = s.RemuxContainer;

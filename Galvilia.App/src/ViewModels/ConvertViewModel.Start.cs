@@ -133,11 +133,9 @@ public partial class ConvertViewModel : LocalizedObservable
             ExplicitAudioChoices.Clear();
             foreach (var track in AudioTracks)
             {
-                // A per-iteration copy for the lambda, which reads the label lazily.
-                var choice = track;
                 // The label is a closure, so it follows a culture change while the index stays the
                 // identity.
-                ExplicitAudioChoices.Add(new Choice<int>(choice.Stream.Index, () => choice.Label));
+                ExplicitAudioChoices.Add(new Choice<int>(track.Stream.Index, () => track.Label));
             }
             EnsureExplicitAudio();
             ClampAudioFormat();
@@ -448,11 +446,10 @@ public partial class ConvertViewModel : LocalizedObservable
                 return;
             }
 
-        var mode = SelectedMode;
+        var batchMode = SelectedMode;   // the snapshot the closure captures
         var readyCount = readyItems.Count;
         // Skipped counts every selected row that was not enqueued, including rows without info.
         var skipped = selected.Count - readyItems.Count;
-        var batchMode = mode;   // the snapshot the closure captures
         ShowEnqueued(LocText.Of(() => BatchPrecheck.EnqueuedMessage(batchMode, readyCount, skipped, null)));
         AppLog.Write("queue", $"batch enqueue {readyItems.Count} / {selected.Count} mode={SelectedMode} container={RemuxContainer}");
     }

@@ -38,7 +38,7 @@ public partial class ConvertViewModel
     /// Every property here depends on the item count, so any add, remove or reset must re-raise all
     /// of them.
     /// </summary>
-    private void OnItemsChanged(object? a, NotifyCollectionChangedEventArgs b)
+    private void OnItemsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         OnPropertyChanged(nameof(HasItems));
         OnPropertyChanged(nameof(ShowConvertEmpty));
@@ -47,10 +47,10 @@ public partial class ConvertViewModel
         OnPropertyChanged(nameof(SidebarHeader));
     }
 
-    private void OnQueuePropertyChanged(object? a, PropertyChangedEventArgs b) =>
+    private void OnQueuePropertyChanged(object? sender, PropertyChangedEventArgs e) =>
         RefreshQueueBindings();
 
-    private void OnQueueCollectionChanged(object? a, NotifyCollectionChangedEventArgs b) =>
+    private void OnQueueCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
         RefreshQueueBindings();
 
     private void OnQueueJobCompleted(QueueJob job)

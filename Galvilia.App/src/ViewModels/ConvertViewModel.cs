@@ -65,7 +65,7 @@ public partial class ConvertViewModel : LocalizedObservable
     public IReadOnlyList<Choice<int>> Resolutions { get; }
     public IReadOnlyList<Choice<ReencodeTargetMode>> TargetModes { get; }
     /// <summary>
-    /// Picking an audio track by index only makes sense for one file, so ByIndex is hidden in batch
+    /// Picking an audio track by index only makes sense for one file, so Explicit is hidden in batch
     /// mode, matching ShowExplicitAudio.
     /// </summary>
     public IReadOnlyList<Choice<AudioPick>> AudioPicks

@@ -41,7 +41,7 @@ public partial class SubtitleViewModel
             OverwritePrompt = false,
         };
         // Starts the dialog next to the video only when that folder still exists.
-        if (VideoPath is { } videoDir && Path.GetDirectoryName(videoDir) is { Length: > 0 } dir && Directory.Exists(dir))
+        if (VideoPath is { } videoFile && Path.GetDirectoryName(videoFile) is { Length: > 0 } dir && Directory.Exists(dir))
             dialog.InitialDirectory = dir;
         if (dialog.ShowDialog() != true) return;
 

@@ -41,7 +41,7 @@ public partial class SubtitleViewModel
             AddExtension = true,
             OverwritePrompt = false, // we pick a free name ourselves (SubtitleFileWriter), never overwrite
         };
-        if (VideoPath is { } videoDir && Path.GetDirectoryName(videoDir) is { Length: > 0 } dir && Directory.Exists(dir))
+        if (VideoPath is { } videoFile && Path.GetDirectoryName(videoFile) is { Length: > 0 } dir && Directory.Exists(dir))
             dialog.InitialDirectory = dir;
         if (dialog.ShowDialog() != true)
             return;
@@ -53,9 +53,8 @@ public partial class SubtitleViewModel
             // case is not reported as a rename.
             var renamed = !string.Equals(path, dialog.FileName, StringComparison.OrdinalIgnoreCase);
             AppLog.Write("subtitles", $"exported {mode} {ext} -> {path}{(renamed ? " (renamed, not overwriting)" : "")}");
-            var detail = LocText.Lf("已导出：{0}", Path.GetFileName(path))
-                + (renamed ? LocText.L("（同名文件已存在，未覆盖，改名保存）") : LocText.Fixed("")) + LocText.Lf(" · {0} 条", doc.Cues.Count);
-            SetNotice(NoticeKind.Info, detail);
+            SetNotice(NoticeKind.Info, LocText.Lf("已导出：{0}", Path.GetFileName(path))
+                + (renamed ? LocText.L("（同名文件已存在，未覆盖，改名保存）") : LocText.Fixed("")) + LocText.Lf(" · {0} 条", doc.Cues.Count));
             LastExportedPath = path;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

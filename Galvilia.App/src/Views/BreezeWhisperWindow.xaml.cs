@@ -63,7 +63,7 @@ public partial class BreezeWhisperWindow : Window
         StartButton.Visibility = panel == OptionsPanel ? Visibility.Visible : Visibility.Collapsed;
         // Done appears only where the flow has ended: guidance or result. Cancel appears
         // everywhere else.
-        DoneButton.Visibility = panel is System.Windows.Controls.StackPanel sp && (sp == GuidancePanel || sp == ResultPanel)
+        DoneButton.Visibility = panel == GuidancePanel || panel == ResultPanel
             ? Visibility.Visible : Visibility.Collapsed;
         CancelButton.Visibility = panel == GuidancePanel || panel == ResultPanel
             ? Visibility.Collapsed : Visibility.Visible;

@@ -77,10 +77,10 @@ public partial class LiveTranscriptWindow : Window
         instance.Show();
         // Handle is the transcript window's own handle, and it is non-zero only once Show has
         // created it.
-        var ownerHandle = new WindowInteropHelper(instance).Handle;
-        if (ownerHandle != IntPtr.Zero)
+        var handle = new WindowInteropHelper(instance).Handle;
+        if (handle != IntPtr.Zero)
         {
-            EnableWindow(ownerHandle, true);
+            EnableWindow(handle, true);
         }
         if (instance.WindowState == WindowState.Minimized)
         {

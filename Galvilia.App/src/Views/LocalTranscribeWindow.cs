@@ -21,7 +21,7 @@ public partial class LocalTranscribeWindow : Window
 
     private CancellationTokenSource? cts;
     private bool running;
-    private bool firstShow;
+    private bool startOnCloud;
     private bool cloudRun;
 
     /// <summary>Whether the engine combo's selected entry is the cloud option.</summary>
@@ -65,7 +65,7 @@ public partial class LocalTranscribeWindow : Window
         ElevenLabsService.KeyChanged += OnCloudKeyChanged;
         Closed += (_, _) => ElevenLabsService.KeyChanged -= OnCloudKeyChanged;
 
-        firstShow = BreezeWhisperService.RememberedChoice()?.Model == "elevenlabs-scribe_v2";
+        startOnCloud = BreezeWhisperService.RememberedChoice()?.Model == "elevenlabs-scribe_v2";
         ShowOptions();
     }
 
@@ -92,10 +92,10 @@ public partial class LocalTranscribeWindow : Window
     private void ShowOptions()
     {
         // Read before the items are cleared, since clearing drops the selection and IsCloud would
-        // then be false. firstShow only counts once, so later returns to the picker follow the
+        // then be false. startOnCloud only counts once, so later returns to the picker follow the
         // current selection.
-        var preferCloud = IsCloud || firstShow;
-        firstShow = false;
+        var preferCloud = IsCloud || startOnCloud;
+        startOnCloud = false;
 
         // Taken before Clear for the same reason; on the first call nothing is selected yet, so
         // the remembered model is used.

@@ -333,10 +333,10 @@ public partial class PreviewPlayer
         if (height <= 0 || width <= 0) return;
 
         // Centre the displayed video within the fitted box.
-        var (left, top, centreXOffset, centreYOffset, displayWidth, displayHeight) = PreviewTransform.Fit(width, height, VideoAspect, rotation);
-        double centreX = left + centreXOffset / 2.0, centreY = top + centreYOffset / 2.0;
-        videoRect = new(centreX - displayWidth / 2.0, centreY - displayHeight / 2.0,
-            displayWidth, displayHeight);
+        var (left, top, fitWidth, fitHeight, nativeWidth, nativeHeight) = PreviewTransform.Fit(width, height, VideoAspect, rotation);
+        double centreX = left + fitWidth / 2.0, centreY = top + fitHeight / 2.0;
+        videoRect = new(centreX - nativeWidth / 2.0, centreY - nativeHeight / 2.0,
+            nativeWidth, nativeHeight);
         try { dpiScale = VisualTreeHelper.GetDpi(OverlayRoot).DpiScaleX; }
         catch (Exception) { dpiScale = 1; }
 
@@ -360,8 +360,8 @@ public partial class PreviewPlayer
 
         // Map the point back through the rotation around the video centre.
         Point center = new(videoRect.X + videoRect.Width / 2.0, videoRect.Y + videoRect.Height / 2.0);
-        var (dragX, dragY) = PreviewTransform.ScreenToContent(p.X - center.X, p.Y - center.Y, rotation);
-        p = new Point(center.X + dragX, center.Y + dragY);
+        var (contentX, contentY) = PreviewTransform.ScreenToContent(p.X - center.X, p.Y - center.Y, rotation);
+        p = new Point(center.X + contentX, center.Y + contentY);
 
         // Raster pixels are mapped to DIPs. Right and Bottom are inclusive, hence +1, and 6 DIPs
         // of slack are added on each side. For example, a raster 1920 wide shown 960 wide gives sx
@@ -405,11 +405,11 @@ public partial class PreviewPlayer
         if (videoRect.Height <= 0) return;
 
         // Live feedback along the content's vertical axis.
-        double tinyDelta = PreviewTransform.ScreenToContent(p.X - dragStart.X, p.Y - dragStart.Y, rotation).Item2;
-        ApplyImageTransform(tinyDelta);
+        double contentDy = PreviewTransform.ScreenToContent(p.X - dragStart.X, p.Y - dragStart.Y, rotation).Item2;
+        ApplyImageTransform(contentDy);
 
         // Report the drag as a fraction of the video height, upward positive.
-        PositionDragDelta?.Invoke(-tinyDelta / videoRect.Height);
+        PositionDragDelta?.Invoke(-contentDy / videoRect.Height);
     }
 
     void OnOverlayMouseUp(object sender, MouseButtonEventArgs e) { if (draggingSubtitle) EndSubtitleDrag(cancelled: false); }
