@@ -1588,10 +1588,9 @@ public sealed partial class BatchSubtitleManager
                 failure = Loc.L("找不到字幕字体");
             else try
             {
-                var (width, height) = (media.Width, media.Height);
                 // The cue runs from 0 to StillCueEnd so it covers whatever time the frame is taken
                 // at.
-                var ass = BuildBurnAss([new SrtCue(0, StillCueEnd, text.Text)], width, height, style.LayoutFor(orientation), style.EffectiveMode, font, style.Emphasis);
+                var ass = BuildBurnAss([new SrtCue(0, StillCueEnd, text.Text)], media.Width, media.Height, style.LayoutFor(orientation), style.EffectiveMode, font, style.Emphasis);
                 png = await BatchStylePreview.ComposeAsync(services.Paths, item.Path, text.TimeSeconds, ass, services.FontsDir, ct);
             }
             catch (OperationCanceledException) { throw; }

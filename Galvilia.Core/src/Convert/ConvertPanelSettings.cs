@@ -71,7 +71,7 @@ public sealed record ConvertPanelSettings
         // The stream index is kept only when the pick is still Explicit after the batch downgrade,
         // and the exclusion set only when the policy is still Custom; otherwise each gets an empty
         // value, so stale selections never reach the preset.
-        var preset = new ConvertPreset
+        return new ConvertPreset
         {
             Id = "panel",
             Name = s.Mode switch { ConvertMode.Remux => L("无损直通"), ConvertMode.AudioOnly => L("只要音频"), _ => ReencodeName(s) },
@@ -83,7 +83,6 @@ public sealed record ConvertPanelSettings
             RemuxExcludedAudio = policy == RemuxAudioPolicy.Custom ? excludedAudio ?? new HashSet<int>() : new HashSet<int>(),
             FastStart = fastStart,
         };
-        return preset;
     }
 
     /// <summary>历史 / 描述用再编码名：<c>{编码} {高度}p · {缩小到/码率/不大于} MB</c>。</summary>

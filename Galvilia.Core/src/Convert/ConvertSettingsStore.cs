@@ -90,10 +90,8 @@ public sealed class ConvertSettingsStore
 
 	public IReadOnlyList<NamedPanelPreset> RemoveCustom(string id)
 	{
-		var list = new List<NamedPanelPreset>();
 		// An unknown id still rebuilds the list and saves, leaving the content unchanged.
-		list.AddRange(CustomPresets.Where(p => p.Id != id));
-		CustomPresets = list;
+		CustomPresets = CustomPresets.Where(p => p.Id != id).ToList();
 		Save();
 		return CustomPresets;
 	}
@@ -186,7 +184,7 @@ public sealed class ConvertSettingsStore
 		{
 			return d;
 		}
-		var s = new ConvertPanelSettings
+		return new ConvertPanelSettings
 		{
 			Mode = Enum<ConvertMode>(o, "mode") ?? d.Mode,
 			RemuxContainer = Str(o, "remuxContainer") ?? d.RemuxContainer,
@@ -200,8 +198,7 @@ public sealed class ConvertSettingsStore
 			AudioPick = Enum<AudioPick>(o, "audioPick") ?? d.AudioPick,
 			AudioOrdinal = Int(o, "audioOrdinal") ?? d.AudioOrdinal,
 			AudioFormat = Enum<AudioExportFormat>(o, "audioFormat") ?? d.AudioFormat,
-		};
-		return s.Normalized();
+		}.Normalized();
 	}
 
 	public static JsonObject WriteSettings(ConvertPanelSettings s) => new()

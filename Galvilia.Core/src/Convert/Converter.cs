@@ -386,11 +386,7 @@ public sealed class Converter
             // The note text is produced again inside the deferred LocText instead of being
             // captured, so it is rendered in whatever language is current when it is read.
             if (CapOvershootNote(req.Preset, outputBytes, enc, estimatedBytes) is not null)
-                notes.Add(LocText.Of(() =>
-                {
-                    var n = CapOvershootNote(req.Preset, outputBytes, enc, estimatedBytes);
-                    return n ?? "";
-                }));
+                notes.Add(LocText.Of(() => CapOvershootNote(req.Preset, outputBytes, enc, estimatedBytes) ?? ""));
             log.AppendLine($"RESULT: ok → {finalPath}");
             return new ConvertOutcome(ConvertStatus.Succeeded, finalPath, null, null, WriteLog(logPath, log), enc?.FfmpegName, notes);
         }
@@ -410,7 +406,7 @@ public sealed class Converter
         catch (MediaProbeException ex) { return LocText.Lf("ffprobe 无法读取输出：{0}\n{1}", ex.Reason, ex.Detail); }
 
         var check = CheckOutput(req, remux, burn, mux, outInfo);
-        return check is null ? null : LocText.Of(() => { var c = CheckOutput(req, remux, burn, mux, outInfo); return c ?? ""; });
+        return check is null ? null : LocText.Of(() => CheckOutput(req, remux, burn, mux, outInfo) ?? "");
     }
 
     private static string? CheckOutput(ConvertRequest req, RemuxPlan? remux, SubtitleBurnPlan? burn, SubtitleMuxPlan? mux, MediaInfo outInfo)

@@ -84,10 +84,9 @@ public static class ProcessRunner
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8,
         };
-        string[] argv = args.ToArray();
         // ArgumentList quotes each element on its own, so file names with spaces or quotes stay
         // single arguments.
-        foreach (string arg in argv) psi.ArgumentList.Add(arg);
+        foreach (string arg in args) psi.ArgumentList.Add(arg);
 
         using Process proc = new()
         {

@@ -58,8 +58,7 @@ public static class SrtParser
         }
         if (cues.Count == 0)
         {
-            Func<string> msg = () => EmptyMessage;
-            throw new SrtParseException(msg,
+            throw new SrtParseException(() => EmptyMessage,
                 Loc.L("没有找到形如「00:00:01,000 --> 00:00:02,000」的时间行，或时间行下面没有文字。") +
                 (skipped.Count > 0 ? "\n" + string.Join('\n', skipped.Take(5)) : ""));
         }

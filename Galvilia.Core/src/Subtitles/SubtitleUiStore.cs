@@ -131,7 +131,7 @@ public sealed class SubtitleUiStore
         {
             // Each width is read independently: a missing or bad entry keeps the current default
             // for that column only, and the others are still restored.
-            SubtitleColumnWidths remembered = new()
+            ColumnWidths = new()
             {
                 Time = ClampMaybe(Num(widths, "time"), ColumnWidths.Time, SubtitleColumnWidths.ClampTime),
                 CharCount = ClampMaybe(Num(widths, "charCount"), ColumnWidths.CharCount, SubtitleColumnWidths.ClampMeta),
@@ -143,8 +143,6 @@ public sealed class SubtitleUiStore
 
                 Action = ClampMaybe(Num(widths, "action"), ColumnWidths.Action, SubtitleColumnWidths.ClampAction),
             };
-
-            ColumnWidths = remembered;
         }
 
         // The density: exactly a known key, or the default (with a note); never a crash.
