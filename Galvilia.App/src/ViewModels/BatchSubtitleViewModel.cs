@@ -1475,7 +1475,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
             MinDurationEnabled = s.MinimumDurationSeconds.HasValue;
             // When the filter is off, the box still shows 8 seconds so the stepper has a starting
             // value. The value is truncated to a whole second.
-            MinDurationSeconds = (int)s.MinimumDurationSeconds.GetValueOrDefault(8d);
+            MinDurationSeconds = (int)s.MinimumDurationSeconds.GetValueOrDefault(BatchStyle.DefaultMinimumDuration);
             LoadLayoutFields(s);
         }
         finally
@@ -1498,7 +1498,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         LayoutPosition = layout.VerticalPosition;
         LayoutLimitChars = layout.MaxCharsPerCue.HasValue;
         // With no limit set, the stepper shows 14 but the limit stays off.
-        LayoutMaxChars = layout.MaxCharsPerCue.GetValueOrDefault(14);
+        LayoutMaxChars = layout.MaxCharsPerCue.GetValueOrDefault(BatchLayout.DefaultMaxChars);
         suppressStyleWrite = previous;
     }
 
@@ -1533,7 +1533,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         {
             FontSize = SubtitleAppearance.ClampFontSize(Math.Round(LayoutFontSize)),
             VerticalPosition = SubtitleAppearance.ClampPosition(Math.Round(LayoutPosition, 3)),
-            MaxCharsPerCue = LayoutLimitChars ? Math.Clamp(LayoutMaxChars, 4, 60) : null,
+            MaxCharsPerCue = LayoutLimitChars ? Math.Clamp(LayoutMaxChars, BatchLayout.MaxCharsMin, BatchLayout.MaxCharsMax) : null,
         };
 
         // Built with a with-expression, so fields not edited here keep their current values in the
@@ -1668,7 +1668,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
         if (LayoutLimitChars)
         {
             // The steppers keep to the same range of 4 to 60 that WriteStyle clamps to.
-            LayoutMaxChars = Math.Max(4, LayoutMaxChars - 1);
+            LayoutMaxChars = Math.Max(BatchLayout.MaxCharsMin, LayoutMaxChars - 1);
         }
     }
 
@@ -1677,7 +1677,7 @@ public sealed partial class BatchSubtitleViewModel : LocalizedObservable
     {
         if (LayoutLimitChars)
         {
-            LayoutMaxChars = Math.Min(60, LayoutMaxChars + 1);
+            LayoutMaxChars = Math.Min(BatchLayout.MaxCharsMax, LayoutMaxChars + 1);
         }
     }
 

@@ -56,7 +56,7 @@ public partial class ConvertViewModel : LocalizedObservable
         ];
 
         // Ordinals run from 1 to 16; the first audio track is 1, not 0.
-        AudioOrdinals = [.. Enumerable.Range(1, 16).Select(
+        AudioOrdinals = [.. Enumerable.Range(1, AudioExtract.MaxOrdinal).Select(
             n => new Choice<int>(n, () => Loc.Lf("第 {0} 条音轨", n)))];
 
         AudioFormats = new ObservableCollection<AudioFormatChoice>(

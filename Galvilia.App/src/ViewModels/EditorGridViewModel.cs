@@ -31,7 +31,7 @@ public sealed partial class PreviewChoice : ObservableObject
 
 public sealed partial class ColumnLayout : ObservableObject
 {
-	public double Number => 32;
+	public double Number => SubtitleCueColumns.Number;
 
 	[ObservableProperty]
 	private double time;
@@ -46,7 +46,7 @@ public sealed partial class ColumnLayout : ObservableObject
 	private double actionInner;
 
 	[ObservableProperty]
-	private double actionSlot = 22;
+	private double actionSlot = SubtitleCueColumns.ActionButton;
 
 	[ObservableProperty]
 	private bool showsMeta = true;
@@ -60,7 +60,7 @@ public sealed partial class ColumnLayout : ObservableObject
 		ActionInner = w.Action - 10;
 		// Slot width is never below 22. Example: an Action width of 150 gives ActionInner 140, and
 		// 140 / 5 floors to 28; an Action width of 100 gives 90 / 5 = 18, so the slot stays at 22.
-		ActionSlot = Math.Max(22, Math.Floor(ActionInner / 5));
+		ActionSlot = Math.Max(SubtitleCueColumns.ActionButton, Math.Floor(ActionInner / SubtitleCueColumns.ActionButtons));
 		ShowsMeta = w.ShowsMetaColumns;
 	}
 }

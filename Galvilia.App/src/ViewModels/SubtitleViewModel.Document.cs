@@ -205,12 +205,12 @@ public partial class SubtitleViewModel : LocalizedObservable
         DisplayModes = [.. SubtitleExportModes.All.Select(m => new Choice<Galvilia.Core.Subtitles.SubtitleExportMode>(m, () => SubtitleExportModes.DisplayName(m)))];
         EmphasisChoices = [.. SubtitleEmphasisStyles.All.Select(s => new Choice<SubtitleEmphasisStyle>(s, () => SubtitleEmphasisStyles.DisplayName(s)))];
         displayMode = Galvilia.Core.Subtitles.SubtitleExportMode.Bilingual;
-        fontSize = 28;
-        verticalPosition = 0.04;
+        fontSize = SubtitleAppearance.FontSizeDefault;
+        verticalPosition = SubtitleAppearance.PositionDefault;
         rowIndex = new Dictionary<Guid, CueRowViewModel>();
         rows = new ObservableCollection<CueRowViewModel>();
         // The threshold box starts at 90 until the document reports its target.
-        thresholdText = 90.ToString();
+        thresholdText = SentenceSplitter.DefaultTargetMaxChars.ToString();
 
         credentialStore = new DpapiCredentialStore(AppPaths.TranslationKeysFile);
         ProviderChoices = [.. TranslationProviders.All.Select(p => new Choice<TranslationProviderId>(p, () => TranslationProviders.DisplayName(p)))];

@@ -94,7 +94,7 @@ public partial class FpsConvertWindow : Window
     {
         if (Factor is not { } factor)
         {
-            ErrorText.Text = Loc.Lf("帧率要填 {0:0} 到 {1:0} 之间的数字", 1d, 240d);
+            ErrorText.Text = Loc.Lf("帧率要填 {0:0} 到 {1:0} 之间的数字", FrameRates.MinFps, FrameRates.MaxFps);
             ErrorText.Visibility = Visibility.Visible;
             return;
         }

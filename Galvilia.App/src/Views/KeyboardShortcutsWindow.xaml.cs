@@ -43,8 +43,8 @@ public partial class KeyboardShortcutsWindow : Window
         var sections = KeyboardShortcutCatalog.Sections;
         // Index 2 is the third catalogue area. With fewer than three areas the right column stays
         // empty.
-        RightColumn.ItemsSource = sections.Where((_, i) => i == 2).ToList();
-        LeftColumn.ItemsSource = sections.Where((_, i) => i != 2).ToList();
+        RightColumn.ItemsSource = sections.Where((_, i) => i == KeyboardShortcutCatalog.SubtitleListSectionIndex).ToList();
+        LeftColumn.ItemsSource = sections.Where((_, i) => i != KeyboardShortcutCatalog.SubtitleListSectionIndex).ToList();
     }
 
     /// Raise the existing window or open a new one owned by the given window when that one is loaded.

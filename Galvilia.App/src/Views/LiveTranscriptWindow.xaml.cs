@@ -107,7 +107,7 @@ public partial class LiveTranscriptWindow : Window
         shown.Add(transcript);
         transcript.Changed += OnChanged;
         // A bounded history of thirty tasks.
-        while (shown.Count > 30)
+        while (shown.Count > LiveTranscript.MaxRecent)
         {
             shown[0].Changed -= OnChanged;
             shown.RemoveAt(0);

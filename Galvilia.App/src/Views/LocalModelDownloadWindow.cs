@@ -135,7 +135,7 @@ public sealed class LocalModelManageList : StackPanel
 {
 	private bool attached;
 	private readonly List<(LocalModelRowView Row, Button Download, Button Cancel, Button Delete)> rows = [];
-	private readonly TextBlock total = new() { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
+	private readonly TextBlock total = new() { FontSize = Theme.FS_115, VerticalAlignment = VerticalAlignment.Center };
 
 	public LocalModelManageList(IEnumerable<LocalModelId> models, bool showTotal) {
 		foreach (var id in models) {

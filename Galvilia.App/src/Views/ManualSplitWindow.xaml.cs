@@ -59,7 +59,7 @@ public partial class ManualSplitWindow : Window
             // entry previews as 0, which also shows in the danger colour.
             var d = i < durations.Count ? durations[i] : 0;
             return new PreviewRow(i + 1, $"{d:0.00}s",
-                (Brush)FindResource(d < 0.3 ? "Danger" : "TextSecondary"),
+                (Brush)FindResource(d < ManualSplit.MinimumPieceDuration ? "Danger" : "TextSecondary"),
                 CueText.Count(line) > 50 ? string.Concat(CueText.Elements(line).Take(50)) + "…" : line);
         }).ToList();
 
@@ -67,10 +67,10 @@ public partial class ManualSplitWindow : Window
         // time window / structural pairing. The gate is the explicit rule,
         // so the reason and the enable state agree.
         string? reason = null;
-        // These 0.5 and 0.3 second limits are only for the message. Whether the button is enabled
-        // comes from CanSplit, so the two must change together.
-        if (cue.Duration < 0.5)
-            reason = Loc.Lf("字幕时长不足 {0:0.0} 秒，无法拆分", 0.5);
+        // These limits are only for the message. Whether the button is enabled comes from
+        // CanSplit, which checks the same ones.
+        if (cue.Duration < ManualSplit.MinimumTotalDuration)
+            reason = Loc.Lf("字幕时长不足 {0:0.0} 秒，无法拆分", ManualSplit.MinimumTotalDuration);
         else if (lines.Count >= 2)
         {
             // The line-count mismatch takes priority over the short-part check, so only one reason
@@ -78,9 +78,9 @@ public partial class ManualSplitWindow : Window
             if (translated != null && translated.Count != lines.Count)
                 reason = Loc.Lf("原文拆成了 {0} 行，译文拆成了 {1} 行，两边行数必须一致",
                     lines.Count, translated.Count);
-            else if (durations.Count > 0 && durations.Min() < 0.3)
+            else if (durations.Count > 0 && durations.Min() < ManualSplit.MinimumPieceDuration)
                 reason = Loc.Lf("拆分数量过多，当前时长不足（每段至少 {0:0.0} 秒）",
-                    0.3);
+                    ManualSplit.MinimumPieceDuration);
         }
         BlockReason.Text = reason ?? "";
         BlockReason.Visibility = reason == null ? Visibility.Collapsed : Visibility.Visible;

@@ -675,7 +675,7 @@ public partial class PreviewPlayer
         if (updatingSlider || player is null || !IsMediaLoaded) return;
         player.SeekAccurate((int)Math.Round(e.NewValue * 1000));
         // Update the readout right away rather than on the next tick.
-        TimeText.Text = Playhead.TransportText((long)(e.NewValue * 1e7), Playhead.ToSeconds(player.Duration));
+        TimeText.Text = Playhead.TransportText((long)(e.NewValue * Playhead.TicksPerSecond), Playhead.ToSeconds(player.Duration));
     }
 
     void OnSeekDragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e) => dragging = true;

@@ -73,7 +73,7 @@ public sealed class BatchSessionStore
                 ProcessingOrder = Enum.TryParse<BatchProcessingOrder>(
                     (string?)styleNode["processingOrder"], out var po) ? po : defaults.ProcessingOrder,
                 MinimumDurationSeconds = (double?)styleNode["minimumDuration"] is { } minimumDuration
-                    ? Math.Clamp(minimumDuration, 1.0, 300.0)
+                    ? Math.Clamp(minimumDuration, BatchStyle.MinimumDurationMin, BatchStyle.MinimumDurationMax)
                     : (double?)null
             };
             // Empty strings for folder and output are stored as null, so "" and absent load the
@@ -172,7 +172,7 @@ public sealed class BatchSessionStore
         {
             FontSize = SubtitleAppearance.ClampFontSize(size),
             VerticalPosition = SubtitleAppearance.ClampPosition(position),
-            MaxCharsPerCue = maxChars is { } value ? Math.Clamp(value, 4, 60) : (int?)null
+            MaxCharsPerCue = maxChars is { } value ? Math.Clamp(value, BatchLayout.MaxCharsMin, BatchLayout.MaxCharsMax) : (int?)null
         };
     }
 

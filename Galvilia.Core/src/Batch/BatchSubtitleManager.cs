@@ -1102,7 +1102,7 @@ public sealed partial class BatchSubtitleManager
                     // Quota pauses are capped at 20 per item; on the 21st quota or rate-limit
                     // error the loop exits and the item falls through to the untranslated-cue
                     // check below, which marks it Failed.
-                    if (++quotaPauses > 20) break; // 给它一个出口：反复限额就按老路径落成失败
+                    if (++quotaPauses > BatchQuotaNote.MaxPauses) break; // 给它一个出口：反复限额就按老路径落成失败
                     QuotaNote = new BatchQuotaNote(item.FileName, lastError!.Message, quotaPauses, style.Provider == TranslationProviderId.HyMT2);
                     Log($"quota pause #{quotaPauses} on {item.Key}: {lastError.Kind} status={lastError.StatusCode} translated={outcome.Translated.Count}/{cues.Count}");
                     var pausedNote = QuotaNote;
@@ -1440,7 +1440,7 @@ public sealed partial class BatchSubtitleManager
                 if (free == null) continue;
                 // A 20% margin is kept: 10 GB needed on a disk with 11 GB free leaves -1 GB, which
                 // makes that disk the tightest.
-                var left = free.Value - needed * 1.2;
+                var left = free.Value - needed * BatchRunEstimate.SpaceHeadroom;
                 if (left < headroom) { headroom = left; tightest = (free, needed, volume); }
             }
             return new BatchRunEstimate
@@ -1645,7 +1645,7 @@ public sealed partial class BatchSubtitleManager
         if (item == null)
             await BatchStylePreview.CreatePlaceholderAsync(services.Paths, orientation, path, ct);
         else
-            await BatchStylePreview.ExtractFrameAsync(services.Paths, item.Path, time, 540, item.Height, path, ct);
+            await BatchStylePreview.ExtractFrameAsync(services.Paths, item.Path, time, BatchStylePreview.LivePreviewMaxHeight, item.Height, path, ct);
         lock (previewFrames) previewFrames[key] = path;
         return path;
     }

@@ -51,7 +51,7 @@ public sealed record ConvertPanelSettings
         RatioPercent = Math.Clamp(RatioPercent, RatioMin, RatioMax),
         CapMB = CapMB > 0 && double.IsFinite(CapMB) ? CapMB : ConvertPanelSettings.FactoryDefault.CapMB,
         ManualKbps = ManualKbps > 0 ? ManualKbps : ConvertPanelSettings.FactoryDefault.ManualKbps,
-        AudioOrdinal = Math.Clamp(AudioOrdinal, 1, 16),
+        AudioOrdinal = Math.Clamp(AudioOrdinal, 1, AudioExtract.MaxOrdinal),
     };
 
     /// <summary>投影为单批次用的 <see cref="ConvertPreset"/>。<paramref name="excludedAudio"/> 为音轨排除集（仅 Custom 策略时生效）；

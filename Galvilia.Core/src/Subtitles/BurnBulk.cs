@@ -16,8 +16,8 @@ public sealed record BurnEncoding(BurnEncoderKind Kind, BurnRateControl RateCont
     public const string DefaultPreset = "medium";
 
     // Legacy keeps the bitrate-driven behavior; Default starts from quality mode.
-    public static BurnEncoding Legacy { get; } = new(BurnEncoderKind.Gpu, BurnRateControl.Bitrate, 18, DefaultPreset);
-    public static BurnEncoding Default { get; } = new(BurnEncoderKind.Gpu, BurnRateControl.Quality, 18, DefaultPreset);
+    public static BurnEncoding Legacy { get; } = new(BurnEncoderKind.Gpu, BurnRateControl.Bitrate, DefaultCrf, DefaultPreset);
+    public static BurnEncoding Default { get; } = new(BurnEncoderKind.Gpu, BurnRateControl.Quality, DefaultCrf, DefaultPreset);
 
     public static IReadOnlyList<string> Presets { get; } =
         new[] { "ultrafast", "superfast", "veryfast", "faster", "fast", "medium", "slow", "slower", "veryslow" };

@@ -26,10 +26,10 @@ public sealed class BurnSettingsStore
             return d with
             {
                 // A hand-edited or stale file must not poison a control with values it can't show.
-                Crf = Math.Clamp(d.Crf, 0, 51),
+                Crf = Math.Clamp(d.Crf, BurnEncoding.MinCrf, BurnEncoding.MaxCrf),
                 Preset = BurnEncoding.Presets.Contains(d.Preset) ? d.Preset : "medium",
                 RateControl = BurnEncoders.RateControls(d.Kind).Contains(d.RateControl) ? d.RateControl : BurnRateControl.Quality,
-                WatermarkSize = Math.Clamp(d.WatermarkSize, 1, 50),
+                WatermarkSize = Math.Clamp(d.WatermarkSize, BurnWatermark.MinSize, BurnWatermark.MaxSize),
                 WatermarkOpacity = Math.Clamp(d.WatermarkOpacity, 0, 100)
             };
         }
@@ -54,7 +54,7 @@ public sealed class BurnSettingsStore
     {
         public BurnEncoderKind Kind { get; init; } = BurnEncoding.Default.Kind;
         public BurnRateControl RateControl { get; init; } = BurnEncoding.Default.RateControl;
-        public int Crf { get; init; } = 18;
+        public int Crf { get; init; } = BurnEncoding.DefaultCrf;
         public string Preset { get; init; } = "medium";
 
         /// <summary>Blank means use the one on PATH; anything else is a path the user browsed to.</summary>
@@ -64,6 +64,6 @@ public sealed class BurnSettingsStore
         public string? WatermarkText { get; init; }
         public WatermarkPosition WatermarkPosition { get; init; } = WatermarkPosition.BottomRight;
         public int WatermarkSize { get; init; } = 5;
-        public int WatermarkOpacity { get; init; } = 60;
+        public int WatermarkOpacity { get; init; } = BurnWatermark.DefaultOpacity;
     }
 }

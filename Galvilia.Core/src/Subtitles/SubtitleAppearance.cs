@@ -140,5 +140,5 @@ public sealed record SubtitleAppearance
     public static double ClampFontSize(double v)
         => double.IsFinite(v) ? Math.Clamp(v, FontSizeMin, FontSizeMax) : FontSizeDefault;
     public static double ClampPosition(double v)
-        => double.IsFinite(v) ? Math.Clamp(v, PositionMin, 0.5) : PositionDefault;
+        => double.IsFinite(v) ? Math.Clamp(v, PositionMin, PositionMax) : PositionDefault;
 }

@@ -35,11 +35,11 @@ public sealed record SubtitleBurnPlan(int OutputHeight, bool Scales, int VideoKb
         {
             BitrateMode.Source when sourceAudio > 0 => sourceAudio,
             BitrateMode.Custom => job.AudioCustomKbps,
-            _ => 128,
+            _ => BitrateModes.AutoAudioKbps,
         };
         // Clamping keeps even a zero or absurd custom value inside 150..100000 kbps video and
         // 32..512 kbps audio.
-        return new SubtitleBurnPlan(outH, scales, Math.Clamp(video, 150, 100_000), Math.Clamp(audio, 32, 512));
+        return new SubtitleBurnPlan(outH, scales, Math.Clamp(video, BitrateModes.MinVideoKbps, BitrateModes.MaxVideoKbps), Math.Clamp(audio, BitrateModes.MinAudioKbps, BitrateModes.MaxAudioKbps));
     }
 
     /// <summary>

@@ -106,7 +106,7 @@ public sealed class SubtitleDocument
 
     // The resplit ceiling: it selects which cues need splitting, so changing
     // it notifies listeners of a threshold change.
-    private int resplitTargetMaxChars = 90;
+    private int resplitTargetMaxChars = SentenceSplitter.DefaultTargetMaxChars;
     public int ResplitTargetMaxChars
     {
         get => resplitTargetMaxChars;

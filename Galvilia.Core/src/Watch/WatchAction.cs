@@ -52,8 +52,8 @@ public sealed record WatchAction
     {
         Kind = Enum.IsDefined(Kind) ? Kind : WatchActionKind.CompressRatio,
         // 按比例档：取最近的 PercentStep 档
-        Percent = (int)Math.Round(Math.Clamp(Percent, MinPercent, MaxPercent) / 5.0) * 5,
-        LimitMB = double.IsFinite(LimitMB) ? Math.Round(Math.Clamp(LimitMB, MinLimitMB, MaxLimitMB) / 5.0) * 5 : 25,
+        Percent = (int)Math.Round(Math.Clamp(Percent, MinPercent, MaxPercent) / (double)PercentStep) * PercentStep,
+        LimitMB = double.IsFinite(LimitMB) ? Math.Round(Math.Clamp(LimitMB, MinLimitMB, MaxLimitMB) / LimitStep) * LimitStep : 25,
         Container = Containers.Contains(Container?.ToLowerInvariant() ?? "") ? Container.ToLowerInvariant() : "mp4",
         TargetHeight = Convert.ConvertResolution.IsSupported(TargetHeight) ? TargetHeight : null,
     };

@@ -1530,7 +1530,7 @@ public sealed class WatchFolderManager : IDisposable
         {
             config = config with
             {
-                ProcessedKeys = Trim(config.ProcessedKeys.Concat(new[] { pathKey }).ToList(), 4000, processedKeys)
+                ProcessedKeys = Trim(config.ProcessedKeys.Concat(new[] { pathKey }).ToList(), WatchFolderConfig.ProcessedKeyLimit, processedKeys)
             };
         }
 
@@ -1538,7 +1538,7 @@ public sealed class WatchFolderManager : IDisposable
         {
             config = config with
             {
-                ProcessedIds = Trim(config.ProcessedIds.Concat(new[] { idKey }).ToList(), 4000, processedIds)
+                ProcessedIds = Trim(config.ProcessedIds.Concat(new[] { idKey }).ToList(), WatchFolderConfig.ProcessedKeyLimit, processedIds)
             };
         }
     }
@@ -1549,7 +1549,7 @@ public sealed class WatchFolderManager : IDisposable
         {
             config = config with
             {
-                FailedKeys = Trim(config.FailedKeys.Concat(new[] { pathKey }).ToList(), 1000, failedKeys)
+                FailedKeys = Trim(config.FailedKeys.Concat(new[] { pathKey }).ToList(), WatchFolderConfig.FailedKeyLimit, failedKeys)
             };
         }
 
@@ -1557,7 +1557,7 @@ public sealed class WatchFolderManager : IDisposable
         {
             config = config with
             {
-                FailedIds = Trim(config.FailedIds.Concat(new[] { idKey }).ToList(), 1000, failedIds)
+                FailedIds = Trim(config.FailedIds.Concat(new[] { idKey }).ToList(), WatchFolderConfig.FailedKeyLimit, failedIds)
             };
         }
     }

@@ -47,7 +47,7 @@ public sealed class WatchFolderServices
     public TimeSpan SampleInterval { get; init; } = TimeSpan.FromSeconds(1);
 
     /// <summary>변환 시작에 필요한 연속 안정 표본 수.</summary>
-    public int RequiredStableTicks { get; init; } = 8;
+    public int RequiredStableTicks { get; init; } = StabilityTracker.DefaultRequiredStableTicks;
 
     /// <summary>타임아웃 — StabilityTracker.DefaultTimeout이 정본이다.</summary>
     public TimeSpan StabilityTimeout { get; init; } = StabilityTracker.DefaultTimeout;
