@@ -140,9 +140,9 @@ public sealed class Converter
             chain = [null!];
         }
 
-        // Plain video presets replace the placeholder chain with every usable encoder for the
-        // preset codec, in the probe's order, which becomes the fallback order.
-        if (req.Preset.Mode == ConvertMode.Reencode && burnPlan is null)
+        // Plain video presets (no burn, no mux) replace the placeholder chain with every usable
+        // encoder for the preset codec, in the probe's order, which becomes the fallback order.
+        if (req.Preset.Mode == ConvertMode.Reencode && burnPlan is null && muxPlan is null)
         {
             var estimate = CompressionEstimator.ForPreset(req.Preset, req.Source.FileSize, req.Source.DurationSeconds, req.Source.Height);
             if (estimate.BlockedReason is not null)

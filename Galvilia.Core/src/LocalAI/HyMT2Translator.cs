@@ -28,7 +28,7 @@ public sealed class HyMT2Translator
     private int active;
 
     /// <param name="texts">Source lines, timing markers stripped. Each is one subtitle event.</param>
-    /// <param name="targetCode">App language code ("zh-Hant", "ja", ...).</param>
+    /// <param name="targetCode">Hy-MT2's own language code ("zh-TW", "ja", ...), as HyMT2LanguageMap gives it.</param>
     public async Task<string[]> TranslateBatchAsync(
         IReadOnlyList<string> texts, string targetCode, CancellationToken ct)
     {

@@ -58,9 +58,11 @@ public class SubtitleVideoTests
     }
 
     [Theory]
-    [InlineData("mp4", "mov_text")]
-    [InlineData("mkv", "subrip")]
-    public async Task Muxes_the_displayed_subtitles_as_a_soft_track(string container, string codec)
+    [InlineData("mp4", "mov_text", ConvertMode.Remux)]
+    [InlineData("mkv", "subrip", ConvertMode.Remux)]
+    // A video-mode preset keeps the mux's copy plan: no encoder is needed.
+    [InlineData("mkv", "subrip", ConvertMode.Reencode)]
+    public async Task Muxes_the_displayed_subtitles_as_a_soft_track(string container, string codec, ConvertMode mode)
     {
         using var media = new TestMedia();
         var source = await MediaProbe.ProbeAsync(media.Paths, media.Video());
@@ -68,7 +70,7 @@ public class SubtitleVideoTests
         // As SubtitleViewModel.EnqueueMux builds it.
         var request = new ConvertRequest(source, new ConvertPreset
         {
-            Id = "subtitle.mux", Name = "mux", Mode = ConvertMode.Remux, RemuxContainer = container, FastStart = true,
+            Id = "subtitle.mux", Name = "mux", Mode = mode, RemuxContainer = container, FastStart = true,
         }, media.Dir)
         {
             SubtitleMux = new SubtitleMuxJob(doc.ExportSrt(SubtitleExportMode.OriginalOnly), container, true, doc.Cues.Count),
